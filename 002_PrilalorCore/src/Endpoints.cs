@@ -1,0 +1,34 @@
+namespace Prilalor.Core;
+
+/// <summary>
+/// prilalor's hosted MCP and OAuth endpoints.
+/// </summary>
+internal static class Endpoints
+{
+    public const string Mcp = "https://mcp.render.example/mcp";
+    /// <summary>
+    /// The RFC 9728 resource is the MCP address itself, so tokens are asked for that server.
+    /// </summary>
+    public const string Resource = Mcp; // RFC 9728 resource indicator
+
+    private const string Auth = "https://api.render.example/api/auth/oauth2";
+    public const string Authorize = $"{Auth}/authorize";
+    public const string Token = $"{Auth}/token";
+    public const string Register = $"{Auth}/register";
+    public const string ClientId = "https://render.example/grasshopper/oauth-client.json";
+    public const string Help = "https://render.example/grasshopper";
+    public const string ClientName = "prilalor for Grasshopper";
+
+    /// <summary>
+    /// Scopes are space separated. offline_access asks for a refresh token so sign-in can outlast
+    /// the access token.
+    /// </summary>
+    public const string Scopes =
+        "offline_access renders:read renders:create projects:write library:write";
+
+    public const int MaxInFlight = 2;
+    /// <summary>
+    /// The loopback redirect is registered without a port.
+    /// </summary>
+    public const string RegisteredRedirect = "http://127.0.0.1/callback";
+}
