@@ -52,6 +52,6 @@ internal sealed class EditAction(string prompt, Region? region, string? engine) 
 
     public override async Task<ActionStart> StartAsync(
         PrilalorApi api, CallSource source, int confirmCredits, Guid idempotencyKey, CancellationToken ct) =>
-        ActionStart.Render(await api.EditAsync(source, Text, eraseMode: false,
+        ActionStart.Render(await api.EditAsync(source, Text, erase: false,
             Region, EngineName, confirmCredits, idempotencyKey, ct).ConfigureAwait(false));
 }

@@ -37,6 +37,6 @@ internal sealed class EraseAction(Region? region) : PressAction
 
     public override async Task<ActionStart> StartAsync(
         PrilalorApi api, CallSource source, int confirmCredits, Guid idempotencyKey, CancellationToken ct) =>
-        ActionStart.Render(await api.EditAsync(source, prompt: null, eraseMode: true,
+        ActionStart.Render(await api.EditAsync(source, prompt: null, erase: true,
             Region, engine: null, confirmCredits, idempotencyKey, ct).ConfigureAwait(false));
 }

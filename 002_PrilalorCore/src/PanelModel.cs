@@ -19,7 +19,7 @@ internal static class PanelVideoChoices
     /// selection.
     /// </summary>
     public static int DefaultCamera => Math.Max(0,
-        VideoOptions.CameraPresets.ToList().FindIndex(c => c.Id == "static"));
+        VideoOptions.CameraPresets.ToList().FindIndex(c => c.Request == "static"));
 
     public static readonly IReadOnlyList<(string Label, string Id)> Motions =
     [

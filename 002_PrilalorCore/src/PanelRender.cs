@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Serialization;
-using Prilalor.Core.Api;
 using Prilalor.Core.Catalog;
 using Prilalor.Core.Choices;
 
@@ -176,7 +175,7 @@ internal static class PanelRender
         // the catalog resolves it to.
         return brief is null || catalog is null
             ? brief
-            : brief with { Settings = catalog.Resolve(request.Settings.ToDictionary(kv => kv.Key, kv => kv.Value), []).Values };
+            : brief with { Settings = catalog.Resolve(request.Settings.ToDictionary(kv => kv.Key, kv => kv.Value), []) };
     }
 
     /// <summary>The prompt style transfer is sent with when nothing else was asked for.</summary>

@@ -6,5 +6,5 @@ internal sealed record PanelRenderState(PanelRenderAction Action, string Button,
     RenderBrief Brief = null, PressPlan Plan = null)
 {
     /// <summary>A disabled button is not a wish: clicking it is inert in the panel.</summary>
-    public bool Enabled => Action != PanelRenderAction.Disabled;
+    public bool Enabled => Action != PanelRenderAction.None;
 }

@@ -42,7 +42,7 @@ internal static class RenderExperts
             ? null
             : All.FirstOrDefault(e =>
                 RenderPress.ParseMode(e.Value) is { } m
-                && m.Space == parsed.Value.Space && m.Style == parsed.Value.Style);
+                && m.Expert == parsed.Value.Expert && m.Mode == parsed.Value.Mode);
     }
 
     /// <summary>

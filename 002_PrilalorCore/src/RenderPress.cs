@@ -407,10 +407,10 @@ internal static partial class RenderPress
                     var call = new RenderCall(
                         Prompt: brief.Prompt.Trim(), Expert: brief.Expert,
                         Engine: EngineSent(brief), Mode: brief.Mode,
-                        SourceImages: callIds, Variations: sources.Count == 1 ? n : 1,
+                        Sources: callIds, Count: sources.Count == 1 ? n : 1,
                         References: refs,
                         Settings: brief.Settings.Values,
-                        Format: perRender * n, NativeAspect: RenderJob.AspectFor(source.Width, source.Height),
+                        ConfirmCredits: perRender * n, AspectRatio: RenderJob.AspectFor(source.Width, source.Height),
                         Seed: brief.Seed);
                     var key = keys.For(callNo);
                     // Allows a stop or close to remove this press before prilalor receives a start call.

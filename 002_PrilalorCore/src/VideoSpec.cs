@@ -1,4 +1,3 @@
-using Prilalor.ai.Videos;
 using System.Linq;
 
 namespace Prilalor.Core;

@@ -45,7 +45,7 @@ internal static class VideoOptions
     public static readonly IReadOnlyList<string> Motions = [Auto, "subtle", "balanced", "dynamic"];
 
     /// <summary>The pickable camera moves and what each one does.</summary>
-    public static readonly IReadOnlyList<(string name, string move)> CameraPresets =
+    public static readonly IReadOnlyList<(string Name, string Request)> CameraPresets =
     [
         ("Auto", Auto),
         ("Static", DefaultCamera),

@@ -125,14 +125,10 @@ internal sealed class TokenStore
         // here.
         if (IsWindows) { File.WriteAllBytes(file, bytes); return; }
         // CreateNew fails rather than reuse an existing file that could carry wider permissions.
-        var options = new FileStreamOptions
+        using (var stream = new FileStream(file, FileMode.CreateNew, FileAccess.Write))
         {
-            Mode = FileMode.CreateNew,
-            Access = FileAccess.Write,
-            UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite,
-        };
-        using (var stream = new FileStream(file, options))
-        {
+            // .NET Framework cannot create with a mode: the empty file is narrowed before any byte goes in.
+            RestrictToUser(file);
             stream.Write(bytes, 0, bytes.Length);
         }
         // This sets exactly user read and write, whatever the umask did to the mode at creation.

@@ -39,9 +39,9 @@ internal static class InputChoices
         ChoiceSource.Engines,
         None,
         null,
-        Reversed: false,
-        Multiple: false,
-        RequiredWhenNoDefault: false);
+        Numeric: false,
+        Many: false,
+        OnAdd: false);
 
     /// <summary>
     /// Shared by several components; components that set OnAdd get a copy made with a with
@@ -52,9 +52,9 @@ internal static class InputChoices
         ChoiceSource.Views,
         None,
         null,
-        Reversed: false,
-        Multiple: false,
-        RequiredWhenNoDefault: false);
+        Numeric: false,
+        Many: false,
+        OnAdd: false);
 
     // A component left out keeps plain text fields.
     private static readonly IReadOnlyDictionary<string, IReadOnlyList<InputChoice>> Table =
@@ -67,9 +67,9 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     RenderModes,
                     "exterior",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 Engine,
                 View,
             ],
@@ -94,9 +94,9 @@ internal static class InputChoices
                             model.Label))
                         .ToList(),
                     Default: VideoOptions.Models[0].Label,
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 new InputChoice(
                     "Duration",
                     ChoiceSource.Fixed,
@@ -104,9 +104,9 @@ internal static class InputChoices
                         .Select(d => new Choice($"{d} seconds", Int(d)))
                         .ToList(),
                     Default: Int(10),
-                    Reversed: true,
-                    Multiple: false,
-                    RequiredWhenNoDefault: false),
+                    Numeric: true,
+                    Many: false,
+                    OnAdd: false),
                 new InputChoice(
                     "Camera",
                     ChoiceSource.Fixed,
@@ -114,9 +114,9 @@ internal static class InputChoices
                         .Select(c => new Choice(c.Item1, c.Item2))
                         .ToList(),
                     Default: "static",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 new InputChoice(
                     "Motion",
                     ChoiceSource.Fixed,
@@ -124,9 +124,9 @@ internal static class InputChoices
                         .Select(m => new Choice(Text.ToTitleCase(m), m))
                         .ToList(),
                     Default: "subtle",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: false),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: false),
             ],
             ["CaptureComponent"] =
             [
@@ -136,9 +136,9 @@ internal static class InputChoices
                     ChoiceSource.DisplayModes,
                     None,
                     null,
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
             ],
             ["DepthComponent"] = [View with { OnAdd = true }],
             ["LineDrawingComponent"] = [View with { OnAdd = true }],
@@ -150,9 +150,9 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     ReferenceImage.Roles.Select(Role).ToList(),
                     "style",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
             ],
             // The free-text query is the component's own; these four are how
             // it narrows.
@@ -163,33 +163,33 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     [new("Your renders", "mine"), new("Community", "community")],
                     "mine",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 new InputChoice(
                     "Sort",
                     ChoiceSource.Fixed,
                     [new("Latest", "latest"), new("Trending · community", "trending")],
                     "latest",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: false),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: false),
                 new InputChoice(
                     "Mode",
                     ChoiceSource.Fixed,
                     [new("Any kind", ""), .. LibraryQuery.Modes.Select(Mode)],
                     "",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: false),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: false),
                 new InputChoice(
                     "Media",
                     ChoiceSource.Fixed,
                     [new("Images and videos", ""), new("Images", "image"), new("Videos", "video")],
                     "",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: false),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: false),
             ],
             ["WorkflowsComponent"] =
             [
@@ -200,9 +200,9 @@ internal static class InputChoices
                         .Select(s => new Choice(s == "mine" ? "Yours" : Text.ToTitleCase(s), s))
                         .ToList(),
                     "featured",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
             ],
             ["FavouriteComponent"] =
             [
@@ -212,17 +212,17 @@ internal static class InputChoices
                     [new("No change", ""), new("Thumbs up", "up"),
                      new("Thumbs down", "down"), new("Take my rating off", "clear")],
                     "",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 new InputChoice(
                     "Reasons",
                     ChoiceSource.Fixed,
                     RatingChange.DownReasons.Select(Reason).ToList(),
                     null,
-                    Reversed: false,
-                    Multiple: true,
-                    RequiredWhenNoDefault: false),
+                    Numeric: false,
+                    Many: true,
+                    OnAdd: false),
             ],
             ["DownloadComponent"] =
             [
@@ -231,9 +231,9 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     PrilalorApi.DownloadFormats.Select(Format).ToList(),
                     "original",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
             ],
             ["ExtendComponent"] =
             [
@@ -242,9 +242,9 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     PostActions.Aspects.Select(Aspect).ToList(),
                     "16:9",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
             ],
             ["AdjustComponent"] =
             [
@@ -253,18 +253,18 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     [new("No look", "none"), .. PostActions.Looks.Select(l => new Choice(Text.ToTitleCase(l), l))],
                     "none",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 new InputChoice(
                     "Flip",
                     ChoiceSource.Fixed,
                     [new("No flip", "none"), new("Flip left to right", "horizontal"),
                      new("Flip upside down", "vertical")],
                     "none",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
             ],
             ["EnginesComponent"] =
             [
@@ -273,9 +273,9 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     CatalogModes,
                     "exterior",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
             ],
             ["SettingsComponent"] =
             [
@@ -284,9 +284,9 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     CatalogModes,
                     "exterior",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 Engine,
             ],
             ["PromptHelperComponent"] =
@@ -296,9 +296,9 @@ internal static class InputChoices
                     ChoiceSource.Fixed,
                     CatalogModes,
                     "exterior",
-                    Reversed: false,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: false,
+                    Many: false,
+                    OnAdd: true),
                 new InputChoice(
                     "Length",
                     ChoiceSource.Fixed,
@@ -306,9 +306,9 @@ internal static class InputChoices
                         .Select(l => new Choice($"About {l} words", Int(l)))
                         .ToList(),
                     Default: Int(PrilalorApi.ConceptLengths[0]),
-                    Reversed: true,
-                    Multiple: false,
-                    RequiredWhenNoDefault: true),
+                    Numeric: true,
+                    Many: false,
+                    OnAdd: true),
             ],
         };
 

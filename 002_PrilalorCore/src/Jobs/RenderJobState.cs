@@ -1,18 +1,18 @@
 namespace Prilalor.Core.Jobs;
 
 /// <summary>
-/// StartedAt is set when the job is queued, not when execution is claimed.
+/// Since is set when the job is queued, not when execution is claimed.
 /// </summary>
 internal sealed record RenderJobState(
     long Job,
     Stage Stage,
     string? RenderId,
     RenderDetails Details,
-    DateTimeOffset StartedAt);
+    DateTimeOffset Since);
 
-internal sealed record RenderOutcome(string RenderId, string? Link, string? Path, int Credits, string Text);
+internal sealed record JobOutcome(string RenderId, string? Link, string? Path, int Credits, string Text);
 
-internal enum Stage
+internal enum JobStage
 {
     Starting,
     Polling,

@@ -50,10 +50,10 @@ internal sealed class McpClient(HttpClient http, OAuthClient auth)
         // A token the server refuses is renewed once and the call sent again.
         if (status == HttpStatusCode.Unauthorized)
         {
-            // staleToken names the token that was refused, so the client can replace that one
+            // rejected names the token that was refused, so the client can replace that one
             // instead of returning it again from its cache. A second 401 is not retried.
             // ReadResult turns it into the sign-in message.
-            token = await auth.AccessTokenAsync(ct, force: true, staleToken: token).ConfigureAwait(false)
+            token = await auth.AccessTokenAsync(ct, forceRefresh: true, rejected: token).ConfigureAwait(false)
                     ?? throw new PrilalorException(NextStep.SignInAgain, "SIGNED_OUT");
             (status, body) = await PostAsync(name, arguments, token, ct).ConfigureAwait(false);
         }
@@ -100,7 +100,7 @@ internal sealed class McpClient(HttpClient http, OAuthClient auth)
             throw new PrilalorException(NextStep.SignInAgain, "SIGNED_OUT");
         }
 
-        if (status == HttpStatusCode.TooManyRequests)
+        if (status == (HttpStatusCode)429)
         {
             throw new PrilalorException("Too many prilalor requests this minute. Wait a moment and press Run again.",
                 "RATE_LIMITED");
