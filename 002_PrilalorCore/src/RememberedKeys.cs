@@ -16,9 +16,6 @@ internal sealed class RememberedKeys
 	/// <summary>How long a kept keyset stays claimable.</summary>
 	public static readonly TimeSpan Window = TimeSpan.FromHours(24);
 
-	/// <summary>The single in-process instance shared by the panel's render entry points.</summary>
-	public static RememberedKeys Session { get; } = Listening(new RememberedKeys());
-
 	/// <summary>The panel's per-frame render-tab claim key.</summary>
 	public const string RenderTab = "panel:render-tab";
 
@@ -32,6 +29,9 @@ internal sealed class RememberedKeys
 	/// pruned on each read of the registry.
 	/// </summary>
 	private static readonly List<WeakReference<RememberedKeys>> Listeners = new();
+
+	/// <summary>The single in-process instance shared by the panel's render entry points; set after the registry it joins.</summary>
+	public static RememberedKeys Session { get; } = Listening(new RememberedKeys());
 
 	/// <summary>Registers <paramref name="memory"/> for the sign-out signal (weakly held); returns it for one-line construction.</summary>
 	public static RememberedKeys Listening(RememberedKeys memory)
