@@ -1,20 +1,21 @@
 namespace Prilalor.Core;
 
 /// <summary>
-/// prilalor's hosted MCP and OAuth endpoints.
+/// prilalor's hosted MCP and OAuth endpoints. PRILALOR_MCP_URL and PRILALOR_AUTH_URL point them
+/// elsewhere, such as at the stand-in under stubs/RenderService.
 /// </summary>
 internal static class Endpoints
 {
-    public const string Mcp = "https://mcp.render.example/mcp";
+    public static readonly string Mcp = Setting("PRILALOR_MCP_URL", "https://mcp.render.example/mcp");
     /// <summary>
     /// The RFC 9728 resource is the MCP address itself, so tokens are asked for that server.
     /// </summary>
-    public const string Resource = Mcp; // RFC 9728 resource indicator
+    public static readonly string Resource = Mcp; // RFC 9728 resource indicator
 
-    private const string Auth = "https://api.render.example/api/auth/oauth2";
-    public const string Authorize = $"{Auth}/authorize";
-    public const string Token = $"{Auth}/token";
-    public const string Register = $"{Auth}/register";
+    private static readonly string Auth = Setting("PRILALOR_AUTH_URL", "https://api.render.example/api/auth/oauth2");
+    public static readonly string Authorize = $"{Auth}/authorize";
+    public static readonly string Token = $"{Auth}/token";
+    public static readonly string Register = $"{Auth}/register";
     public const string ClientId = "https://render.example/grasshopper/oauth-client.json";
     public const string Help = "https://render.example/grasshopper";
     public const string ClientName = "prilalor for Grasshopper";
@@ -31,4 +32,7 @@ internal static class Endpoints
     /// The loopback redirect is registered without a port.
     /// </summary>
     public const string RegisteredRedirect = "http://127.0.0.1/callback";
+
+    private static string Setting(string name, string hosted)
+        => Environment.GetEnvironmentVariable(name) is { Length: > 0 } set ? set.TrimEnd('/') : hosted;
 }

@@ -13,10 +13,10 @@ namespace Prilalor.Core.Auth
 {
     internal sealed class OAuthClient
     {
-        const string ClientId = "https://render.example/grasshopper/oauth-client.json";
-        const string Resource = "https://mcp.render.example/mcp";
-        const string AuthorizeEndpoint = "https://api.render.example/api/auth/oauth2/authorize";
-        const string TokenEndpoint = "https://api.render.example/api/auth/oauth2/token";
+        const string ClientId = Endpoints.ClientId;
+        static readonly string Resource = Endpoints.Resource;
+        static readonly string AuthorizeEndpoint = Endpoints.Authorize;
+        static readonly string TokenEndpoint = Endpoints.Token;
 
         public static readonly TimeSpan SignInTimeout = TimeSpan.FromMinutes(5);
 
@@ -233,7 +233,7 @@ namespace Prilalor.Core.Auth
 
         static void OpenBrowser(string url)
         {
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            Desktop.Open(url);
         }
 
         // A fresh access token, renewing it when needed; one renewal runs at a

@@ -21,7 +21,7 @@ internal sealed class PrilalorException(string message, string? code = null, int
 }
 
 /// <summary>
-/// prilalor's tools, over the Model Context Protocol at mcp.prilalor.ai. The exchange is one request and one answer,
+/// prilalor's tools, over the Model Context Protocol at <see cref="Endpoints.Mcp"/>. The exchange is one request and one answer,
 /// which is why a single POST carries it.
 /// </summary>
 internal sealed class McpClient(HttpClient http, OAuthClient auth)
@@ -74,7 +74,7 @@ internal sealed class McpClient(HttpClient http, OAuthClient auth)
             ["params"] = new Dictionary<string, object?> { ["name"] = name, ["arguments"] = arguments },
         });
 
-        using HttpRequestMessage req = new(HttpMethod.Post, "https://mcp.prilalor.ai/mcp")
+        using HttpRequestMessage req = new(HttpMethod.Post, Endpoints.Mcp)
         {
             Content = new StringContent(payload, Encoding.UTF8, "application/json"),
         };
