@@ -67,6 +67,8 @@ public sealed class StandIn : IDisposable
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
         };
+        // Named here too: the runner's other application domain may have set the process's copy to its own port.
+        start.EnvironmentVariables["PRILALOR_STANDIN_PORT"] = _port.ToString();
         using var script = Process.Start(start)!;
         var errors = script.StandardError.ReadToEndAsync();
         var printed = script.StandardOutput.ReadToEnd();
