@@ -114,7 +114,13 @@ public class ControlHandler : Handler
 
     public PointF PointFromScreen(PointF point) => point;
 
-    public Window? GetNativeParentWindow() => Control.ParentWindow;
+    /// <summary>The window the control sits in, found by walking up its parents (Eto's ParentWindow asks here).</summary>
+    public Window? GetNativeParentWindow()
+    {
+        for (Control? c = Control; c != null; c = c.Parent)
+            if (c is Window window) return window;
+        return null;
+    }
 }
 
 /// <summary>Text in a label, box, area or button: a change raises TextChanged.</summary>
