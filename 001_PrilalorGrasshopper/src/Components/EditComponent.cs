@@ -5,6 +5,7 @@ using Grasshopper.Kernel.Types;
 using Prilalor.Grasshopper.Types;
 using Prilalor.Core;
 using Prilalor.Core.Regions;
+using Region = Prilalor.Core.Regions.Region;
 
 namespace Prilalor.Grasshopper.Components;
 

@@ -94,7 +94,7 @@ public sealed class EnginesComponent : GH_Component
         // A different mode may already be in prilalor's request cache.
         if (_freshMode != normalized)
         {
-            var cached = Api.CachedCatalog(normalized);
+            var cached = Api.CachedCatalog(normalized, null);
             if (cached is not null)
             {
                 _catalog = cached;
@@ -110,7 +110,7 @@ public sealed class EnginesComponent : GH_Component
         {
             _fetchingMode = normalized;
             _problem = null;
-            _work.Start(this, ct => Api.RenderOptionsAsync(normalized, ct: ct));
+            _work.Start(this, ct => Api.RenderOptionsAsync(normalized, null, ct));
         }
 
         if (_problem is not null) Messages.Problem(this, _problem);

@@ -41,7 +41,7 @@ internal static class ExampleInserter
         var placed = new Dictionary<string, Placed>(StringComparer.Ordinal);
         // Only the components with no ClassName are built here. Failing on one of them costs
         // nothing, since no prilalor component exists yet to be discarded.
-        foreach (ExampleNode n in nodes.Where(n => n.Kind == ExampleNodeKind.Native && ExamplePorts.All[n.Component].ClassName == null))
+        foreach (ExampleNode n in nodes.Where(n => n.Kind == ExampleNodeKind.Component && ExamplePorts.All[n.Component].ClassName == null))
         {
             IGH_Component? vanilla = BuiltIn(ExamplePorts.All[n.Component], out string why);
             if (vanilla is null) return new Outcome(false, $"Example {example.Number} needs Grasshopper's {n.Component}; {why} Nothing was inserted.");
@@ -51,7 +51,7 @@ internal static class ExampleInserter
         if (wrong is not null) return new Outcome(false, wrong);
 
         // Then the prilalor ones: one that isn't loaded needs a restart, and nothing is inserted.
-        foreach (ExampleNode n in nodes.Where(n => n.Kind == ExampleNodeKind.Native && ExamplePorts.All[n.Component].ClassName is not null))
+        foreach (ExampleNode n in nodes.Where(n => n.Kind == ExampleNodeKind.Component && ExamplePorts.All[n.Component].ClassName is not null))
         {
             ExampleComponent builtIn = ExamplePorts.All[n.Component];
             if (Instances.ComponentServer.EmitObjectProxy(builtIn.Id) is null || Instances.ComponentServer.EmitObject(builtIn.Id) is not IGH_Component plugin)
@@ -75,7 +75,7 @@ internal static class ExampleInserter
         // This is the factor from metres to the model's units. A millimetre model gives 1000, and
         // with no active Rhino document it falls back to metres, giving 1.
         double scale = RhinoMath.UnitScale(UnitSystem.Meters, RhinoDoc.ActiveDoc?.ModelUnitSystem ?? UnitSystem.Meters);
-        foreach (ExampleNode n in nodes.Where(n => n.Kind != ExampleNodeKind.Native))
+        foreach (ExampleNode n in nodes.Where(n => n.Kind != ExampleNodeKind.Component))
             placed[n.Id] = new Placed(n, Special(n, scale));
 
         foreach (Placed p in placed.Values)
@@ -184,7 +184,7 @@ internal static class ExampleInserter
     {
         switch (n.Kind)
         {
-            case ExampleNodeKind.Number:
+            case ExampleNodeKind.Slider:
                 var accuracy = n.Metres ? scale : 1;                                    // metres on the slider are shown in the document's units
                 // A whole-number scale keeps the author's decimals. A fractional one, such as
                 // metres to feet, needs at least one decimal or the converted values would round
@@ -196,15 +196,15 @@ internal static class ExampleInserter
                 var number = new GH_NumberSlider { Slider = { Type = decimals == 0 ? global::Grasshopper.GUI.Base.GH_SliderAccuracy.Integer : global::Grasshopper.GUI.Base.GH_SliderAccuracy.Float, DecimalPlaces = decimals, Maximum = (decimal)Math.Round(n.Maximum * accuracy, decimals), Minimum = (decimal)Math.Round(n.Minimum * accuracy, decimals) } };
                 number.SetSliderValue((decimal)Math.Round(n.Value * accuracy, decimals));
                 return number;
-            case ExampleNodeKind.Boolean:
+            case ExampleNodeKind.Button:
                 return new GH_ButtonObject();
-            case ExampleNodeKind.Record:
+            case ExampleNodeKind.Recorder:
                 return new GH_DataRecorder();
             default:
                 var panel = new GH_Panel { UserText = n.Text ?? "" };
                 // Panels of the Text kind get a fixed light fill so they stand apart from Note
                 // panels.
-                if (n.Kind == ExampleNodeKind.Text) panel.Properties.Colour = Color.FromArgb(255, 0xdb, 0xea, 0xfe);
+                if (n.Kind == ExampleNodeKind.Panel) panel.Properties.Colour = Color.FromArgb(255, 0xdb, 0xea, 0xfe);
                 return panel;
         }
     }
@@ -245,7 +245,7 @@ internal static class ExampleInserter
             IGH_Attributes? a = p.Object.Attributes;
             // Note and Text panels take the size the example declares, because a new panel's own
             // layout would not reflect it.
-            if (a is null || p.Node.Kind is ExampleNodeKind.Note or ExampleNodeKind.Text)  // panels take the size the example gives them
+            if (a is null || p.Node.Kind is ExampleNodeKind.Note or ExampleNodeKind.Panel)  // panels take the size the example gives them
                 measured[p.Node.Id] = ExampleLayout.Estimate(p.Node);
             else
             {
@@ -283,7 +283,7 @@ internal static class ExampleInserter
     private static void MoveTo(Placed p, PointF topLeft)
     {
         IGH_Attributes a = p.Object.Attributes;
-        if (p.Node.Kind is ExampleNodeKind.Note or ExampleNodeKind.Text)
+        if (p.Node.Kind is ExampleNodeKind.Note or ExampleNodeKind.Panel)
         {
             a.Pivot = topLeft;
             // The panel's bounds are set directly, so the example's size wins over the panel's

@@ -13,7 +13,7 @@ using Prilalor.Core;
 using Prilalor.Core.Display;
 using Prilalor.Core.Examples;
 using Prilalor.Core.Mcp;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 using Prilalor.Grasshopper.Display;
 using Prilalor.Grasshopper.Types;
 

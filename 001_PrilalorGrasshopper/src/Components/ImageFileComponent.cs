@@ -98,14 +98,14 @@ public sealed class ImageFileComponent : GH_Component, IImagePreview
         ImageRef? image = null;
         switch (source.Kind)
         {
-            case ImageSourceKind.Empty:
+            case ImageSourceKind.None:
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Connect an image file's path or an https address.");
                 break;
             case ImageSourceKind.Unsupported:
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                     "Use a file on this computer or an https address (http and other addresses are not downloaded).");
                 break;
-            case ImageSourceKind.FilePath:
+            case ImageSourceKind.File:
                 try
                 {
                     image = ImageFiles.FromFile(source.Value);
@@ -115,7 +115,7 @@ public sealed class ImageFileComponent : GH_Component, IImagePreview
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, e.Message);
                 }
                 break;
-            case ImageSourceKind.Web:
+            case ImageSourceKind.Url:
                 image = FromUrl(source.Value);
                 break;
         }

@@ -5,7 +5,7 @@ using Prilalor.Capture;
 using Prilalor.Core;
 using Prilalor.Core.Catalog;
 using Prilalor.Core.Choices;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 using Rhino;
 using Rhino.Display;
 
@@ -37,7 +37,7 @@ internal static class InputLists
 
         // Static lists never change, so only view, display mode and engine lists are offered a
         // refresh.
-        foreach (var entry in entries.Where(e => e.Choice.Source != ChoiceSource.Static && WiredList(e.Input) != null))
+        foreach (var entry in entries.Where(e => e.Choice.Source != ChoiceSource.Fixed && WiredList(e.Input) != null))
             GH_DocumentObject.Menu_AppendItem(menu, "Refresh the " + entry.Input.Name + " list",
                 (_, _) => Refresh(owner, entry));
 
@@ -99,7 +99,7 @@ internal static class InputLists
         {
             // The fetch is awaited only so its result lands in the cache that Items reads; a
             // failed fetch places nothing.
-            try { await Api.RenderOptionsAsync(expert).ConfigureAwait(false); }
+            try { await Api.RenderOptionsAsync(expert, null, CancellationToken.None).ConfigureAwait(false); }
             catch (Exception) { return; }
 
             // Canvas objects are touched only on the UI thread, and the document is looked up
@@ -154,7 +154,7 @@ internal static class InputLists
         var expert = Expert(owner);
         Task.Run(async () =>
         {
-            try { await Api.RenderOptionsAsync(expert).ConfigureAwait(false); }
+            try { await Api.RenderOptionsAsync(expert, null, CancellationToken.None).ConfigureAwait(false); }
             catch (Exception) { return; }
             // Refresh runs again once the catalog is cached; if the fetch left nothing cached,
             // Items stays null and the refresh ends without a second fetch.
@@ -192,12 +192,12 @@ internal static class InputLists
         c.Source switch
         {
             // the active document's model views, then its named views
-            ChoiceSource.Viewport when RhinoDoc.ActiveDoc is { } doc
+            ChoiceSource.Views when RhinoDoc.ActiveDoc is { } doc
                 => InputChoices.Views(doc.Views.GetViewList(ViewTypeFilter.Model).Select(v => v.ActiveViewport.Name),
                                       doc.NamedViews.Select(n => n.Name)),
-            ChoiceSource.Viewport => null,
-            ChoiceSource.DisplayMode => InputChoices.DisplayModes(DisplayCapture.Modes().Select(m => m.EnglishName)),
-            ChoiceSource.Engines when Api.CachedCatalog(Expert(owner)) is { } catalog => InputChoices.Engines(catalog.Engines),
+            ChoiceSource.Views => null,
+            ChoiceSource.DisplayModes => InputChoices.DisplayModes(DisplayCapture.Modes().Select(m => m.EnglishName)),
+            ChoiceSource.Engines when Api.CachedCatalog(Expert(owner), null) is { } catalog => InputChoices.Engines(catalog.Engines),
             ChoiceSource.Engines => null,
             _ => c.Items,
         };

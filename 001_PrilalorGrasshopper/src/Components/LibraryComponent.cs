@@ -141,7 +141,7 @@ public sealed class LibraryComponent : GH_Component, ICanvasActions
     Message = _list.Busy ? "Listing…" : _fill.Busy ? "Loading…" : "free";
 
     da.SetDataList(0, _entries.Select(e => new PrilalorResultGoo(
-      new RenderOutcome(e.Item.RenderId, e.Path ?? "", e.Path ?? "", e.Link))));
+      new RenderOutcome(e.Item.RenderId, e.Path ?? "", e.Path ?? "", e.Link, 0))));
     da.SetDataList(1, _entries.Select(e => e.Item.Prompt ?? e.Item.Title));
     da.SetDataList(2, _entries.Select(e => e.Link));
     da.SetDataList(3, _entries.Select(e => e.Item.CreatedAt is { } when ? new GH_Time(when.LocalDateTime) : null));

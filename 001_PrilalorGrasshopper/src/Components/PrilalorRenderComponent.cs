@@ -88,8 +88,8 @@ public sealed class PrilalorRenderComponent : RenderPressComponent
         // trimmed; the engine goes through Clean before it is stored.
         var brief = new RenderBrief(
             prompt?.Trim() ?? "",
+            mode.Value.Expert,
             mode.Value.Mode,
-            mode.Value.Intent,
             PressInputParams.Clean(engine),
             hasSeed ? seed : null,
             settings,

@@ -5,7 +5,7 @@ using Drawing = System.Drawing;
 
 using GH_IO.Serialization;
 
-using Grasshopper.Kernel;
+using global::Grasshopper.Kernel;
 
 using Prilalor.Core;
 using Prilalor.Core.Display;
@@ -56,20 +56,20 @@ public sealed class ProjectComponent : GH_Component, ICanvasActions
 
   protected override void RegisterInputParams(GH_InputParamManager p)
     {
-    p.AddTextParameter("Name", "Name", $"The project to render into, as Studio names it (any case). If you have none of that name yet, click Create project to make it (up to {120} characters).");
+    p.AddTextParameter("Name", "Name", $"The project to render into, as Studio names it (any case). If you have none of that name yet, click Create project to make it (up to {120} characters).", GH_ParamAccess.item);
     p.AddBooleanParameter("Create", "Create", $"The Create project button on the component does this; wire a Button here to press it from the definition. A press makes the project named in Name when there is none yet (free, {20} a day); with one, it refreshes it.", GH_ParamAccess.item, false);
-    p.AddTextParameter("Project id", "Project id", "Optional: pin one exact project — its id, or its Studio link. Name is then not used.");
+    p.AddTextParameter("Project id", "Project id", "Optional: pin one exact project — its id, or its Studio link. Name is then not used.", GH_ParamAccess.item);
     for (var i = 0; i < 3; i++) p[i].Optional = true;
     }
 
   protected override void RegisterOutputParams(GH_OutputParamManager p)
     {
-    p.AddTextParameter("Project id", "Project id", "The project's id on prilalor.");
-    p.AddTextParameter("Name", "Name", "The project's name in Studio.");
-    p.AddTextParameter("Link", "Link", "The project in prilalor Studio, with every render in it.");
+    p.AddTextParameter("Project id", "Project id", "The project's id on prilalor.", GH_ParamAccess.item);
+    p.AddTextParameter("Name", "Name", "The project's name in Studio.", GH_ParamAccess.item);
+    p.AddTextParameter("Link", "Link", "The project in prilalor Studio, with every render in it.", GH_ParamAccess.item);
     p.AddParameter(new PrilalorResultParam(), "Renders", "Renders", $"The project's newest finished renders (up to {20}), newest first, each saved on this computer. Free.", GH_ParamAccess.list);
-    p.AddIntegerParameter("Count", "Count", "How many renders the project holds.");
-    p.AddTextParameter("Status", "Status", "Where this definition's renders go, or why not.");
+    p.AddIntegerParameter("Count", "Count", "How many renders the project holds.", GH_ParamAccess.item);
+    p.AddTextParameter("Status", "Status", "Where this definition's renders go, or why not.", GH_ParamAccess.item);
     }
 
   protected override void SolveInstance(IGH_DataAccess da)

@@ -6,7 +6,7 @@ using Prilalor.Core;
 using Prilalor.Core.Catalog;
 using Prilalor.Core.Display;
 using Prilalor.Core.Mcp;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 using Prilalor.Grasshopper.Display;
 
 namespace Prilalor.Grasshopper.Components;

@@ -62,7 +62,7 @@ public sealed class RenderComponent : GH_Component
         p.AddBooleanParameter("Run", "Run", "Connect a Button. Each press renders once and spends the price shown.", GH_ParamAccess.item, false);
         // Inputs 1 to 5 (View, Mode, Engine, Width, Seed) are optional; Prompt and Run must be
         // connected for the solve to go ahead.
-        for (var i = 1; i <= 5; i++) p.Param(i).Optional = true;
+        for (var i = 1; i <= 5; i++) p[i].Optional = true;
     }
 
     protected override void RegisterOutputParams(GH_OutputParamManager p)
@@ -209,7 +209,7 @@ public sealed class RenderComponent : GH_Component
         }
 
         _problem = null;
-        _stage = Stage.Capture;
+        _stage = Stage.Starting;
         var folder = RenderJob.Folder(OnPingDocument()?.FilePath);
         var settings = new RenderSettings(prompt.Trim(), mode, engine, seed);
         // The inputs are hashed at start, so edits made while rendering show the result as stale
@@ -243,7 +243,7 @@ public sealed class RenderComponent : GH_Component
         var stale = _last is not null && _lastInputs is not null && currentInputs is not null && currentInputs != _lastInputs;
 
         string status;
-        if (_render.Busy) status = StageText.Status(_stage ?? Stage.Queue);
+        if (_render.Busy) status = StageText.Status(_stage ?? Stage.Queued);
         else if (problem is not null) status = problem;
         else if (!signedIn) status = NextStep.SignIn;
         else if (stale) status = $"The inputs changed since this render. Press Run to render them for {_knownPrice?.Credits.ToString() ?? "the shown"} credits.";
@@ -254,11 +254,11 @@ public sealed class RenderComponent : GH_Component
         if (problem is not null && !_render.Busy) Messages.Problem(this, problem);
         else if (stale && !_render.Busy) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "The inputs changed since the last render.");
 
-        Message = _render.Busy ? StageText.Label(_stage ?? Stage.Queue)
+        Message = _render.Busy ? StageText.Label(_stage ?? Stage.Queued)
             : _knownPrice is not null ? $"{_knownPrice.Credits} credits" : "";
 
         var shown = _last is null ? null : ShownFile(_last);
-        ShowOnCanvas(shown, stale, _render.Busy ? StageText.Label(_stage ?? Stage.Queue) : null);
+        ShowOnCanvas(shown, stale, _render.Busy ? StageText.Label(_stage ?? Stage.Queued) : null);
         da.SetData(0, shown);
         da.SetData(1, _last?.Link);
         da.SetData(2, _knownPrice?.Credits);
@@ -417,7 +417,7 @@ public sealed class RenderComponent : GH_Component
         var target = string.IsNullOrEmpty(folder) ? RenderJob.Folder(OnPingDocument()?.FilePath) : folder;
 
         // Resuming pays with the id alone: no price and no capture to match.
-        _stage = Stage.Queue;
+        _stage = Stage.Queued;
         _render.Start(this, ct => RenderJob.ResumeAsync(
             Prilalor.Core.Services.Api, Prilalor.Core.Services.Queue, Prilalor.Core.Services.Cache, id, viewName, target, Progress, ct));
     }

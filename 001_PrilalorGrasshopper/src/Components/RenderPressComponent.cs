@@ -166,7 +166,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
         string? note = null;
         if (Working)
         {
-            note = RenderPress.Label(_progress ?? new PressProgress(Stage.Queueing, 0, plan?.Renders ?? 1));
+            note = RenderPress.Label(_progress ?? new PressProgress(Stage.Queued, 0, plan?.Renders ?? 1));
         }
         else if (!signedIn && CanvasSignIn.Busy) note = "Signing in…";
 
@@ -367,7 +367,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
             : folder!;
         // Progress counts renders to check, e.g. two pending entries of 1 and 3 give 4.
         var checking = pending.Sum(p => p.Count);
-        _progress = new PressProgress(Stage.Picking, 0, checking);
+        _progress = new PressProgress(Stage.Rendering, 0, checking);
         // Resumed work was not sent from this session, so it has no keys to settle.
         _sent = null;
         _press.Start(this, ct => RenderPress.ResumeAsync(
@@ -541,7 +541,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
 
             // A press held when the account changed may still have been running:
             // HeldAtSessionChange marks it.
-            var doubt = RememberedKeys.HeldAtSessionChange && repeated != RepeatPress.Catch;
+            var doubt = RememberedKeys.HeldAtSessionChange && repeated != RepeatPress.SameKeys;
             if (doubt && !Confirm("Before you signed in again, a press of yours may still have been running on prilalor. Look in Result and your prilalor library first. Press again? This may charge again."))
             {
                 _problem = NextStep.Say("Not " + (plan.Verb == "Render" ? "rendered" : "started") + ": you said No. Nothing was spent.");
@@ -550,7 +550,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
             }
             if (doubt) RememberedKeys.ClearSessionChange();
 
-            if (repeated == RepeatPress.Doubt && !doubt && !Confirm(RenderPress.RunAgainQuestion(plan)))
+            if (repeated == RepeatPress.Ask && !doubt && !Confirm(RenderPress.RunAgainQuestion(plan)))
             {
                 _problem = NextStep.Say("Not " + (plan.Verb == "Render" ? "rendered" : "started") + ": you said No. Nothing was spent.");
                 ExpireSolution(true);
@@ -559,7 +559,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
 
             // A caught repeat reuses the keys remembered for this identity, so the server can
             // treat it as the same press; anything else sends fresh keys.
-            var keys = repeated == RepeatPress.Catch ? _mayRun.For(identity, now) : _mayRun.Fresh();
+            var keys = repeated == RepeatPress.SameKeys ? _mayRun.For(identity, now) : _mayRun.Fresh();
 
             if (plan.NeedsConfirmation && !Confirm(work is IPressQuestion asking ? asking.Question(plan) : plan.Question))
             {
@@ -595,10 +595,10 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
             StartPending(captureSources.Count == 1
                 ? Enumerable.Repeat(captureSources[0].Name, plan.Renders).ToList()
                 : captureSources.Select(s => s.Name).ToList(), folder);
-            _progress = new PressProgress(Stage.Queueing, 0, plan.Renders);
+            _progress = new PressProgress(Stage.Queued, 0, plan.Renders);
             // A Doubt repeat the user agreed to clears the remembered press, so the next one
             // starts without the old record.
-            if (repeated == RepeatPress.Doubt) _mayRun.Clear();
+            if (repeated == RepeatPress.Ask) _mayRun.Clear();
             _sent = (identity, keys);
             _press.Start(this, ct => ProjectScope.RunAsync(project, () => work.RunAsync(Services.Api, Services.Queue, Services.Cache,
                 captureSources, plan.PerRender, folder, Progress, AddPending, ct, keys)));
@@ -649,7 +649,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
         // Stale only when both keys are known and differ; a null current key, while inputs still
         // read, never marks results stale.
         var stale = hasResults && _lastInputs is not null && currentInputs is not null && currentInputs != _lastInputs;
-        var progress = _progress ?? new PressProgress(Stage.Queueing, 0, plan?.Renders ?? 1);
+        var progress = _progress ?? new PressProgress(Stage.Queued, 0, plan?.Renders ?? 1);
         var busyStatus = RenderPress.Status(progress);
 
         var status =

@@ -75,7 +75,7 @@ public sealed class SettingsComponent : GH_Component, IGH_VariableParameterCompo
         p.AddParameter(new PrilalorSettingsParam(), "Settings", "Settings",
             "The settings given, for prilalor Render's Settings. Settings left empty stay on prilalor's default.",
             GH_ParamAccess.item);
-        p.AddTextParameter("Summary", "Summary", "The engine, its price, and each setting given, by its label.");
+        p.AddTextParameter("Summary", "Summary", "The engine, its price, and each setting given, by its label.", GH_ParamAccess.item);
     }
 
     protected override void SolveInstance(IGH_DataAccess da)
@@ -398,8 +398,8 @@ public sealed class SettingsComponent : GH_Component, IGH_VariableParameterCompo
             if (s is null || s.Values is not { Count: > 0 } values) continue;
             var choices = values.Select(v => new Choice(v.Label, v.Value)).ToList();
             yield return new ExtraChoice(p, s.Label,
-                new InputChoice(p.Name, ChoiceSource.Value, choices, values[s.StartIndex()].Value,
-                    AllowsNoInput: false, Continuous: false, CaptureCurrent: false));
+                new InputChoice(p.Name, ChoiceSource.Fixed, choices, values[s.StartIndex()].Value,
+                    Numeric: false, Many: false, OnAdd: false));
         }
     }
 

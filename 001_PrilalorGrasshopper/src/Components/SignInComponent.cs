@@ -86,7 +86,7 @@ public sealed class SignInComponent : GH_Component, ICanvasActions
     // its old idea. Ask again on the UI thread, a couple of seconds on, once the stored sign-in has landed.
     private void OnRender(object? sender, RenderEvent e)
     {
-        if (e.Kind != RenderEventKind.AuthEnded)
+        if (e.Kind != RenderEventKind.Failed)
         {
             return;
         }

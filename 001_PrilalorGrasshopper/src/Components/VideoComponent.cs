@@ -124,7 +124,7 @@ namespace Prilalor.Grasshopper.Components
 
             // The spec is parsed only when the end frame raised no problem; Parse may set the
             // problem itself and return null.
-            var video = problem is null ? VideoSpec.Parse(model, duration, camera, motion, prompt, end, ref problem) : null;
+            var video = problem is null ? VideoSpec.Parse(model, duration, camera, motion, prompt, end, out problem) : null;
             // The account lock is checked last, so any settings problem shows before the pricing
             // message.
             if (problem is null && video is not null && VideoAccess.Locked)

@@ -6,7 +6,7 @@ using GH_IO.Serialization;
 using Prilalor.Grasshopper.Display;
 using Prilalor.Core;
 using Prilalor.Core.Mcp;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 
 namespace Prilalor.Grasshopper.Components;
 

@@ -41,10 +41,10 @@ public sealed class WorkflowsComponent : GH_Component, ICanvasActions
 
     IReadOnlyList<CanvasAction> ICanvasActions.CanvasActions =>
         CanvasClick.Needs(
-            CanvasClick.Account("use workflows", _using.Busy, busy: "Applying…", idle: "Apply"),
+            CanvasClick.Account("use workflows", _using.Busy, busyLabel: "Applying…", label: "Apply"),
             this, new[] { "Use" });
 
-    void ICanvasActions.ClickAction(int index) => CanvasClick.Press(this, _apply, apply: true);
+    void ICanvasActions.ClickAction(int index) => CanvasClick.Press(this, _apply, needsAccount: true);
 
     protected override Drawing.Bitmap Icon => Icons.Load("workflow-24.png");
     public override GH_Exposure Exposure => GH_Exposure.tertiary;

@@ -116,7 +116,7 @@ internal sealed class LibraryAttributes : ImageAreaAttributes
                 ? Shown.Unavailable
                 : CanvasDraw.Image(g, path, cell, Owner, ThumbnailCache.Probe(path));
 
-            if (shown == Shown.Loaded)
+            if (shown == Shown.Drawn)
             {
                 // The stage badge goes over the proposed result.
                 if (badge is not null)

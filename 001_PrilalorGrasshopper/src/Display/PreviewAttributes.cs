@@ -44,7 +44,7 @@ internal sealed class PreviewAttributes : ImageAreaAttributes
             ? CanvasDraw.Image(graphics, path!, frame, Owner, info)
             : Shown.Unavailable;
 
-        if (shown == Shown.Loaded)
+        if (shown == Shown.Drawn)
         {
             if (look.Dim)
             {

@@ -107,7 +107,7 @@ internal sealed class ResultsAttributes : ImageAreaAttributes
             ? CanvasDraw.Image(g, path!, cell, Owner, info)
             : Shown.Unavailable;
 
-        if (shown == Shown.Loaded)
+        if (shown == Shown.Drawn)
         {
             if (look.Dim)
             {

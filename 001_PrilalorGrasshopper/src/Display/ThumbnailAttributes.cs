@@ -42,7 +42,7 @@ internal sealed class ThumbnailAttributes : ImageAreaAttributes
             ? CanvasDraw.Image(graphics, path!, area, Owner, info)
             : Shown.Unavailable;
 
-        if (shown == Shown.Loaded)
+        if (shown == Shown.Drawn)
         {
             if (look.Dim)
             {

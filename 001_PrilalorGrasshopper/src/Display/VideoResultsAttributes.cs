@@ -123,12 +123,12 @@ internal sealed class VideoResultsAttributes(RenderPressComponent owner) : Image
         // decode.
         Shown shown = look.ShowImage && info.Exists
             ? CanvasDraw.Image(g, poster!, cell, Owner, info)
-            : Shown.Placeholder;
-        if (shown == Shown.Image)
+            : Shown.Loading;
+        if (shown == Shown.Drawn)
         {
             // A dimmed cell drops the play mark, since the image is not the current result.
             if (look.Dim) CanvasDraw.Dim(g, cell); else Play(g, cell);
-            if (badged && look.Badge != null) CanvasDraw.Tag(g, cell, look.Badge, alert: false);
+            if (badged && look.Badge != null) CanvasDraw.Tag(g, cell, look.Badge, running: false);
         }
         else if (look.ShowImage && shown == Shown.Unavailable)
         {
