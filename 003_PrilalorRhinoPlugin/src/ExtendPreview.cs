@@ -15,7 +15,7 @@ internal sealed class ExtendPreview : Drawable
     public ExtendPreview()
     {
         Height = 96;
-        Paint += SafePaint.Wrap<PaintEventArgs>(OnPaint);
+        Paint += SafePaint.Wrap(OnPaint);
     }
 
     public (int Width, int Height) Image

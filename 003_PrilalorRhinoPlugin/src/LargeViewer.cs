@@ -63,7 +63,7 @@ internal sealed class LargeViewer : Form
     {
         ToolTip = "Paint over a part of the render and say what to change there.",
     };
-    private readonly PanelButton _linework = new(PanelActionText.Name(ResultAction.Drawing), false);
+    private readonly PanelButton _linework = new(PanelActionText.Name(ResultAction.Linework), false);
     private readonly PanelButton _playButton = new("Play", true) { ToolTip = "Plays in your video player" };
     private readonly PanelButton _saveAnimation = new(ViewerButtons.SaveLabel(true), false)
     {
@@ -197,7 +197,7 @@ internal sealed class LargeViewer : Form
     private readonly SegmentedControl _animateLength = new(VideoOptions.Durations.Select(d => $"{d} s"));
     private readonly ChipGrid _animateCamera = new(112, 2, 32);
     private readonly ChipGrid _animateMotion = new(64, 2, 32);
-    private readonly PanelButton _animateGo = new(PanelActionText.Name(ResultAction.Animate), true);
+    private readonly PanelButton _animateGo = new(PanelActionText.Name(ResultAction.Video), true);
     private Section _sheetBox = new Section(null);
     private Section _lengthRow = new Section(null);
     private Control? _extendBody;
@@ -227,7 +227,7 @@ internal sealed class LargeViewer : Form
         _removeBackground.Click += (_, _) => Pressed(ResultAction.RemoveBackground);
         _extendOpen.Click += (_, _) => OpenSheet(ViewerSheet.Extend);
         _animateOpen.Click += (_, _) => OpenSheet(ViewerSheet.Animate);
-        _editOpen.Click += (_, _) => OpenSheet(ViewerSheet.Edit);
+        _editOpen.Click += (_, _) => OpenSheet(ViewerSheet.EditArea);
         _linework.Click += (_, _) => Linework();
         _playButton.Click += (_, _) => PlayVideo();
         _saveAnimation.Click += (_, _) => SaveImage();
@@ -296,12 +296,12 @@ internal sealed class LargeViewer : Form
         // running is false so this opener stays usable while an Extend is sent; the sheet's own
         // Extend button shows the starting state.
         Show(_extendOpen, ResultAction.Extend, "Extend…", item, file, running: false);
-        Show(_animateOpen, ResultAction.Animate,
+        Show(_animateOpen, ResultAction.Video,
             PanelActionText.VideoToggleLabel(_videoPrice, locked || VideoAccess.Locked), item, file, running: false);
         Show(_placeButton, ResultAction.Place,
             PanelActionText.Name(ResultAction.Place), item, file);
-        Show(_linework, ResultAction.Drawing,
-            PanelActionText.Name(ResultAction.Drawing), item, file);
+        Show(_linework, ResultAction.Linework,
+            PanelActionText.Name(ResultAction.Linework), item, file);
         _saveButton.Enabled = file != null;
         _saveButton.Text = item != null && PanelActions.IsVideo(item, file)
             ? "Save animation…" : "Save image…";
@@ -413,7 +413,7 @@ internal sealed class LargeViewer : Form
 
         // A paid action without a plan on the account opens the plans instead.
         if (PanelActions.PaidOnly(what)
-            && (_paid is { Available: false } || what == ResultAction.Animate && VideoAccess.Locked))
+            && (_paid is { Available: false } || what == ResultAction.Video && VideoAccess.Locked))
         {
             OpenPlans(PanelActionText.Name(what));
             return;
@@ -437,7 +437,7 @@ internal sealed class LargeViewer : Form
         // neither.
         var action = what == ResultAction.Extend
             ? PanelActions.Create(what, SelectedAspect, null)
-            : what == ResultAction.Animate
+            : what == ResultAction.Video
                 ? PanelActions.Create(what, null, SelectedVideo())
                 : PanelActions.Create(what, null, null);
         var verb = what == ResultAction.Extend
@@ -764,7 +764,7 @@ internal sealed class LargeViewer : Form
         BackgroundColor = PanelStyle.Surface;
         Padding = new(16);
 
-        foreach (var mode in new[] { ViewerMode.Split, ViewerMode.Single, ViewerMode.Compare4 })
+        foreach (var mode in new[] { ViewerMode.Slider, ViewerMode.ResultOnly, ViewerMode.SideBySide })
             _modes.Items.Add(new ButtonSegmentedItem { Text = ViewerText.ModeName(mode) });
         _modes.SelectedIndex = 0;
         _modes.SelectedIndexesChanged += SafeEvent.Wrap<EventArgs>((_, _) => ModePicked());
@@ -888,13 +888,13 @@ internal sealed class LargeViewer : Form
     /// The canvas mode: marking while the Edit sheet is open, else the
     /// picked compare mode.
     /// </summary>
-    private ViewerMode Mode => _sheet == ViewerSheet.Edit
-        ? ViewerMode.Edit
+    private ViewerMode Mode => _sheet == ViewerSheet.EditArea
+        ? ViewerMode.EditArea
         : _modes.SelectedIndex switch
         {
-            1 => ViewerMode.Single,
-            2 => ViewerMode.Compare4,
-            _ => ViewerMode.Split,
+            1 => ViewerMode.ResultOnly,
+            2 => ViewerMode.SideBySide,
+            _ => ViewerMode.Slider,
         };
 
     private Control Toolbar() => new TableLayout
@@ -1033,7 +1033,7 @@ internal sealed class LargeViewer : Form
     private void ModePicked()
     {
         // Picking a compare mode leaves the Edit sheet.
-        if (_sheet == ViewerSheet.Edit)
+        if (_sheet == ViewerSheet.EditArea)
         {
             OpenSheet(ViewerSheet.None);
             return;
@@ -1154,7 +1154,7 @@ internal sealed class LargeViewer : Form
 
     private void ShowEdit(bool renderChanged)
     {
-        var on = Mode == ViewerMode.Edit;
+        var on = Mode == ViewerMode.EditArea;
         if (_editBox != null) _editBox.Visible = on;
         var file = FileOf(_item);
 
@@ -1324,15 +1324,15 @@ internal sealed class LargeViewer : Form
             {
                 // The worker's start for this press carries the same mode as the press's verb;
                 // from here on the job number, not the verb, ties events to this press.
-                case RenderEventKind.Preflight when _awaitVerb is { } awaited && e.State.Details.Mode == awaited:
+                case RenderEventKind.Started when _awaitVerb is { } awaited && e.State.Details.Mode == awaited:
                     _awaitVerb = null;
                     _awaitJob = e.State.Job;
                     return;
-                case RenderEventKind.Failure when _awaitJob == e.State.Job:
+                case RenderEventKind.Failed when _awaitJob == e.State.Job:
                     _awaitJob = null;
                     Say(e.Message ?? "The edit stopped.");
                     return;
-                case RenderEventKind.Outcome when e.Outcome is { } replacement:
+                case RenderEventKind.Finished when e.Outcome is { } replacement:
                 {
                     // Only the job this viewer started clears the marks, leaves the sheet and
                     // switches back to Split; any other outcome just refreshes the render on
@@ -1374,8 +1374,8 @@ internal sealed class LargeViewer : Form
 
     private void Linework()
     {
-        if (_item is not { } item || _running.Contains(ResultAction.Drawing)) return;
-        var why = PanelActions.WhyNot(ResultAction.Drawing, item, FileOf(item));
+        if (_item is not { } item || _running.Contains(ResultAction.Linework)) return;
+        var why = PanelActions.WhyNot(ResultAction.Linework, item, FileOf(item));
         if (why != null)
         {
             Say(why);
@@ -1392,7 +1392,7 @@ internal sealed class LargeViewer : Form
         // The folder follows the model's file path, as DownloadRun.Folder chooses from it.
         var folder = DownloadRun.Folder(ModelDoc?.Path);
         // Set before the request so the button shows it running and a second press is ignored.
-        _running.Add(ResultAction.Drawing);
+        _running.Add(ResultAction.Linework);
         Say("Asking prilalor for the drawing… (up to two minutes)");
         ShowActions();
         Task.Run(async () =>
@@ -1407,7 +1407,7 @@ internal sealed class LargeViewer : Form
                 Post(() =>
                 {
                     // Cleared on both success and failure so the button comes back either way.
-                    _running.Remove(ResultAction.Drawing);
+                    _running.Remove(ResultAction.Linework);
                     ShowActions();
                     switch (outcome.Dxf)
                     {
@@ -1424,7 +1424,7 @@ internal sealed class LargeViewer : Form
             {
                 Post(() =>
                 {
-                    _running.Remove(ResultAction.Drawing);
+                    _running.Remove(ResultAction.Linework);
                     ShowActions();
                     Say(PanelProblems.Of(error, false).Text);
                 });
@@ -1510,7 +1510,7 @@ internal sealed class LargeViewer : Form
             _animateCamera.Select(PanelVideoChoices.Cameras[camera].Item2);
             ShowSheet();
         };
-        _animateGo.Click += (_, _) => Pressed(ResultAction.Animate);
+        _animateGo.Click += (_, _) => Pressed(ResultAction.Video);
 
         _lengthRow = new Section(Group("Length", _animateLength));
         _extendBody = new Column(16,
@@ -1619,8 +1619,8 @@ internal sealed class LargeViewer : Form
             RefreshVideoPrice();
             // The prompt is required; say so on the button.
             var missing = PanelVideoChoices.PromptProblem(_animatePrompt.Value);
-            Show(_animateGo, ResultAction.Animate,
-                PanelActionText.Label(PanelActionText.Name(ResultAction.Animate), _videoPrice, locked || VideoAccess.Locked),
+            Show(_animateGo, ResultAction.Video,
+                PanelActionText.Label(PanelActionText.Name(ResultAction.Video), _videoPrice, locked || VideoAccess.Locked),
                 item, file);
             // The prompt check comes after Show, which would otherwise enable the button again.
             if (missing != null)

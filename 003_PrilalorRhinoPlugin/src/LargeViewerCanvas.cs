@@ -1,6 +1,7 @@
 using Eto.Drawing;
 using Eto.Forms;
 using Prilalor.Core.Regions;
+using Region = Prilalor.Core.Regions.Region;
 using Prilalor.Core.Viewer;
 
 namespace Prilalor.RhinoPlugin;
@@ -75,7 +76,7 @@ internal sealed class LargeViewerCanvas : Drawable
     {
         CanFocus = true;
         BackgroundColor = PanelStyle.Surface;
-        Paint += SafePaint.Wrap<PaintEventArgs>(OnPaint);
+        Paint += SafePaint.Wrap(OnPaint);
         BuildInput();
     }
 
@@ -198,7 +199,7 @@ internal sealed class LargeViewerCanvas : Drawable
 
     /// <summary>The part of the window the image may occupy — half of it, for side by side.</summary>
     private ViewBox MainArea()
-        => _mode == ViewerMode.Split && _before is not null
+        => _mode == ViewerMode.SideBySide && _before is not null
             ? new ViewBox((Width + Gap) / 2d, 0, (Width - Gap) / 2d, Height)
             : new ViewBox(0, 0, Width, Height);
 
@@ -240,7 +241,7 @@ internal sealed class LargeViewerCanvas : Drawable
         ViewBox area = MainArea();
         ViewBox place = Camera.Place(image.Width, image.Height, area);
 
-        if (_mode == ViewerMode.Split && _before is not null)
+        if (_mode == ViewerMode.SideBySide && _before is not null)
         {
             // The same crop, not the same portion: next to the other, a scene partly
             // off screen would otherwise look as though it had been moved.
@@ -258,14 +259,14 @@ internal sealed class LargeViewerCanvas : Drawable
         {
             Draw(g, image, place, area);
 
-            if (_mode == ViewerMode.Wipe && _before is not null)
+            if (_mode == ViewerMode.Slider && _before is not null)
             {
                 Wipe(g, _before, place, area);
             }
         }
 
         // Marks are drawn only in Region mode, after the images, so they sit on top of any wipe.
-        if (_mode == ViewerMode.Region)
+        if (_mode == ViewerMode.EditArea)
         {
             DrawMarks(g, place, image);
         }
@@ -443,7 +444,7 @@ internal sealed class LargeViewerCanvas : Drawable
             g.DrawPolygon(pen, points);
         }
 
-        if (_pointer is PointF at && Mode == ViewerMode.Region && Tool == EditTool.Draw)
+        if (_pointer is PointF at && Mode == ViewerMode.EditArea && Tool == EditTool.Brush)
         {
             // The brush outline uses BrushRadius in screen units, not the stroke's image radius,
             // so it shows what the next stroke will cover.
@@ -460,12 +461,12 @@ internal sealed class LargeViewerCanvas : Drawable
         MouseUp += SafeEvent.Wrap<MouseEventArgs>(OnUp);
 
         // Leaving the canvas clears the brush outline and the play highlight.
-        MouseLeave += (_, _) => { _pointer = null; if (_mode == ViewerMode.Region || _playable) Invalidate(); };
+        MouseLeave += (_, _) => { _pointer = null; if (_mode == ViewerMode.EditArea || _playable) Invalidate(); };
 
         MouseWheel += SafeEvent.Wrap<MouseEventArgs>(OnWheel);
         MouseDoubleClick += (_, e) =>
         {
-            if (_mode == ViewerMode.Region || _playable || e.Buttons != MouseButtons.Primary)
+            if (_mode == ViewerMode.EditArea || _playable || e.Buttons != MouseButtons.Primary)
             {
                 // a render has nothing to zoom, and a double click while marking is part of the drawing
                 return;
@@ -484,8 +485,8 @@ internal sealed class LargeViewerCanvas : Drawable
     private void UpdateCursor()
     {
         Cursor = _playable ? Cursors.Pointer
-            : (_mode == ViewerMode.Region ? Cursors.Crosshair
-                : (_mode == ViewerMode.Wipe && _before is not null ? Cursors.VerticalSplit
+            : (_mode == ViewerMode.EditArea ? Cursors.Crosshair
+                : (_mode == ViewerMode.Slider && _before is not null ? Cursors.VerticalSplit
                     : (Camera.Fitted ? Cursors.Default : Cursors.Move)));
     }
 
@@ -504,7 +505,7 @@ internal sealed class LargeViewerCanvas : Drawable
 
     private PointF Anchor(PointF at)
     {
-        if (_mode != ViewerMode.Split || _before is null) return at;
+        if (_mode != ViewerMode.SideBySide || _before is null) return at;
 
         ViewBox area = MainArea();
         // A point over the before half is moved to the same place over the after half, since the
@@ -559,7 +560,7 @@ internal sealed class LargeViewerCanvas : Drawable
             // would start something else this window does.
             _drag = Camera.Fitted ? Drag.None : Drag.Pan;
         }
-        else if (_mode == ViewerMode.Region && Marks is not null && ImagePoint(e.Location) is RegionPoint start)
+        else if (_mode == ViewerMode.EditArea && Marks is not null && ImagePoint(e.Location) is RegionPoint start)
         {
             _drag = Drag.Mark;
 
@@ -575,7 +576,7 @@ internal sealed class LargeViewerCanvas : Drawable
                 _drawing = new StrokeMark(_stroke, BrushRadius / Math.Max(1e-6, ImageScale()));
             }
         }
-        else if (_mode == ViewerMode.Wipe && _before is not null)
+        else if (_mode == ViewerMode.Slider && _before is not null)
         {
             _drag = Drag.Split;
             MoveSplit(e.Location);
@@ -625,7 +626,7 @@ internal sealed class LargeViewerCanvas : Drawable
 
         // Pan moves by the motion since the last event, so _last is updated after every move.
         _last = e.Location;
-        if (_drag != Drag.None || _mode == ViewerMode.Region || _playable) Invalidate();
+        if (_drag != Drag.None || _mode == ViewerMode.EditArea || _playable) Invalidate();
     }
 
     private void OnUp(object? sender, MouseEventArgs e)

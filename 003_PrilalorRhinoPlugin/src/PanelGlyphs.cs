@@ -45,40 +45,40 @@ internal static class PanelGlyphs
         using var pen = new Pen(ink, 1.4f);
         switch (glyph)
         {
-            case ExpertGlyph.Scene:     // two boxes on a base
+            case ExpertGlyph.Building:  // two boxes on a base
                 g.DrawRectangle(pen, X(.20f), Y(.30f), box.Width * .35f, box.Height * .60f);
                 g.DrawRectangle(pen, X(.55f), Y(.50f), box.Width * .25f, box.Height * .40f);
                 g.DrawLine(pen, X(.10f), Y(.90f), X(.90f), Y(.90f));
                 break;
-            case ExpertGlyph.Surface:   // two axes, a square and a stroke from the origin
+            case ExpertGlyph.Tree:      // two axes, a square and a stroke from the origin
                 g.DrawLine(pen, X(.15f), Y(.15f), X(.15f), Y(.85f));
                 g.DrawLine(pen, X(.15f), Y(.85f), X(.85f), Y(.85f));
                 g.DrawRectangle(pen, X(.42f), Y(.25f), box.Width * .30f, box.Height * .30f);
                 g.DrawLine(pen, X(.15f), Y(.85f), X(.35f), Y(.65f));
                 break;
-            case ExpertGlyph.Light:     // a lamp on its stand
+            case ExpertGlyph.Room:      // a lamp on its stand
                 g.DrawEllipse(pen, X(.25f), Y(.12f), box.Width * .50f, box.Height * .50f);
                 g.DrawLine(pen, X(.50f), Y(.62f), X(.50f), Y(.90f));
                 g.DrawLine(pen, X(.15f), Y(.90f), X(.85f), Y(.90f));
                 break;
-            case ExpertGlyph.Detail:    // a sheet with three viewports
+            case ExpertGlyph.Site:      // a sheet with three viewports
                 g.DrawRectangle(pen, X(.12f), Y(.12f), box.Width * .76f, box.Height * .76f);
                 g.DrawRectangle(pen, X(.25f), Y(.25f), box.Width * .20f, box.Height * .20f);
                 g.DrawRectangle(pen, X(.55f), Y(.25f), box.Width * .20f, box.Height * .35f);
                 g.DrawRectangle(pen, X(.25f), Y(.58f), box.Width * .20f, box.Height * .17f);
                 break;
-            case ExpertGlyph.Layout:    // a sheet split by two rules
+            case ExpertGlyph.Plan:      // a sheet split by two rules
                 g.DrawRectangle(pen, X(.12f), Y(.12f), box.Width * .76f, box.Height * .76f);
                 g.DrawLine(pen, X(.50f), Y(.12f), X(.50f), Y(.55f));
                 g.DrawLine(pen, X(.12f), Y(.55f), X(.70f), Y(.55f));
                 break;
-            case ExpertGlyph.Block:     // a box with its top drawn back
+            case ExpertGlyph.Product:   // a box with its top drawn back
                 g.DrawRectangle(pen, X(.22f), Y(.35f), box.Width * .56f, box.Height * .50f);
                 g.DrawLine(pen, X(.22f), Y(.35f), X(.40f), Y(.15f));
                 g.DrawLine(pen, X(.78f), Y(.35f), X(.95f), Y(.15f));
                 g.DrawLine(pen, X(.40f), Y(.15f), X(.95f), Y(.15f));
                 break;
-            case ExpertGlyph.Clip:      // a clip with its handle and legs
+            case ExpertGlyph.Sofa:      // a clip with its handle and legs
                 g.DrawRectangle(pen, X(.15f), Y(.45f), box.Width * .7f, box.Height * .25f);
                 g.DrawLine(pen, X(.22f), Y(.45f), X(.22f), Y(.25f));
                 g.DrawLine(pen, X(.22f), Y(.25f), X(.78f), Y(.25f));

@@ -40,11 +40,6 @@ internal sealed class Card : Drawable
     }
 }
 
-/// <summary>
-/// The glyphs an empty state can show, drawn in a disc tinted with the accent.
-/// </summary>
-internal enum EmptyGlyph { Grid, Image }
-
 internal sealed class GlyphView : Drawable
 {
     private readonly EmptyGlyph _glyph;

@@ -72,7 +72,7 @@ internal static class ResultFiles
     public static string Place(RhinoDoc? doc, HistoryItem? item)
     {
         var file = FileOf(item);
-        var why = PanelActions.WhyNot(ResultAction.PlaceInModel, item, file);
+        var why = PanelActions.WhyNot(ResultAction.Place, item, file);
         // The refusal reason from WhyNot wins; a null file with no reason gets the generic
         // not-yet-here text.
         if (why is not null || file is null) return why ?? "The image is not on this computer yet.";

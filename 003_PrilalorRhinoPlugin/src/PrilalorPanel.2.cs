@@ -3,7 +3,6 @@ using Eto.Forms;
 using Prilalor.Core;
 using Prilalor.Core.Jobs;
 using Prilalor.Core.Mcp;
-using Prilalor.Rhino;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
@@ -39,8 +38,12 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         _signInSlow = false;
         ShowSignIn(null);
         Background(
-            ct => Services.Auth.SignInAsync(cts.Token),
-            e => SignInEnded(PanelProblems.Of(e, alreadySaid: true).Text));
+            async ct =>
+            {
+                await Services.Auth.SignInAsync(cts.Token).ConfigureAwait(false);
+                Post(() => SignInSucceeded(cts));
+            },
+            e => SignInFailed(cts, e));
     }
 
     private void SignInEnded(string problem)
@@ -140,11 +143,11 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // since.
         var load = ++_historyLoad;
         _historyStatus.Say(
-            Services.History.Items.Count == 0 ? "Loading your renders…" : null);
+            Services.History.Items.Count == 0 ? "Loading your renders…" : null, false);
 
         Background(ct => LoadHistoryAsync(ct, load),
             // A request that has been replaced is not a failure to report.
-            e => { if (load == _historyLoad) { _historyProblem.Show(e); _historyStatus.Say(null); } });
+            e => { if (load == _historyLoad) { _historyProblem.Say(PanelProblems.Of(e).Text, true); _historyStatus.Say(null, false); } });
     }
 
     /// <summary>Rebuilds the grid from the shared history list.</summary>
@@ -164,7 +167,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         var width = HistoryWidth();
         // HistoryColumns is given the full width, sides included; TileWidth the width inside them.
         var columns = PanelTabs.HistoryColumns(width + Side * 2);
-        var tileHeight = PanelTabs.TileHeight(PanelTabs.TileWidth(width, columns));
+        var tileHeight = PanelTabs.TileHeight(PanelTabs.TileWidth(width, columns, 8));
 
         // The table is rebuilt only when the order of renders or the column count changed; a
         // height change alone just resizes the tiles.
@@ -258,7 +261,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     {
         var width = HistoryWidth();
         var columns = PanelTabs.HistoryColumns(width + Side * 2);
-        var tileHeight = PanelTabs.TileHeight(PanelTabs.TileWidth(width, columns));
+        var tileHeight = PanelTabs.TileHeight(PanelTabs.TileWidth(width, columns, 8));
 
         // Called on resize; nothing is rebuilt unless the layout would actually change.
         if (columns != _gridColumns || tileHeight != _tileHeight)
@@ -637,7 +640,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
                 _docSerial = active.RuntimeSerialNumber;
             }
 
-            FillViewLists(reset: true);
+            FillViewLists(modes: true);
 
             RequestPreview();
         });
@@ -645,7 +648,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     // A view appeared, went away or was renamed.
     private void OnViewsChanged(object sender, ViewEventArgs e) =>
-        Post(() => FillViewLists(reset: false));
+        Post(() => FillViewLists(modes: false));
 
     /// <summary>Counts edits to the model.</summary>
     private void OnModelEdited(object sender, RhinoObjectEventArgs e) => _modelEdits++;
@@ -719,7 +722,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         }
 
         _lastFinishedSeen = finished.RenderId;
-        _tabState.Finished(sessionPicture: 1);
+        _tabState.Finished(count: 1);
         ShowSession();
 
         _accountDebounce.Poke(DateTimeOffset.UtcNow);
@@ -733,7 +736,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
             if (e.Kind is RenderEventKind.Queued) ForgetProblem();
 
             // A run starting or succeeding clears the hint.
-            if (e.Kind is RenderEventKind.Queued or RenderEventKind.Succeeded)
+            if (e.Kind is RenderEventKind.Queued or RenderEventKind.Finished)
             {
                 _hint = null;
             }
@@ -744,14 +747,14 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
                 Failed(e.Message ?? "The render failed.");
             }
 
-            if (e?.Kind is RenderEventKind.Succeeded &&
+            if (e?.Kind is RenderEventKind.Finished &&
                 e.Outcome is { } outcome)
             {
                 // Recorded so ShowLatestFinished does not show the same
                 // render a second time.
                 _lastFinishedSeen = outcome.RenderId;
 
-                _tabState.Finished(sessionPicture: 1);
+                _tabState.Finished(count: 1);
                 ShowHistory();
                 ShowSession();
                 _accountDebounce.Poke(DateTimeOffset.UtcNow);
@@ -863,14 +866,6 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         int perRender, string folder,
         string verb, string again, Action<string> say, Action settled)
     {
-        var told = false;
-        // Marks that the run has spoken through say.
-        Action<string> saidOnce = text =>
-        {
-            told = true;
-            say(text);
-        };
-
         // Remember this press, so pressing it again can be questioned.
         var identity = work is BriefWork ? null : RememberedKeys.Identity(work, sources);
         // BriefWork never gets remembered keys.
@@ -883,33 +878,8 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
         // Detached: nothing here is the panel's own work, so nothing in it
         // should stop because the window it was asked from went away.
-        Detached(async ct =>
-        {
-            // Credits asked for, for example 3 views at 2 each is 6, to compare with what was
-            // spent.
-            var wanted = sources.Count * perRender;
-            var spent = await work.RunAsync(Services.Api, new PanelWorkInput
-            {
-                Sources = sources,
-                Session = Services.Session,
-                OutDir = folder,
-                Verb = verb,
-                Keys = keys,
-                Captures = Services.Captures,
-                Snaps = Services.Snaps,
-                Say = saidOnce,
-                Branch = new SnapBranch(Services.Snaps),
-                Vignette = new VignetteRun(Services.Vignettes),
-            }, ct).ConfigureAwait(false);
-
-            // Set before Done is called, so told is always true by then.
-            told = true;
-            Notice(work.Done(spent, told, wanted, again).Text, NoticeKind.Success);
-        }, e =>
-        {
-            told = true;
-            Notice(PanelProblems.Of(e).Text, NoticeKind.Problem);
-        });
+        var run = new PressRun(this, work, sources, perRender, folder, verb, keys, identity, say, settled);
+        Detached(run.RunAsync, run.Failed);
     }
 
     /// <summary>

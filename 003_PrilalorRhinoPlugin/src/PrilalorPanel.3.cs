@@ -10,7 +10,6 @@ using Prilalor.Core;
 using Prilalor.Core.Catalog;
 using Prilalor.Core.Jobs;
 using Prilalor.Core.Mcp;
-using Prilalor.Rhino;
 using Rhino;
 using Rhino.UI;
 
@@ -34,7 +33,7 @@ namespace Prilalor.RhinoPlugin
             var query = PanelRender.CatalogQuery(request);
             // Only a cached catalog is used here; with none, Brief decides from the request alone
             // and gives its reason in why.
-            var catalog = query is { } q ? Services.Api.CachedCatalog(q.Width, q.Height) : null;
+            var catalog = query is { } q ? Services.Api.CachedCatalog(q.Item1, q.Item2) : null;
             var brief = PanelRender.Brief(request, catalog, out var why);
             if (brief is null)
             {
@@ -118,12 +117,12 @@ namespace Prilalor.RhinoPlugin
             _flight.Clear();
 
             // Key -1 is reserved for the starting card so it never collides with a real card key.
-            if (starting) AddFlight(-1, new FlightCard(true, null));
+            if (starting) AddFlightCard(-1, new FlightCard(true, null));
             foreach (var card in cards)
             {
                 // Copied to a local so each Remove closure holds its own card.
                 var held = card;
-                AddFlight(card.Key, new FlightCard(hero, () => Remove(held)));
+                AddFlightCard(card.Key, new FlightCard(hero, () => Remove(held)));
             }
         }
 
@@ -137,7 +136,7 @@ namespace Prilalor.RhinoPlugin
                 var before = new[] { card.Key }.Concat(card.Jobs)
                     .Select(j => _befores.TryGetValue(j, out var b) ? b : null).FirstOrDefault(b => b is not null);
                 tile.Show(RenderCards.Line(card, now), card.Prompt, before, card.Total, card.Landed,
-                    card.State == CardState.Running && card.Jobs.Any(_removals.ContainsKey));
+                    card.State == CardState.Waiting && card.Jobs.Any(_removals.ContainsKey));
             }
             if (_flightCards.TryGetValue(-1, out var starting))
                 starting.Show(_startingNote ?? "Starting…", PromptText.ForDisplay(_prompt.Value), _startingBefore,
@@ -444,7 +443,7 @@ namespace Prilalor.RhinoPlugin
         {
             if (!SignedIn) return;
             if (PanelRender.CatalogQuery(RenderRequest) is not { } query) return;
-            var key = PrilalorApi.CatalogKey(query.Width, query.Height);
+            var key = PrilalorApi.CatalogKey(query.Item1, query.Item2);
             // The same size is not fetched twice while a catalog for it is held or still loading;
             // clearing _catalogKey forces a fresh load.
             if (key == _catalogKey && (_catalog is not null || _catalogLoading)) return;
@@ -452,7 +451,7 @@ namespace Prilalor.RhinoPlugin
             _priceOverride = null;
             _catalogProblem = null;
             var load = ++_catalogLoad;
-            if (Services.Api.CachedCatalog(query.Width, query.Height) is { } known)
+            if (Services.Api.CachedCatalog(query.Item1, query.Item2) is { } known)
             {
                 _catalogLoading = false;
                 TakeCatalog(known);
@@ -463,7 +462,7 @@ namespace Prilalor.RhinoPlugin
             ShowRenderReady();
             Background(async ct =>
             {
-                var catalog = await Services.Api.RenderOptionsAsync(query.Width, query.Height, ct)
+                var catalog = await Services.Api.RenderOptionsAsync(query.Item1, query.Item2, ct)
                     .ConfigureAwait(false);
                 Post(() =>
                 {
@@ -600,13 +599,13 @@ namespace Prilalor.RhinoPlugin
                     SignIn();
                     ShowRenderReady();
                     return;
-                case PanelRenderAction.Reload:
+                case PanelRenderAction.LoadPrice:
                     // Clearing the key makes UpdateRenderCatalog load again even for the same
                     // size.
                     _catalogKey = "";
                     UpdateRenderCatalog();
                     return;
-                case PanelRenderAction.Press when state.Brief is { } brief && state.Plan is { } plan:
+                case PanelRenderAction.Render when state.Brief is { } brief && state.Plan is { } plan:
                     Render(request, brief, plan);
                     return;
             }

@@ -4,7 +4,7 @@ using Prilalor.Capture;
 using Prilalor.Core;
 using Prilalor.Core.Capture;
 using Prilalor.Core.Jobs;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 using Rhino;
 using Rhino.UI;
 using System.Globalization;
@@ -32,7 +32,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         {
             if (!Confirm("Before you signed in again, a press of yours may still have been running on prilalor. Look in Result and your prilalor library first. Press again? This may charge again."))
             {
-                Say("Not rendered: you said No. Nothing was spent.");
+                Say("Not rendered: you said No. Nothing was spent.", fault: false);
                 return;
             }
 
@@ -52,7 +52,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // apart.
         if (!ReferenceEquals(plan, sent.Plan) && plan.NeedsConfirmation && !Confirm(plan.Question))
         {
-            Say("Not rendered: you said No. Nothing was spent.");
+            Say("Not rendered: you said No. Nothing was spent.", fault: false);
             return;
         }
 
@@ -92,47 +92,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // The worker runs off the UI thread; every panel change inside it goes through Post, so
         // only the captured press token, not the live _press field, says which press it belongs
         // to.
-        _ = Task.Run(async () =>
-        {
-            PressResult result;
-            try
-            {
-                result = await RhinoRender.RenderAsync(
-                    brief, plan.PerRender, folder, details, p => Post(() => Progressed(press, p)),
-                    PressJobs(remove, before), plan.Exchangeable, grab.ToolbarPath, keys)
-                    .ConfigureAwait(false);
-            }
-            catch (Exception error)
-            {
-                // A thrown error ends the press with no retry offered, since nothing says whether
-                // jobs were created.
-                Post(() => Ended(press, PanelProblems.Of(error, false).Text, fault: true, retry: null));
-                return;
-            }
-
-            // Any failed job, even with others done, ends as a fault; the results that did arrive
-            // are still shown after the message.
-            if (result.Failed != 0)
-            {
-                (string text, PressNext next) = PanelProblems.Ended(result);
-                if (next == PressNext.Retry)
-                    Post(() => Ended(press, text, fault: true, retry: RenderClicked));
-                else if (next == PressNext.KeepWaiting)
-                    Post(() => Ended(press, text, fault: true, retry: () => KeepWaiting(result, folder, details), action: "Keep waiting"));
-                else
-                    Post(() => Ended(press, text, fault: true, retry: null));
-                // Posted after Ended so the message and controls are settled before the Result
-                // view scrolls.
-                Post(() => ShowPressResult(press, result));
-                return;
-            }
-
-            Post(() =>
-            {
-                Ended(press, PanelRender.Finished(result), fault: false, retry: null);
-                ShowPressResult(press, result);
-            });
-        });
+        _ = Task.Run(() => RenderPressAsync(press, sent, remove, before, details));
     }
 
     /// <summary>Where the wire-time events of this press go: the worker to the panel.</summary>
@@ -165,7 +125,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         }
 
         (string text, PressNext next) = PanelProblems.Ended(result);
-        if (next == PressNext.Retry)
+        if (next == PressNext.TryAgain)
             Ended(press, text, fault: true, retry: RenderClicked);
         else if (next == PressNext.KeepWaiting)
             Ended(press, text, fault: true, retry: () => KeepWaiting(result, folder, details), action: "Keep waiting");
@@ -223,7 +183,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         if (p.Stage >= Stage.Rendering || p.Stage == Stage.Queued)
         {
             Started(press);
-            Say(null);
+            Say(null, false);
             ShowNow();
             return;
         }
@@ -239,7 +199,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     void Ended(object press, string said, bool fault, Action? retry, string? action = null)
     {
         if (fault)
-            Failed(said, retry, remove: true, action: action);
+            Failed(said, retry, fault: true, action: action);
 
         // A superseded press still reports its failure through Failed above, but must not clear
         // the starting state or the message of the press now running.
@@ -363,7 +323,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
             { Spacing = new Size(8, 0) },
             PanelStyle.Text(
                 "Images the render follows: a style, a material, the light or a colour. Pick each one's role.",
-                muted: true),
+                quiet: true),
             _referenceRows,
             _addReference,
             _referenceNote);
@@ -740,11 +700,11 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         {
             // A reset recaptures at once when there is no image yet or the view is not a named
             // one; otherwise it only marks the picture stale.
-            case PreviewNext.Reset when !_previewView.HasImage || !RhinoRender.IsNamedView(doc, RenderRequest.View):
+            case PreviewNext.Capture when !_previewView.HasImage || !RhinoRender.IsNamedView(doc, RenderRequest.View):
                 CapturePreview(stamp);
                 return;
-            case PreviewNext.Changing:
-            case PreviewNext.Reset:
+            case PreviewNext.Stale:
+            case PreviewNext.Capture:
                 _previewView.Stale = true;
                 return;
             default:

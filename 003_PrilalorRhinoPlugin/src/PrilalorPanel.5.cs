@@ -7,7 +7,7 @@ using Eto.Forms;
 using Prilalor.Core;
 using Prilalor.Core.Downloads;
 using Prilalor.Core.Jobs;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 using Rhino;
 using Rhino.UI;
 
@@ -144,39 +144,14 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         var id = item.RenderId;
         // Only finished renders have one, i.e. ids worth a request; and only once (DEVIATIONS.md, #115).
         if (!DownloadRun.IsRenderId(id) || !_postersAsked.Add(id)) return;
-        Background(async ct =>
-        {
-            var url = await Api.PosterAsync(id, ct).ConfigureAwait(false);
-            if (url is null) return;
-            // The file is saved on a worker thread. The panel is touched only inside Post, on the
-            // UI thread.
-            var tasked = Task.Run(() => Cache.SaveJpegQuery(url, id, 180));
-            if (await tasked.ConfigureAwait(false) is not { } path) return;
-            Post(() =>
-            {
-                // Nothing forgotten here when the animation never lands: the thumb is per render id, so a
-                // vanished video strands this jpeg in the poster folder, not on any particular path (#244).
-                History.Update(id, h => h with { Thumb = path });
-                // The top block is reloaded only when the poster's render is still the one on
-                // display.
-                if (_shown?.RenderId == id) LoadRenderRequest();
-            });
-        }, _ => { });
+        Background(ct => PosterThenShowAsync(id, item, ct), _ => { });
     }
 
     /// <summary>Downloads the result's image in the background and records where it was kept.</summary>
     private void Download(HistoryItem item, string url)
     {
         var id = item.RenderId;
-        Background(async ct =>
-        {
-            var tasked = Task.Run(() => Cache.SaveQuery(url, id));
-            if (await tasked.ConfigureAwait(false) is { } file)
-            {
-                // No bitmap here: the paths carry the pictures, and only the cap the space needs is ever decoded.
-                Post(() => History.Update(id, h => h with { Local = file }));
-            }
-        }, _ => { });
+        Background(ct => DownloadThenShowAsync(id, url, item, ct), e => DownloadFailed(id, e));
     }
 
     /// <summary>
@@ -235,7 +210,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     /// <summary>Says something on the Result page, and on the command line when that page is not in view.</summary>
     private void Say(string text)
     {
-        _resultSaid.Say(text);
+        _resultSaid.Say(text, false);
         // Empty text only clears the message on the Result page, and nothing is written to the
         // command line.
         if (text.Length > 0 && _tabState.Current != PanelTab.Result) RhinoApp.WriteLine("prilalor: " + text);
@@ -343,7 +318,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // A number is shown on the Result badge only when more than one item is live; a single
         // item gets a plain badge.
         if (result == TabBadge.Count && live > 1)
-            _tabBar.SetBadge(PanelTab.Result, TabBadge.Hi, PanelTabState.CountText(live));
+            _tabBar.SetBadge(PanelTab.Result, TabBadge.Count, PanelTabState.CountText(live));
         else
             _tabBar.SetBadge(PanelTab.Result, result, "");
         _tabBar.SetBadge(PanelTab.History, _tabState.Badge(PanelTab.History, live), PanelTabState.CountText(_tabState.HistoryNew));

@@ -3,29 +3,27 @@ using Prilalor.Core;
 using Prilalor.Core.Auth;
 using Prilalor.Core.Jobs;
 using Prilalor.Core.Mcp;
-using Prilalor.Core.Sources;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 using Rhino.UI;
 
 namespace Prilalor.RhinoPlugin;
 
 public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 {
-    async Task SignInAsync()
+    async Task SignInAsync(CancellationTokenSource cts)
     {
         try
         {
             await Services.Auth.SignInAsync(cts.Token).ConfigureAwait(false);
             Post(ShowSession);
         }
-        catch (Exception e) { Post(() => ((TextControl)_signInStatus).Text = PanelProblems.Of(e).Text); }
+        catch (Exception e) { Post(() => _welcomeNote.Text = PanelProblems.Of(e).Text); }
     }
 
-    async Task LoadHistoryAsync(CancellationToken ct)
+    async Task LoadHistoryAsync(CancellationToken ct, int load)
     {
-        // Each load takes a new generation number; posted UI work checks it so only the latest
-        // load touches the panel.
-        var load = ++_historyLoad;
+        // Each load takes a new generation number (given by LoadHistory); posted UI work checks it
+        // so only the latest load touches the panel.
         _historyStatus.Text = "Loading your renders…";
         try
         {
@@ -38,7 +36,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
                 if (load != _historyLoad) return;
                 _historyKnown = true;
                 _historyStatus.Text = "";
-                _historyProblem.Say(null);
+                _historyProblem.Say(null, false);
                 ShowHistory();
                 ShowSession();
             });
@@ -71,10 +69,9 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
             catch (Exception e) when (e is not OperationCanceledException) { continue; }
             Post(() =>
             {
-                if (_history == null) return; // sign-out or dispose mid-fetch: a dead host has no shelf
-                // The shelf is refilled after each preview, so images appear one by one as they
+                // The tile is refilled after each preview, so images appear one by one as they
                 // arrive.
-                _history.Fill(History.Items);
+                ShowThumbIfSeen(item);
             });
         }
     }

@@ -12,7 +12,7 @@ using Prilalor.Core.Capture;
 using Prilalor.Core.Catalog;
 using Prilalor.Core.Jobs;
 using Prilalor.Core.Mcp;
-using Prilalor.Core.Services;
+using static Prilalor.Core.Services;
 using Rhino;
 using Rhino.UI;
 
@@ -261,7 +261,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     // Tab bar: a click switches the page shown.
     private readonly TabBar _tabBar = new(PanelTabs.All);
-    private PanelTabState _tabState = new(PanelTab.Welcome);
+    private PanelTabState _tabState = new(PanelTab.Render);
     private PanelTab? _savedTab;
 
     // The Welcome page.

@@ -32,7 +32,7 @@ internal static class RhinoRender
     /// <summary>The grab at the panel's view, display mode and aspect choices.</summary>
     public static CapturedImage Capture(RhinoDoc doc, PanelRenderRequest r, int width)
         => DisplayCapture.Capture(doc, Clean(r.View), width,
-            DisplayCapture.FindMode(Clean(r.DisplayMode)), includeFrame: false, includeConduits: false,
+            DisplayCapture.FindMode(Clean(r.DisplayMode)), transparent: false, grid: false,
             aspect: r.Aspect);
 
     /// <summary>The model's directory, else prilalor's own folder for unsaved models.</summary>

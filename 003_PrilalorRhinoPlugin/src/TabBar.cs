@@ -144,14 +144,14 @@ internal sealed class TabBar : Drawable
     {
         var text = tab switch
         {
-            PanelTab.Current => "The render in progress, and the one shown with what you can do with it",
+            PanelTab.Result => "The render in progress, and the one shown with what you can do with it",
             PanelTab.History => "Every render on your account: click one to show it",
             _ => "Set up the view, the style and the prompt, then render",
         };
         return badge switch
         {
-            TabBadge.Active => text + ". Rendering now.",
-            TabBadge.Unread => text + ". Something new is here.",
+            TabBadge.Busy => text + ". Rendering now.",
+            TabBadge.New => text + ". Something new is here.",
             TabBadge.Count => text + ". New renders are here.",
             _ => text + ".",
         };
@@ -232,8 +232,8 @@ internal sealed class TabBar : Drawable
     /// </summary>
     float BadgeWidth(Graphics g, int i) => _badges[i] switch
     {
-        TabBadge.Unread => 10,
-        TabBadge.Active => 11,
+        TabBadge.New => 10,
+        TabBadge.Busy => 11,
         TabBadge.Count => 4 + Math.Max(IconSide, g.MeasureString(_small, _counts[i]).Width + 8),
         _ => 0,
     };
@@ -242,10 +242,10 @@ internal sealed class TabBar : Drawable
     {
         switch (_badges[i])
         {
-            case TabBadge.Unread:
+            case TabBadge.New:
                 g.FillEllipse(PanelStyle.Accent, new RectangleF(x, top + 1, 6, 6));
                 break;
-            case TabBadge.Active:
+            case TabBadge.Busy:
                 using (var ring = new Pen(PanelStyle.Accent, 1.5f)) g.DrawEllipse(ring, new RectangleF(x, top + 1, 7, 7));
                 break;
             case TabBadge.Count:
@@ -266,7 +266,7 @@ internal sealed class TabBar : Drawable
         using var pen = new Pen(ink, 1.5f);
         switch (tab)
         {
-            case PanelTab.Current:   // a frame, with something rising in it
+            case PanelTab.Result:   // a frame, with something rising in it
                 using (var frame = GraphicsPath.GetRoundRect(new RectangleF(X(1), Y(2), r.Width * 12 / IconSide, r.Height * 10 / IconSide), 2f))
                     g.DrawPath(pen, frame);
                 g.DrawLines(pen, new[] { new PointF(X(1.5f), Y(11)), new PointF(X(5.5f), Y(7)), new PointF(X(8.5f), Y(10)), new PointF(X(10), Y(8.5f)), new PointF(X(12.5f), Y(11)) });

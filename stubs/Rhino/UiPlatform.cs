@@ -31,6 +31,7 @@ internal static class UiPlatform
             var pump = platform.GetMethod("Pump", BindingFlags.Public | BindingFlags.Static)!;
             Host.PumpUi = () => pump.Invoke(null, [TimeSpan.Zero]);
             Host.Post = action => app.AsyncInvoke(action);
+            Inspect.Start(app);
             RhinoApp.WriteLine($"Eto platform: {Eto.Platform.Instance.ID}.");
         }
         catch (Exception e)

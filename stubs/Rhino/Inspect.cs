@@ -1,0 +1,162 @@
+// Stands in for a person at Rhino's panels and dialogs: typed commands that show what an open panel or dialog holds
+// and press, pick, type or tick in it through the Eto platform stand-in's Inspector (stubs/EtoPlatform). A modal
+// dialog reads the next typed lines while it waits, as Rhino's window would take the person's clicks.
+using System.Reflection;
+using Rhino;
+using Rhino.Commands;
+using Rhino.StandIn;
+using Rhino.UI;
+
+namespace RhinoStandIn;
+
+internal static class Inspect
+{
+    internal static Type? Inspector => UiPlatform.Assembly?.GetType("Eto.StandIn.Inspector");
+
+    /// <summary>Panels are shown in a window in Rhino, so they load as they are made; a modal dialog takes typed lines.</summary>
+    internal static void Start(Eto.Forms.Application app)
+    {
+        var make = Host.CreatePanel;
+        var platform = UiPlatform.Assembly!.GetType("Eto.StandIn.StandInPlatform", true)!;
+        var load = platform.GetMethod("Load")!;
+        Host.CreatePanel = (type, serial) =>
+        {
+            var made = make(type, serial);
+            if (made is Eto.Forms.Control control) load.Invoke(null, [control]);
+            return made;
+        };
+        Action<Eto.Widget> shown = widget =>
+        {
+            if (widget is Eto.Forms.Dialog or Eto.Forms.CommonDialog) app.AsyncInvoke(() => Answer(widget));
+        };
+        platform.GetEvent("Shown")!.AddEventHandler(null, shown);
+    }
+
+    /// <summary>Runs typed lines while the dialog is open; at the end of input it is cancelled.</summary>
+    private static void Answer(Eto.Widget dialog)
+    {
+        while (Open().Contains(dialog))
+        {
+            var line = TypedInput.ReadLine("Dialog");
+            if (line is null)
+            {
+                Call("Close", dialog);
+                return;
+            }
+            CommandLine.RunScript(line, false);
+        }
+    }
+
+    private static List<Eto.Widget> Open()
+        => (List<Eto.Widget>)UiPlatform.Assembly!.GetType("Eto.StandIn.StandInPlatform")!.GetField("Open")!.GetValue(null)!;
+
+    /// <summary>The open dialog, menu or window on top (Close puts it away); else the panel shown last.</summary>
+    internal static Eto.Widget? Target(RhinoDoc doc, out string? problem)
+    {
+        problem = null;
+        if (Inspector is null)
+        {
+            problem = "There is no Eto platform, so no panel or dialog is made.";
+            return null;
+        }
+        if (Open().LastOrDefault() is { } top) return top;
+        var panel = Panels.GetOpenPanelIds().Select(id => Panels.GetPanel(id, doc)).OfType<Eto.Widget>().LastOrDefault();
+        if (panel is null) problem = "No panel or dialog is open.";
+        return panel;
+    }
+
+    internal static Result Run(string what, Func<object?> act)
+    {
+        try
+        {
+            if (act() is string said) RhinoApp.WriteLine(said);
+            return Result.Success;
+        }
+        catch (TargetInvocationException e) when (e.InnerException is ArgumentException)
+        {
+            RhinoApp.WriteLine($"{what}: {e.InnerException.Message}");
+            return Result.Failure;
+        }
+    }
+
+    internal static object? Call(string method, params object?[] args)
+        => Inspector!.GetMethods().First(m => m.Name == method && m.GetParameters().Length == args.Length).Invoke(null, args);
+}
+
+/// <summary>Inspect: what the open dialog or window (or the panel) holds, a control a line, numbered.</summary>
+internal sealed class InspectCommand : Command
+{
+    public override string EnglishName => "Inspect";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var target = Inspect.Target(doc, out var problem);
+        if (target is null)
+        {
+            RhinoApp.WriteLine(problem!);
+            return Result.Nothing;
+        }
+        return Inspect.Run(EnglishName, () => Inspect.Call("Show", target));
+    }
+}
+
+/// <summary>Press control: a click on a button, link, tile or drawn control, named by its number (#4) or text.</summary>
+internal sealed class PressCommand : Command
+{
+    public override string EnglishName => "Press";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to press") is not { Length: > 0 } which) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Press", target, which, Eto.Forms.MouseButtons.Primary));
+    }
+}
+
+/// <summary>Pick control item: an item of a drop-down, list or segmented control.</summary>
+internal sealed class PickCommand : Command
+{
+    public override string EnglishName => "Pick";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to pick in") is not { Length: > 0 } which || TypedInput.Next("Item") is not { } item) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Pick", target, which, item));
+    }
+}
+
+/// <summary>Type control "text": replaces the text of a box.</summary>
+internal sealed class TypeCommand : Command
+{
+    public override string EnglishName => "Type";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to type in") is not { Length: > 0 } which || TypedInput.Next("Text") is not { } text) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Type", target, which, text));
+    }
+}
+
+/// <summary>Tick control: switches a check box.</summary>
+internal sealed class TickCommand : Command
+{
+    public override string EnglishName => "Tick";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to tick") is not { Length: > 0 } which) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Tick", target, which));
+    }
+}
+
+/// <summary>Close: closes the dialog or window on top, dismisses a menu, or cancels a file dialog.</summary>
+internal sealed class CloseCommand : Command
+{
+    public override string EnglishName => "Close";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        => Inspect.Run(EnglishName, () => Inspect.Inspector is null ? "Nothing is open." : Inspect.Call("Close", [null]));
+}
