@@ -1312,7 +1312,7 @@ internal sealed class LargeViewer : Form
     }
 
     /// <summary>
-    /// The job this viewer's own press is waiting on: its start names the
+    /// The job this viewer's own press is waiting on: its queueing names the
     /// job, its failure is said, its outcome is shown. Other outcomes
     /// refresh the render on screen.
     /// </summary>
@@ -1322,9 +1322,10 @@ internal sealed class LargeViewer : Form
         {
             switch (e.Kind)
             {
-                // The worker's start for this press carries the same mode as the press's verb;
-                // from here on the job number, not the verb, ties events to this press.
-                case RenderEventKind.Started when _awaitVerb is { } awaited && e.State.Details.Mode == awaited:
+                // The worker's job for this press is queued with the press's verb as its mode, before
+                // the press reports its start (which settles _awaitVerb); from here on the job number,
+                // not the verb, ties events to this press.
+                case RenderEventKind.Queued when _awaitVerb is { } awaited && e.State.Details.Mode == awaited:
                     _awaitVerb = null;
                     _awaitJob = e.State.Job;
                     return;

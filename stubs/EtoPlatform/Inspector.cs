@@ -89,6 +89,7 @@ public static class Inspector
         var own = c switch
         {
             Window w => w.Title,
+            Expander { Header: Label header } => header.Text,
             TextControl t => t.Text,
             ListControl l => ItemTexts(l).ElementAtOrDefault(l.SelectedIndex) ?? "",
             _ => OwnText(c) ?? "",
@@ -135,6 +136,9 @@ public static class Inspector
             if (p?.GetIndexParameters().Length == 0 && (p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string)))
                 said.Add(name + "=" + p.GetValue(c));
         }
+        // A picture it holds (a tile's thumbnail, a result) shows as its size.
+        if (c.GetType().GetProperty("Image", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly)?.GetGetMethod(true)?.Invoke(c, null) is Image image)
+            said.Add("Image=" + image.Width + "×" + image.Height);
         return said.Count == 0 ? "" : "(" + string.Join(", ", said) + ")";
     }
 
@@ -173,7 +177,7 @@ public static class Inspector
         return true;
     }
 
-    /// <summary>Finds a row by "#n"/"n" or by text: a control's text first, then text drawn on it, then text containing it.</summary>
+    /// <summary>Finds a row by "#n"/"n" or by text: a control's text first, then text drawn on it, then the label beside it, then text containing it.</summary>
     public static (Entry Entry, RectangleF? At) Find(Widget root, string which, Func<Entry, bool>? fits = null)
     {
         var list = List(root);
@@ -190,6 +194,9 @@ public static class Inspector
         foreach (var e in list.Where(fits))
             foreach (var d in e.Drawn)
                 if (Same(d.Text)) return (e, d.Bounds);
+        // A field named by the label a person reads beside it: the first fitting control in the next rows.
+        if (list.FirstOrDefault(e => e.Widget is Label && Same(e.Text)) is { } label
+            && list.Skip(label.Index).Take(3).FirstOrDefault(fits) is { } field) return (field, null);
         found = list.Where(fits).FirstOrDefault(e => e.Text.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0);
         if (found != null) return (found, null);
         foreach (var e in list.Where(fits))
@@ -214,7 +221,7 @@ public static class Inspector
             ((CommonDialogHandler)Handler.Of(dialog)!).Answer = which.Trim().Equals("cancel", StringComparison.OrdinalIgnoreCase) ? DialogResult.Cancel : DialogResult.Ok;
             return "answered the dialog " + which.Trim();
         }
-        var (e, at) = Find(root, which, x => x.Widget is not Label);
+        var (e, at) = Find(root, which, x => x.Widget is not (Label or Window));
         Usable(e);
         switch (e.Widget)
         {
@@ -228,6 +235,10 @@ public static class Inspector
                 return Said(e, "pressed");
             case CheckBox:
                 return Tick(root, "#" + e.Index);
+            case Expander expander:
+                // A click on its header opens or closes it.
+                expander.Expanded = !expander.Expanded;
+                return Said(e, expander.Expanded ? "expanded" : "collapsed");
             case Control control:
                 var size = control.Size;
                 var point = at?.Center ?? new PointF(size.Width / 2f, size.Height / 2f);
@@ -304,6 +315,21 @@ public static class Inspector
         var (e, _) = Find(root, which);
         Click((Control)Usable(e).Widget, new PointF(x, y), buttons);
         return Said(e, "clicked") + " at " + x + "," + y;
+    }
+
+    /// <summary>A drag with the primary button from one point of the control named to another, in a few moves (a stroke, a box, a pan).</summary>
+    public static string Drag(Widget root, string which, PointF from, PointF to)
+    {
+        var (e, _) = Find(root, which);
+        var control = (Control)Usable(e).Widget;
+        Mouse(control, "enter", from);
+        Mouse(control, "move", from);
+        Mouse(control, "down", from, MouseButtons.Primary);
+        for (var i = 1; i <= 4; i++)
+            Mouse(control, "move", new PointF(from.X + (to.X - from.X) * i / 4, from.Y + (to.Y - from.Y) * i / 4), MouseButtons.Primary);
+        Mouse(control, "up", to, MouseButtons.Primary);
+        Mouse(control, "leave", to);
+        return Said(e, "dragged on") + " from " + from.X + "," + from.Y + " to " + to.X + "," + to.Y;
     }
 
     public static void Click(Control control, PointF at, MouseButtons buttons)

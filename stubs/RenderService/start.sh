@@ -7,8 +7,9 @@
 # It builds the stand-in when needed, makes its self-signed certificate once (openssl) and has Mono trust it
 # (cert-sync --user), and puts the stand-in browser (browser/xdg-open) first on PATH so sign-in completes.
 # PRILALOR_STANDIN_DIR (default: .state beside this script) keeps the certificate; each start gets its own
-# run folder in it with the log and the address. PRILALOR_STANDIN_PORT asks for a port (default: any free
-# one); PRILALOR_STANDIN_PARENT names a process whose end also ends the stand-in.
+# run folder in it with the log, the address and what the stand-in browser was asked to open (opened).
+# PRILALOR_STANDIN_PORT asks for a port (default: any free one); PRILALOR_STANDIN_PARENT names a process whose
+# end also ends the stand-in.
 set -euo pipefail
 here="$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)"
 dir="${PRILALOR_STANDIN_DIR:-$here/.state}"
@@ -49,4 +50,5 @@ echo "export PRILALOR_AUTH_URL=$site/api/auth/oauth2"
 echo "export PRILALOR_STANDIN_URL=$site"
 echo "export PRILALOR_STANDIN_CA=$dir/cert.pem"
 echo "export PRILALOR_STANDIN_PID=$pid"
+echo "export PRILALOR_STANDIN_OPENED=$run/opened"
 echo "export PATH=\"$here/browser:\$PATH\""

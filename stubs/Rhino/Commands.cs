@@ -1,7 +1,9 @@
 // Stands in for Rhino's own commands: a few plain ones that make a model to capture, look at the views, and end the
-// session. Each reads its answers from the typed input, as Rhino's command line does.
+// session. Each reads its answers from the typed input, as Rhino's command line does. A few stand for what a person
+// does without a command: waiting (Wait), dragging a panel out (FloatPanel), clicking in a plug-in's menu (Menu).
 using System.Drawing.Imaging;
 using System.Globalization;
+using System.Xml.Linq;
 using Rhino;
 using Rhino.Commands;
 using Rhino.Display;
@@ -416,7 +418,81 @@ internal sealed class PanelsCommand : Command
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
         foreach (var id in new[] { PanelIds.Layers, PanelIds.ObjectProperties }.Concat(Panels.GetOpenPanelIds()).Distinct())
-            RhinoApp.WriteLine($"  {Panels.Caption(id)}: {(Panels.IsPanelVisible(id) ? "open" : "closed")}");
+            RhinoApp.WriteLine($"  {Panels.Caption(id)}: {Where(id, doc)}");
+        return Result.Success;
+    }
+
+    /// <summary>Closed, open, open beside Layers (in its dock bar), or open floating in a window of its own.</summary>
+    internal static string Where(Guid id, RhinoDoc doc)
+    {
+        if (!Panels.IsPanelVisible(id)) return "closed";
+        if (Panels.GetPanel(id, doc) is Eto.Forms.Control { ParentWindow: { } window } && window != RhinoEtoApp.MainWindow)
+            return $"open, floating in a {window.Width}x{window.Height} window";
+        return id != PanelIds.Layers && Panels.PanelDockBar(id) == Panels.PanelDockBar(PanelIds.Layers) ? "open, docked beside Layers" : "open";
+    }
+}
+
+/// <summary>FloatPanel name [width height]: moves an open panel into a floating window of that size, as dragging its tab out does.</summary>
+internal sealed class FloatPanelCommand : Command
+{
+    public override string EnglishName => "FloatPanel";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Ask.Word("Panel") is not { } name) return Result.Cancel;
+        var id = Panels.GetOpenPanelIds().FirstOrDefault(p => string.Equals(Panels.Caption(p), name, StringComparison.OrdinalIgnoreCase));
+        if (id == Guid.Empty)
+        {
+            RhinoApp.WriteLine($"No open panel \"{name}\".");
+            return Result.Failure;
+        }
+        Panels.FloatPanel(id, Panels.FloatPanelMode.Show);
+        if (TypedInput.Pending > 0 && Ask.Number("Width") is { } w && Ask.Number("Height") is { } h
+            && Panels.GetPanel(id, doc) is Eto.Forms.Control { ParentWindow: { } window })
+            window.Size = new Eto.Drawing.Size((int)w, (int)h);
+        RhinoApp.WriteLine($"{Panels.Caption(id)}: {PanelsCommand.Where(id, doc)}");
+        return Result.Success;
+    }
+}
+
+/// <summary>Menu: the menus of the open toolbar files, with each item's tick as its plug-in says. Menu item runs one.</summary>
+internal sealed class MenuCommand : Command
+{
+    public override string EnglishName => "Menu";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        static string Text(XElement e) => e.Element("text")?.Elements().FirstOrDefault()?.Value ?? "";
+        var items = new List<(string Menu, Guid Id, string Text, string Script)>();
+        foreach (var file in RhinoApp.ToolbarFiles)
+        {
+            var root = XDocument.Load(file.Path).Root!;
+            var macros = root.Descendants("macro_item").ToDictionary(m => (string?)m.Attribute("guid") ?? "", m => (string?)m.Element("script") ?? "");
+            foreach (var menu in root.Descendants("menu"))
+                foreach (var item in menu.Elements("menu_item"))
+                    items.Add((Text(menu), Guid.Parse((string)item.Attribute("guid")!), Text(item), macros.TryGetValue((string?)item.Element("macro_id") ?? "", out var m) ? m : ""));
+        }
+        if (TypedInput.Pending > 0)
+        {
+            var name = Ask.Word("Item");
+            var picked = items.FirstOrDefault(i => string.Equals(i.Text, name, StringComparison.OrdinalIgnoreCase));
+            if (picked.Text is null)
+            {
+                RhinoApp.WriteLine($"No menu item \"{name}\".");
+                return Result.Failure;
+            }
+            return RhinoApp.RunScript(picked.Script, true) ? Result.Success : Result.Failure;
+        }
+        foreach (var menu in items.GroupBy(i => i.Menu))
+        {
+            RhinoApp.WriteLine($"{menu.Key}:");
+            foreach (var item in menu)
+            {
+                var state = RuiUpdateUi.Refresh(item.Id);
+                RhinoApp.WriteLine($"  {(state is null ? "   " : state.Checked ? "[x]" : "[ ]")} {item.Text}{(state is { Enabled: false } ? " (disabled)" : "")}");
+            }
+        }
+        if (items.Count == 0) RhinoApp.WriteLine("No menus: no toolbar file is open.");
         return Result.Success;
     }
 }
@@ -472,6 +548,23 @@ internal sealed class CommandsCommand : Command
     {
         foreach (var group in CommandLine.Commands.GroupBy(c => c.PlugIn?.Name ?? "Rhino").OrderBy(g => g.Key == "Rhino" ? 0 : 1))
             RhinoApp.WriteLine($"{group.Key}: {string.Join(" ", group.Select(c => c.EnglishName).OrderBy(n => n))}");
+        return Result.Success;
+    }
+}
+
+/// <summary>Wait seconds: lets the UI thread run for a while (sign-in, renders, timers), as a person waiting would.</summary>
+internal sealed class WaitCommand : Command
+{
+    public override string EnglishName => "Wait";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        var end = DateTime.UtcNow.AddSeconds(Ask.Number("Seconds") ?? 1);
+        while (DateTime.UtcNow < end)
+        {
+            Host.Pump();
+            Thread.Sleep(20);
+        }
         return Result.Success;
     }
 }

@@ -1,5 +1,5 @@
 // Stands in for a person at Rhino's panels and dialogs: typed commands that show what an open panel or dialog holds
-// and press, pick, type or tick in it through the Eto platform stand-in's Inspector (stubs/EtoPlatform). A modal
+// and press, pick, type, tick, drag or key in it through the Eto platform stand-in's Inspector (stubs/EtoPlatform). A modal
 // dialog reads the next typed lines while it waits, as Rhino's window would take the person's clicks.
 using System.Reflection;
 using Rhino;
@@ -27,24 +27,26 @@ internal static class Inspect
         };
         Action<Eto.Widget> shown = widget =>
         {
-            if (widget is Eto.Forms.Dialog or Eto.Forms.CommonDialog) app.AsyncInvoke(() => Answer(widget));
+            if (widget is Eto.Forms.Dialog or Eto.Forms.CommonDialog) app.AsyncInvoke(() => Answer(app, widget));
         };
         platform.GetEvent("Shown")!.AddEventHandler(null, shown);
     }
 
-    /// <summary>Runs typed lines while the dialog is open; at the end of input it is cancelled.</summary>
-    private static void Answer(Eto.Widget dialog)
+    /// <summary>
+    /// Runs a typed line while the dialog is open, then waits its turn in the UI queue again, so the dialog's own wait
+    /// sees an answer between lines; at the end of input it is cancelled.
+    /// </summary>
+    private static void Answer(Eto.Forms.Application app, Eto.Widget dialog)
     {
-        while (Open().Contains(dialog))
+        if (!Open().Contains(dialog)) return;
+        var line = TypedInput.ReadLine("Dialog");
+        if (line is null)
         {
-            var line = TypedInput.ReadLine("Dialog");
-            if (line is null)
-            {
-                Call("Close", dialog);
-                return;
-            }
-            CommandLine.RunScript(line, false);
+            Call("Close", dialog);
+            return;
         }
+        CommandLine.RunScript(line, false);
+        app.AsyncInvoke(() => Answer(app, dialog));
     }
 
     private static List<Eto.Widget> Open()
@@ -149,6 +151,37 @@ internal sealed class TickCommand : Command
         if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
         if (TypedInput.Next("Control to tick") is not { Length: > 0 } which) return Result.Cancel;
         return Inspect.Run(EnglishName, () => Inspect.Call("Tick", target, which));
+    }
+}
+
+/// <summary>Drag control x0,y0 x1,y1: the mouse pressed at one point of a drawn control, moved to the other and let go.</summary>
+internal sealed class DragCommand : Command
+{
+    public override string EnglishName => "Drag";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to drag on") is not { Length: > 0 } which
+            || Point(TypedInput.Next("From x,y")) is not { } from || Point(TypedInput.Next("To x,y")) is not { } to) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Drag", target, which, from, to));
+    }
+
+    static Eto.Drawing.PointF? Point(string? text)
+        => text?.Split(',') is [var x, var y] && float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var px)
+           && float.TryParse(y, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var py) ? new Eto.Drawing.PointF(px, py) : null;
+}
+
+/// <summary>Key control key: a key pressed on a control, e.g. Key #10 Escape, Key #10 Control+Z.</summary>
+internal sealed class KeyCommand : Command
+{
+    public override string EnglishName => "Key";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control") is not { Length: > 0 } which || TypedInput.Next("Key") is not { Length: > 0 } key) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Key", target, which, key));
     }
 }
 

@@ -31,6 +31,9 @@ internal static class UiPlatform
             var pump = platform.GetMethod("Pump", BindingFlags.Public | BindingFlags.Static)!;
             Host.PumpUi = () => pump.Invoke(null, [TimeSpan.Zero]);
             Host.Post = action => app.AsyncInvoke(action);
+            // Rhino's main window: never shown here, it holds the docked panel bar and is what panels measure against.
+            var main = new Eto.Forms.Form { Title = RhinoApp.Name, Size = new Eto.Drawing.Size(1600, 1000) };
+            Host.MainWindow = () => main;
             Inspect.Start(app);
             RhinoApp.WriteLine($"Eto platform: {Eto.Platform.Instance.ID}.");
         }

@@ -32,8 +32,7 @@ namespace Prilalor.Grasshopper.Components
         private const int PromptIn = 6;
         private const int RunIn = 7;
 
-        private const string LockedMessage =
-            "prilalor Animate is for accounts on a plan or with purchased credits: see studio.example/pricing. Nothing is spent until then.";
+        private const string LockedMessage = VideoAccess.LockedText;
 
         /// <summary>
         /// The clips whose poster this component already asked for, so each

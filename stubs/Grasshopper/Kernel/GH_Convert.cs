@@ -48,6 +48,8 @@ public static class GH_Convert
             result = same;
             return true;
         }
+        // A geometry param set from Rhino references the object an id names.
+        if (typeof(IGH_GeometricGoo).IsAssignableFrom(typeof(T)) && GooCast.Geometry(data) is GeometryBase referenced) data = referenced;
         var goo = ToGoo(data)!;
         if (goo is T wrapped)
         {

@@ -66,6 +66,14 @@ internal static class GooCast
 {
     public static object? Unwrap(object? source) => source is IGH_Goo goo ? goo.ScriptVariable() : source;
 
+    /// <summary>The geometry itself, or that of the Rhino object an id (or its text) names, as geometry params reference it.</summary>
+    public static object? Geometry(object? source) => Unwrap(source) switch
+    {
+        Guid id => Rhino.RhinoDoc.ActiveDoc?.Objects.FindId(id)?.Geometry,
+        string s when Guid.TryParse(s.Trim(), out var id) => Rhino.RhinoDoc.ActiveDoc?.Objects.FindId(id)?.Geometry,
+        var other => other,
+    };
+
     public static bool ToDouble(object? source, out double value)
     {
         value = 0;
@@ -317,7 +325,7 @@ public class GH_Curve : GH_Goo<Curve>, IGH_GeometricGoo
     public override string ToString() => m_value == null ? "Null curve" : "Curve";
     public override bool CastFrom(object source)
     {
-        if (GooCast.Unwrap(source) is not Curve curve) return false;
+        if (GooCast.Geometry(source) is not Curve curve) return false;
         m_value = curve;
         return true;
     }
@@ -335,7 +343,7 @@ public class GH_GeometryGoo : GH_Goo<GeometryBase>, IGH_GeometricGoo
     public override string ToString() => m_value?.GetType().Name ?? "Null geometry";
     public override bool CastFrom(object source)
     {
-        if (GooCast.Unwrap(source) is not GeometryBase geometry) return false;
+        if (GooCast.Geometry(source) is not GeometryBase geometry) return false;
         m_value = geometry;
         return true;
     }

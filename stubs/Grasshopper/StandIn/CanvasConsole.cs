@@ -156,6 +156,7 @@ public sealed class CanvasConsole
                 case "wire": Wire(rest); break;
                 case "unwire": Unwire(rest); break;
                 case "click": Click(rest); break;
+                case "drag": Drag(rest); break;
                 case "menu": Menu(rest); break;
                 case "solve": Solve(rest.FirstOrDefault() == "all"); break;
                 case "wait": Settle(TimeSpan.FromSeconds(double.Parse(rest.FirstOrDefault() ?? "1", CultureInfo.InvariantCulture)), true); break;
@@ -188,6 +189,7 @@ public sealed class CanvasConsole
                      "wire <obj>[:output] <obj>[:input]   wires an output into an input",
                      "unwire <obj>:<input>           takes the wires off an input",
                      "click <obj> [button]           clicks a button the object draws on the canvas",
+                     "drag <obj> x0 y0 x1 y1         drags the mouse across the object (0-1 across and down its box)",
                      "menu <obj> [item]              lists the object's menu, or clicks an item in it",
                      "solve [all]                    solves what is expired (all: everything)",
                      "wait <seconds>                 lets background work and scheduled solutions run",
@@ -354,6 +356,23 @@ public sealed class CanvasConsole
         Settle(TimeSpan.FromSeconds(10));
     }
 
+    private void Drag(List<string> words)
+    {
+        var obj = Find(words.FirstOrDefault() ?? throw new ArgumentException("Drag on what?"));
+        var at = words.Skip(1).Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToList();
+        if (at.Count != 4) throw new ArgumentException("drag <obj> x0 y0 x1 y1: fractions of the object's box, from its top-left.");
+        _canvas.Refresh();
+        var box = obj.Attributes.Bounds;
+        PointF Point(float x, float y) => new(box.X + x * box.Width, box.Y + y * box.Height);
+        _canvas.MouseDown(Point(at[0], at[1]));
+        // A few steps between, as a hand moves the mouse.
+        for (var step = 1; step <= 4; step++)
+            _canvas.MouseMove(Point(at[0] + (at[2] - at[0]) * step / 4, at[1] + (at[3] - at[1]) * step / 4), MouseButtons.Left);
+        _canvas.MouseUp(Point(at[2], at[3]));
+        _say($"Dragged across {Label(obj)}.");
+        Settle(TimeSpan.FromSeconds(10));
+    }
+
     private static string Describe(List<GH_Capsule> buttons) => buttons.Count == 0 ? "none"
         : string.Join(" ", buttons.Select(b => $"[{b.Text}{(b.Palette is GH_Palette.Grey or GH_Palette.Locked ? " (disabled)" : "")}]"));
 
@@ -405,6 +424,7 @@ public sealed class CanvasConsole
         switch (obj)
         {
             case IGH_Component component:
+                _say("  Inputs: " + string.Join(", ", component.Params.Input.Select(p => p.Name)));
                 foreach (var output in component.Params.Output) _say("  " + Show(output));
                 if (!string.IsNullOrEmpty(component.Message)) _say($"  Message: {component.Message}");
                 break;

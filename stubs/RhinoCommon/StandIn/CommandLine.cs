@@ -56,6 +56,8 @@ public static class CommandLine
             while (TypedInput.Pending > 0)
             {
                 var name = TypedInput.Take()!;
+                // "!" cancels a command running, which is none here.
+                if (name == "!") continue;
                 if (echo) RhinoApp.WriteLine("Command: " + name);
                 if (name.Length == 0 || name.Equals("_Enter", StringComparison.OrdinalIgnoreCase)) continue;
                 var result = Run(name);

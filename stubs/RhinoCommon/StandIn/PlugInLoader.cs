@@ -38,7 +38,11 @@ public static class PlugInLoader
         var full = Path.GetFullPath(path);
         lock (Folders)
             if (!Folders.Contains(Path.GetDirectoryName(full)!)) Folders.Add(Path.GetDirectoryName(full)!);
-        return Load(Assembly.LoadFrom(full));
+        var plugIn = Load(Assembly.LoadFrom(full));
+        // As Rhino does, the toolbar file of the same name beside a plug-in is opened with it.
+        var rui = Path.ChangeExtension(full, ".rui");
+        if (plugIn is not null && File.Exists(rui) && RhinoApp.ToolbarFiles.FindByPath(rui) is null) RhinoApp.ToolbarFiles.Open(rui);
+        return plugIn;
     }
 
     /// <summary>

@@ -1,5 +1,6 @@
 // Stands in for RhinoCommon: dockable panels (Rhino.UI.Panels). A panel opened for a document gets its control made
-// through the host's CreatePanel hook, which needs an Eto platform.
+// through the host's CreatePanel hook, which needs an Eto platform. Its control sits in its dock bar: the bar Layers is
+// in is docked in Rhino's main window; any other bar floats in a window of its own.
 using Rhino.PlugIns;
 using Rhino.StandIn;
 
@@ -64,6 +65,19 @@ public static class Panels
         [PanelIds.ObjectProperties] = new Entry { Caption = "Properties", DockBar = RightBar, Visible = true },
     };
 
+    public enum FloatPanelMode
+    {
+        Show = 0,
+        Hide = 1,
+        Toggle = 2,
+    }
+
+    /// <summary>A floating dock bar's window (Rhino names its floating containers so too).</summary>
+    private sealed class FloatingPanelWindow : Eto.Forms.Form;
+
+    private static Eto.Forms.Panel? _dockedBar;
+    private static readonly Dictionary<Guid, FloatingPanelWindow> FloatingBars = [];
+
     public static event EventHandler<ShowPanelEventArgs>? Show;
 
     public static void RegisterPanel(PlugIn plugIn, Type type, string caption, System.Drawing.Icon? icon, PanelType panelType)
@@ -84,7 +98,9 @@ public static class Panels
         if (entry.DockBar == Guid.Empty) entry.DockBar = Guid.NewGuid();
         entry.Visible = true;
         var serial = RhinoDoc.ActiveDoc?.RuntimeSerialNumber ?? 0;
-        if (Control(entry, serial) is IPanel panel) panel.PanelShown(serial, ShowPanelReason.Show);
+        var control = Control(entry, serial);
+        Place(entry, control);
+        if (control is IPanel panel) panel.PanelShown(serial, ShowPanelReason.Show);
         Show?.Invoke(null, new ShowPanelEventArgs(panelId, serial, true));
     }
 
@@ -115,6 +131,43 @@ public static class Panels
                 panel.PanelClosing(serial, false);
             }
         Show?.Invoke(null, new ShowPanelEventArgs(panelId, serial, false));
+    }
+
+    /// <summary>Shows or hides the panel in a floating dock bar of its own (Show moves a docked one out).</summary>
+    public static bool FloatPanel(Guid panelTypeId, FloatPanelMode mode)
+    {
+        if (!Entries.TryGetValue(panelTypeId, out var entry)) return false;
+        var floating = entry.Visible && entry.DockBar != RightBar;
+        if (mode == FloatPanelMode.Hide || (mode == FloatPanelMode.Toggle && floating))
+        {
+            if (!floating) return false;
+            ClosePanel(panelTypeId);
+            return true;
+        }
+        if (floating) return false;
+        ClosePanel(panelTypeId);
+        entry.DockBar = Guid.NewGuid();
+        OpenPanel(panelTypeId, true);
+        return true;
+    }
+
+    /// <summary>Puts a panel's control in its bar: the docked bar in the main window, or a floating bar's window.</summary>
+    private static void Place(Entry entry, object? made)
+    {
+        if (made is not Eto.Forms.Control control) return;
+        Eto.Forms.Panel bar;
+        if (entry.DockBar == RightBar)
+        {
+            // A docked bar is as wide as Rhino's side bar and as tall as its window.
+            bar = _dockedBar ??= new Eto.Forms.Panel { Size = new Eto.Drawing.Size(360, 900) };
+            if (Host.MainWindow?.Invoke() is { Content: null } main) main.Content = bar;
+        }
+        else if (!FloatingBars.TryGetValue(entry.DockBar, out var window))
+            bar = FloatingBars[entry.DockBar] = new FloatingPanelWindow { Title = entry.Caption, Size = new Eto.Drawing.Size(360, 600) };
+        else bar = window;
+        if (ReferenceEquals(control.Parent, bar)) return;
+        control.Parent?.Remove(control);
+        bar.Content = control;
     }
 
     /// <summary>The dock bar a panel is in (or the id itself when it names a dock bar).</summary>

@@ -141,7 +141,9 @@ public sealed class StandIn : IDisposable
     }
 }
 
-[CollectionDefinition(Name)]
+/// <remarks>Run alone, after the other collections: the Grasshopper tests here make their thread Rhino's UI thread and
+/// make their model the active one.</remarks>
+[CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class RenderServiceCollection : ICollectionFixture<StandIn>
 {
     public const string Name = "Render service";
