@@ -188,7 +188,8 @@ public abstract class GH_PersistentParam<T> : GH_Param<T>, IGH_PersistentData wh
     {
         foreach (var path in m_persistent.Paths)
             foreach (T item in m_persistent.get_Branch(path))
-                m_data.Append(item == null ? item! : (T)item.Duplicate(), path);
+                // Shared, as wired data is: the same goo each solution until the values are set again.
+                m_data.Append(item, path);
     }
 
     public override bool Write(GH_IWriter writer)

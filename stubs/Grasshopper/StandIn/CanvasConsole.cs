@@ -29,6 +29,17 @@ public sealed class GrasshopperCommand : Command
         // Asked again while the canvas is showing (by a plug-in, say), Grasshopper is already open.
         if (_showing) return Result.Success;
         _showing = true;
+        // Asked by a script (a plug-in's button, say), the window opens and the script goes on, as Grasshopper's
+        // window does not hold its caller up: the canvas reads typed lines once the command that asked is done.
+        if (CommandLine.FromScript > 0 && Host.Post is { } post)
+        {
+            post(() =>
+            {
+                _showing = false;
+                CommandLine.Run(EnglishName);
+            });
+            return Result.Success;
+        }
         try
         {
             RhinoApp.WriteLine("Grasshopper canvas. Type help for the canvas commands, close to go back to Rhino.");

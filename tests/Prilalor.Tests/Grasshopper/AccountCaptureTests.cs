@@ -1,6 +1,5 @@
 using Grasshopper;
 using Grasshopper.Kernel;
-using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Special;
 using Prilalor.Core;
 using Prilalor.Tests.Service;
@@ -93,11 +92,7 @@ public class AccountCaptureTests
             Canvas.Set(c, "View", "Perspective");
             Canvas.Set(c, "Width", 512);
         }
-        // The box, set from Rhino on a Geometry param wired into Line Drawing.
-        var box = new Param_Geometry();
-        Assert.True(box.SetPersistentData(canvas.Model.Objects.First().Id.ToString()));
-        canvas.Doc.AddObject(box, false);
-        Canvas.In(lines, "Geometry").AddSource(box);
+        Canvas.Set(lines, "Geometry", canvas.Model.Objects.First().Id.ToString());
         var image = canvas.Place("Image");
         Canvas.Set(image, "File", address);
         canvas.Until(() => new[] { capture, depth, lines, image }.All(c => Canvas.Out(c, "Image").Count == 1));
