@@ -41,7 +41,13 @@ public static class RhinoApp
     public static bool IsRunningHeadless => !Host.Attached;
 
     /// <summary>Runs commands as if typed: each word ends a prompt, as a space does on Rhino's command line.</summary>
-    public static bool RunScript(string script, bool echo) => CommandLine.RunScript(script, echo);
+    public static bool RunScript(string script, bool echo)
+    {
+        // Counted while it runs, so a window the script opens (Grasshopper's) can let it go on.
+        CommandLine.FromScript++;
+        try { return CommandLine.RunScript(script, echo); }
+        finally { CommandLine.FromScript--; }
+    }
 
     public static ToolbarFileCollection ToolbarFiles { get; } = new();
 }

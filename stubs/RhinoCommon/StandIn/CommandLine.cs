@@ -10,6 +10,9 @@ public static class CommandLine
 
     public static IReadOnlyCollection<Command> Commands => Table.Values;
 
+    /// <summary>How many scripts a plug-in or a menu started (RhinoApp.RunScript) are running now.</summary>
+    public static int FromScript { get; internal set; }
+
     /// <summary>Adds a command; a later one by the same name takes its place.</summary>
     public static void Register(Command command) => Table[command.EnglishName] = command;
 
