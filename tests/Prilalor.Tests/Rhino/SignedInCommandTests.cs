@@ -20,7 +20,7 @@ public class SignedInCommandTests
         Assert.Contains("PillButton:Drawable", rhino.TypeUntil("Inspect", " credits\""));
 
         Assert.Contains("signed out on this computer", rhino.Type("prilalorSignOut"));
-        Assert.Contains("\"Sign in to prilalor\"", rhino.Type("Inspect"));
+        Assert.Contains("\"Sign in to prilalor\"", rhino.TypeUntil("Inspect", "\"Sign in to prilalor\""));
         Assert.Contains("you are not signed in", rhino.Type("prilalorSignOut"));
     }
 
@@ -35,7 +35,7 @@ public class SignedInCommandTests
 
         rhino.Type("prilalorFrame Aspect=1x1", "-prilalorRender Prompt", "brick house at dusk", "Mode=Interior _Enter");
         Assert.True(rhino.Until("[progress] Rendering on prilalor done", 90));
-        var page = rhino.Type("Inspect");
+        var page = rhino.TypeUntil("Inspect", "Label \"brick house at dusk\"");
         Assert.Contains("(Selected=Result)", page);
         Assert.Contains("Label \"brick house at dusk\"", page);
         Assert.Contains("Interior · Perspective", page);
