@@ -130,7 +130,7 @@ public static class Inspector
     {
         if (c.GetType().Namespace?.StartsWith("Eto") == true) return "";
         var said = new List<string>();
-        foreach (var name in new[] { "SelectedIndex", "Value", "Checked", "Selected" })
+        foreach (var name in new[] { "SelectedIndex", "Value", "Checked", "Selected", "HasImage" })
         {
             var p = c.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.DeclaredOnly);
             if (p?.GetIndexParameters().Length == 0 && (p.PropertyType.IsPrimitive || p.PropertyType.IsEnum || p.PropertyType == typeof(string)))
@@ -177,7 +177,7 @@ public static class Inspector
         return true;
     }
 
-    /// <summary>Finds a row by "#n"/"n" or by text: a control's text first, then text drawn on it, then the label beside it, then text containing it.</summary>
+    /// <summary>Finds a row by "#n"/"n" or by text: a control's text first, then text drawn on it, then the label beside it, then text containing it, then its tooltip.</summary>
     public static (Entry Entry, RectangleF? At) Find(Widget root, string which, Func<Entry, bool>? fits = null)
     {
         var list = List(root);
@@ -202,6 +202,9 @@ public static class Inspector
         foreach (var e in list.Where(fits))
             foreach (var d in e.Drawn)
                 if (d.Text.IndexOf(name, StringComparison.OrdinalIgnoreCase) >= 0) return (e, d.Bounds);
+        // Last, an icon without words, by the tip it shows under the pointer.
+        found = list.Where(fits).FirstOrDefault(e => e.Widget is Control { ToolTip: { } tip } && tip.StartsWith(name, StringComparison.OrdinalIgnoreCase));
+        if (found != null) return (found, null);
         throw new ArgumentException("Nothing called \"" + which + "\" here.");
     }
 
@@ -330,6 +333,14 @@ public static class Inspector
         Mouse(control, "up", to, MouseButtons.Primary);
         Mouse(control, "leave", to);
         return Said(e, "dragged on") + " from " + from.X + "," + from.Y + " to " + to.X + "," + to.Y;
+    }
+
+    /// <summary>The mouse wheel turned over a point of the control named, by notches (up is positive).</summary>
+    public static string Wheel(Widget root, string which, float x, float y, float notches)
+    {
+        var (e, _) = Find(root, which);
+        Mouse((Control)Usable(e).Widget, "wheel", new PointF(x, y), MouseButtons.None, notches);
+        return Said(e, "turned the wheel " + notches + " over") + " at " + x + "," + y;
     }
 
     public static void Click(Control control, PointF at, MouseButtons buttons)

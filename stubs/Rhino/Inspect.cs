@@ -115,6 +115,19 @@ internal sealed class PressCommand : Command
     }
 }
 
+/// <summary>RightClick control: a right-click on a drawn control (a tile's menu).</summary>
+internal sealed class RightClickCommand : Command
+{
+    public override string EnglishName => "RightClick";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to right-click") is not { Length: > 0 } which) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Press", target, which, Eto.Forms.MouseButtons.Alternate));
+    }
+}
+
 /// <summary>Pick control item: an item of a drop-down, list or segmented control.</summary>
 internal sealed class PickCommand : Command
 {
@@ -154,6 +167,33 @@ internal sealed class TickCommand : Command
     }
 }
 
+/// <summary>Click control x,y: a click at a point of a drawn control (a picture in a strip, say).</summary>
+internal sealed class ClickCommand : Command
+{
+    public override string EnglishName => "Click";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to click") is not { Length: > 0 } which || DragCommand.Point(TypedInput.Next("At x,y")) is not { } at) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Click", target, which, at.X, at.Y, Eto.Forms.MouseButtons.Primary));
+    }
+}
+
+/// <summary>Wheel control x,y notches: the mouse wheel turned over a point of a drawn control (up is positive).</summary>
+internal sealed class WheelCommand : Command
+{
+    public override string EnglishName => "Wheel";
+
+    protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+    {
+        if (Inspect.Target(doc, out var problem) is not { } target) { RhinoApp.WriteLine(problem!); return Result.Nothing; }
+        if (TypedInput.Next("Control to turn the wheel over") is not { Length: > 0 } which || DragCommand.Point(TypedInput.Next("At x,y")) is not { } at
+            || !float.TryParse(TypedInput.Next("Notches"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var notches)) return Result.Cancel;
+        return Inspect.Run(EnglishName, () => Inspect.Call("Wheel", target, which, at.X, at.Y, notches));
+    }
+}
+
 /// <summary>Drag control x0,y0 x1,y1: the mouse pressed at one point of a drawn control, moved to the other and let go.</summary>
 internal sealed class DragCommand : Command
 {
@@ -167,7 +207,7 @@ internal sealed class DragCommand : Command
         return Inspect.Run(EnglishName, () => Inspect.Call("Drag", target, which, from, to));
     }
 
-    static Eto.Drawing.PointF? Point(string? text)
+    internal static Eto.Drawing.PointF? Point(string? text)
         => text?.Split(',') is [var x, var y] && float.TryParse(x, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var px)
            && float.TryParse(y, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var py) ? new Eto.Drawing.PointF(px, py) : null;
 }
