@@ -158,9 +158,9 @@ sealed class Tools
         var engine = S(a, "engine") ?? Books.DefaultEngine;
         lock (_books.Gate)
         {
-            if (!_books.EngineCredits.ContainsKey(engine))
-                throw Bad($"Unknown engine \"{engine}\". Use one of: {string.Join(", ", _books.EngineCredits.Keys)}.");
-            return engine;
+            // An engine is named by its id or by its name, as the catalogue lists both.
+            return _books.EngineCredits.Keys.FirstOrDefault(id => id == engine || string.Equals(EngineName(id), engine, StringComparison.OrdinalIgnoreCase))
+                ?? throw Bad($"Unknown engine \"{engine}\". Use one of: {string.Join(", ", _books.EngineCredits.Keys)}.");
         }
     }
 

@@ -384,8 +384,8 @@ internal static class InputChoices
         [
             new("prilalor's default", ""),
             ..engines
-                .Where(e => e.Available && Usable(e.Id))
-                .Select(e => new Choice(e.Label, e.Id)),
+                .Where(e => e.Available && Usable(e.Name))
+                .Select(e => new Choice(e.Label, e.Name)),
         ];
 
     /// <summary>
