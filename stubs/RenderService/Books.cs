@@ -144,7 +144,8 @@ sealed class Books
     public readonly Dictionary<string, JsonObject> Answers = new();
     public readonly Dictionary<string, Media> Files = new();
     public readonly Dictionary<string, Link> Links = new();
-    private long _lastRender = 40000;
+    /// <summary>Render ids go on from the start time, so no id of an earlier start comes again (clients keep results by id).</summary>
+    private long _lastRender = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
 
     public string NextRenderId() => (++_lastRender).ToString();
 

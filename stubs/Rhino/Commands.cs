@@ -553,6 +553,7 @@ internal sealed class CommandsCommand : Command
 }
 
 /// <summary>Wait seconds: lets the UI thread run for a while (sign-in, renders, timers), as a person waiting would.</summary>
+[NoCommand]
 internal sealed class WaitCommand : Command
 {
     public override string EnglishName => "Wait";

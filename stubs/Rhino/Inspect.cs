@@ -86,6 +86,7 @@ internal static class Inspect
 }
 
 /// <summary>Inspect: what the open dialog or window (or the panel) holds, a control a line, numbered.</summary>
+[NoCommand]
 internal sealed class InspectCommand : Command
 {
     public override string EnglishName => "Inspect";
@@ -103,6 +104,7 @@ internal sealed class InspectCommand : Command
 }
 
 /// <summary>Press control: a click on a button, link, tile or drawn control, named by its number (#4) or text.</summary>
+[NoCommand]
 internal sealed class PressCommand : Command
 {
     public override string EnglishName => "Press";
@@ -116,6 +118,7 @@ internal sealed class PressCommand : Command
 }
 
 /// <summary>RightClick control: a right-click on a drawn control (a tile's menu).</summary>
+[NoCommand]
 internal sealed class RightClickCommand : Command
 {
     public override string EnglishName => "RightClick";
@@ -129,6 +132,7 @@ internal sealed class RightClickCommand : Command
 }
 
 /// <summary>Pick control item: an item of a drop-down, list or segmented control.</summary>
+[NoCommand]
 internal sealed class PickCommand : Command
 {
     public override string EnglishName => "Pick";
@@ -142,6 +146,7 @@ internal sealed class PickCommand : Command
 }
 
 /// <summary>Type control "text": replaces the text of a box.</summary>
+[NoCommand]
 internal sealed class TypeCommand : Command
 {
     public override string EnglishName => "Type";
@@ -155,6 +160,7 @@ internal sealed class TypeCommand : Command
 }
 
 /// <summary>Tick control: switches a check box.</summary>
+[NoCommand]
 internal sealed class TickCommand : Command
 {
     public override string EnglishName => "Tick";
@@ -168,6 +174,7 @@ internal sealed class TickCommand : Command
 }
 
 /// <summary>Click control x,y: a click at a point of a drawn control (a picture in a strip, say).</summary>
+[NoCommand]
 internal sealed class ClickCommand : Command
 {
     public override string EnglishName => "Click";
@@ -181,6 +188,7 @@ internal sealed class ClickCommand : Command
 }
 
 /// <summary>Wheel control x,y notches: the mouse wheel turned over a point of a drawn control (up is positive).</summary>
+[NoCommand]
 internal sealed class WheelCommand : Command
 {
     public override string EnglishName => "Wheel";
@@ -195,6 +203,7 @@ internal sealed class WheelCommand : Command
 }
 
 /// <summary>Drag control x0,y0 x1,y1: the mouse pressed at one point of a drawn control, moved to the other and let go.</summary>
+[NoCommand]
 internal sealed class DragCommand : Command
 {
     public override string EnglishName => "Drag";
@@ -213,6 +222,7 @@ internal sealed class DragCommand : Command
 }
 
 /// <summary>Key control key: a key pressed on a control, e.g. Key #10 Escape, Key #10 Control+Z.</summary>
+[NoCommand]
 internal sealed class KeyCommand : Command
 {
     public override string EnglishName => "Key";
@@ -226,6 +236,7 @@ internal sealed class KeyCommand : Command
 }
 
 /// <summary>Close: closes the dialog or window on top, dismisses a menu, or cancels a file dialog.</summary>
+[NoCommand]
 internal sealed class CloseCommand : Command
 {
     public override string EnglishName => "Close";

@@ -140,21 +140,22 @@ namespace Rhino.Commands
 
         internal string HelpUrl => CommandContextHelpUrl;
 
-        /// <summary>True while any command is running.</summary>
+        /// <summary>True while any command is running; the stand-in's own marked <see cref="NoCommandAttribute"/> do not count.</summary>
         public static bool InCommand() => Volatile.Read(ref _running) > 0;
 
         /// <summary>Loads the command's plug-in when it was waiting to be needed, then runs the command.</summary>
         internal Result Execute(RhinoDoc doc, RunMode mode)
         {
             if (PlugIn is { } plugIn && !plugIn.EnsureLoaded()) return Result.Failure;
-            Interlocked.Increment(ref _running);
+            var counts = !GetType().IsDefined(typeof(NoCommandAttribute), false);
+            if (counts) Interlocked.Increment(ref _running);
             try
             {
                 return RunCommand(doc, mode);
             }
             finally
             {
-                Interlocked.Decrement(ref _running);
+                if (counts) Interlocked.Decrement(ref _running);
             }
         }
     }

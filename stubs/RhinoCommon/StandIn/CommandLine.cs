@@ -4,6 +4,13 @@ using Rhino.Commands;
 
 namespace Rhino.StandIn;
 
+/// <summary>
+/// Marks a command of the stand-in that stands for what a person does without one (waiting, working a panel): Rhino
+/// is idle meanwhile, so Command.InCommand() stays false while it runs.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class NoCommandAttribute : Attribute { }
+
 public static class CommandLine
 {
     private static readonly Dictionary<string, Command> Table = new(StringComparer.OrdinalIgnoreCase);

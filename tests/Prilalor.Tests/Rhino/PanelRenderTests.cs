@@ -51,6 +51,18 @@ public class PanelRenderTests
     }
 
     [Fact]
+    public void ThePreviewCapturesWhileRhinoWaitsAndGoesStaleWhenTheModelChanges()
+    {
+        using var rhino = new RhinoSession();
+        // Each batch runs with no idle time between its lines: only Wait lets the panel watch the view.
+        Assert.Contains("PreviewView:Drawable (HasImage=True)", rhino.Type("Box 0,0,0 10,10,10", "SetActiveViewport Perspective",
+            "ZE", "NamedView Save Street", "prilalor", "Press \"Sign in to prilalor\"", "Wait 5", "Inspect"));
+        // A named view is not recaptured by itself: the preview says it is out of date.
+        Assert.Contains("(HasImage=True) drawn: View changed · click to update",
+            rhino.Type("Pick \"Active view\" \"Street · named view\"", "Box 20,0,0 30,10,10", "Wait 5", "Inspect"));
+    }
+
+    [Fact]
     public async Task WriteItForMeDescribesTheViewAndALargeBatchIsAskedAboutFirst()
     {
         // Set before Rhino starts: its client keeps the prices it read.
