@@ -39,10 +39,10 @@ internal static class PanelActionText
         return credits is { } c ? name + " · " + CreditsText.Of(c) : name;
     }
 
-    /// <summary>The action's label: the pay nudge for a paid kind, the bare name for a free one,
-    /// so a button never drew a "· paid plans" nudge on an action that runs for every plan.</summary>
+    /// <summary>The action's label: the pay nudge only for a paid kind, the bare name for a free one,
+    /// so a button never draws a "· paid plans" nudge on an action that runs for every plan.</summary>
     public static string Label(ResultAction action, int? credits, bool locked) =>
-        PanelActions.Free(action) ? Name(action) : Label(Name(action), credits, locked);
+        PanelActions.Free(action) ? Name(action) : Label(Name(action), credits, locked && PanelActions.PaidOnly(action));
 
     /// <summary>The extender's switch for one aspect, with its price or lock.</summary>
     public static string ExtendLabel(string aspect, int? credits, bool locked) =>

@@ -51,28 +51,6 @@ internal sealed class ResultCache
         Func<string, string, CancellationToken, Task> download, CancellationToken ct)
         => FindThumb(renderId) ?? await FetchAsync("thumbs", renderId, url, download, ct).ConfigureAwait(false);
 
-    /// <summary>Fetches the result at <paramref name="url"/> now; null when it cannot be had.</summary>
-    public string? SaveQuery(string url, string renderId) => Fetch("results", renderId, url, ExtensionOf(url));
-
-    /// <summary>Fetches a still of <paramref name="size"/> pixels for the render, kept as a JPEG; null when it cannot be had.</summary>
-    public string? SaveJpegQuery(string url, string renderId, int size) => Fetch("posters", renderId + "-" + size, url, ".jpg");
-
-    string? Fetch(string kind, string name, string url, string extension)
-    {
-        try
-        {
-            var bytes = Services.Http.GetByteArrayAsync(url).GetAwaiter().GetResult();
-            var path = PathFor(kind, name, extension);
-            File.WriteAllBytes(path, bytes);
-            Trim();
-            return path;
-        }
-        catch (Exception e) when (e is HttpRequestException or IOException or TaskCanceledException or UriFormatException)
-        {
-            return null;
-        }
-    }
-
     async Task<string> FetchAsync(string kind, string renderId, string url,
         Func<string, string, CancellationToken, Task> download, CancellationToken ct)
     {

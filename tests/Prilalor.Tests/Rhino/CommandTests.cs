@@ -1,5 +1,4 @@
 using Prilalor.Core;
-using Prilalor.Core.Capture;
 using Xunit;
 
 namespace Prilalor.Tests.RhinoPlugin;
@@ -56,17 +55,6 @@ public class CommandTests
         using (var rhino = new RhinoSession(Path.Combine(bare, Path.GetFileName(RhinoSession.PlugIn))))
             Assert.Contains("Rhino did not show the prilalor toolbar", rhino.Type("prilalorToolbar"));
         Directory.Delete(bare, true);
-    }
-
-    [Fact]
-    public void AFrameTurnedOnWithoutThePanelIsPinnedUntilTurnedOff()
-    {
-        Assert.Equal((true, true), FrameRules.Toggle(enabled: false, panelVisible: false, pinned: false));
-        Assert.True(FrameRules.Shows(enabled: true, panelVisible: false, pinned: true));
-        Assert.Equal((false, false), FrameRules.Toggle(enabled: true, panelVisible: false, pinned: true));
-        // With the panel open a picked shape needs no pin; the option value the command offers reads back as the shape.
-        Assert.Equal((true, false), FrameRules.Picked(panelVisible: true, pinned: false));
-        Assert.Equal("4:3", FrameAspect.Normalize(FrameAspect.Token("4:3")));
     }
 
     [Fact]

@@ -29,7 +29,8 @@ public class PanelResultTests
 
         rhino.Type("Press View", "Press \"Open in prilalor\"");
         Assert.Contains("/open/render/", rhino.Opened("/open/render/"));
-        // Unpaid, a paid action opens the plans page and says why.
+        // Unpaid, Remove background shows its price beside the paid actions' lock; a paid action opens the plans page and says why.
+        Assert.Contains("\"Remove background · 3 credits\"", rhino.TypeUntil("Inspect", "\"Upscale · paid plans\""));
         rhino.Type("Press Upscale");
         Assert.Contains("Upscale needs a paid prilalor plan.", rhino.TypeUntil("Inspect", "needs a paid"));
         Assert.Contains("/pricing", rhino.Opened("/pricing"));

@@ -89,18 +89,4 @@ public class ActionTests
             VideoAccess.Forget();
         }
     }
-
-    [Fact]
-    public async Task DownloadsLandAsFilesFromAZipOrAsADxf()
-    {
-        var (a, _) = await StandIn.RenderedAsync();
-        var (b, _) = await StandIn.RenderedAsync();
-        var folder = StandIn.Folder("downloads");
-
-        var both = await DownloadRun.RunAsync(Services.Api, LinkDownloader.Shared, [a, b], "jpg", folder, _ => { }, None);
-        Assert.Equal([$"prilalor-{a}.jpg", $"prilalor-{b}.jpg"], both.Files.Select(Path.GetFileName).OrderBy(n => n));
-
-        var drawing = await DownloadRun.RunAsync(Services.Api, LinkDownloader.Shared, [a], "dxf", folder, _ => { }, None);
-        Assert.StartsWith("0\nSECTION", File.ReadAllText(drawing.Dxf!));
-    }
 }

@@ -45,14 +45,19 @@ public class RenderTests
     public async Task SeveralViewsGoAsOneBatch()
     {
         await StandIn.SignedInAsync();
-        RenderPress.BatchPoll = TimeSpan.FromMilliseconds(200);
         var sources = new[] { Color.Firebrick, Color.SteelBlue, Color.Goldenrod }
             .Select((c, i) => new PressSource($"view {i}", 480, 320, StandIn.View(c))).ToList();
         var price = (await Services.Api.PriceAsync("exterior", null, None)).Credits;
         var started = new List<PendingWork?>();
-
-        var result = await new BriefWork(Brief("a house in the dunes")).RunAsync(Services.Api, Services.Queue, Services.Cache, sources,
-            price, StandIn.Folder("batch"), _ => { }, started.Add, None);
+        var poll = RenderPress.BatchPoll;
+        RenderPress.BatchPoll = TimeSpan.FromMilliseconds(200);
+        PressResult result;
+        try
+        {
+            result = await new BriefWork(Brief("a house in the dunes")).RunAsync(Services.Api, Services.Queue, Services.Cache, sources,
+                price, StandIn.Folder("batch"), _ => { }, started.Add, None);
+        }
+        finally { RenderPress.BatchPoll = poll; }
 
         Assert.Equal("batch", Assert.Single(started)!.Kind);
         Assert.Equal(3, result.Outcomes.Select(o => Convert.ToBase64String(File.ReadAllBytes(o.Path))).Distinct().Count());
