@@ -1,5 +1,5 @@
-// Stands in for Grasshopper: the two built-in components the project's examples place by id -
-// Construct Point and Box 2Pt - with points as goo and params.
+// Stands in for Grasshopper: the built-in components the project's examples place by id -
+// Construct Point, Box 2Pt and Create Set - with points as goo and params.
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -98,6 +98,40 @@ namespace Grasshopper.Kernel.Components
             }
             box.Transform(Transform.PlaneToPlane(Plane.WorldXY, plane));
             DA.SetData(0, box);
+        }
+    }
+
+    /// <summary>The distinct items of a list, in their first order, and where each item of the list stands in them.</summary>
+    public class Component_CreateSet : GH_Component
+    {
+        public Component_CreateSet() : base("Create Set", "CSet", "Creates the valid set from a list of items (a valid set only contains distinct elements).", "Sets", "Sets") { }
+
+        public override Guid ComponentGuid => new("98c3c63a-e78a-43ea-a111-514fcf312c95");
+
+        protected override void RegisterInputParams(GH_InputParamManager pManager) =>
+            pManager.AddGenericParameter("List", "L", "List of data", GH_ParamAccess.list);
+
+        protected override void RegisterOutputParams(GH_OutputParamManager pManager)
+        {
+            pManager.AddGenericParameter("Set", "S", "A set of all the distinct values in L", GH_ParamAccess.list);
+            pManager.AddIntegerParameter("Map", "M", "An index map from original indices to set indices", GH_ParamAccess.list);
+        }
+
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            var list = new List<IGH_Goo>();
+            if (!DA.GetDataList(0, list)) return;
+            // Items are the same when the values they carry are equal.
+            var set = new List<IGH_Goo>();
+            var map = new List<int>();
+            foreach (var item in list.Where(i => i != null))
+            {
+                var at = set.FindIndex(s => Equals(s.ScriptVariable(), item.ScriptVariable()));
+                if (at < 0) set.Add(item);
+                map.Add(at < 0 ? set.Count - 1 : at);
+            }
+            DA.SetDataList(0, set);
+            DA.SetDataList(1, map);
         }
     }
 }

@@ -59,6 +59,7 @@ public sealed class GH_ComponentServer
                      typeof(Param_Plane), typeof(Param_Time), typeof(Param_Guid), typeof(GH_ValueList),
                      typeof(GH_NumberSlider), typeof(GH_ButtonObject), typeof(GH_DataRecorder), typeof(GH_Panel), typeof(GH_Group),
                      typeof(Param_Point), typeof(Components.Component_ConstructPoint), typeof(Components.Component_Box2Pt),
+                     typeof(Components.Component_CreateSet),
                  })
             AddProxy(type);
     }

@@ -44,24 +44,24 @@ public class AccountCaptureTests
         Canvas.Set(start, "Example", "9");
         Assert.StartsWith("There is no example \"9\".", Canvas.Messages(start)[0]);
 
-        Canvas.Set(start, "Example", "Render a line drawing");
+        Canvas.Set(start, "Example", "Façade study");
         canvas.Click(start, "2");
         canvas.Until(() => canvas.Doc.Objects.OfType<GH_Group>().Any());
         var group = canvas.Doc.Objects.OfType<GH_Group>().Single();
-        Assert.Equal("prilalor · Example 2 · Render a line drawing", group.NickName);
+        Assert.Equal("prilalor · Example 2 · Façade study", group.NickName);
         Assert.Equal(canvas.Doc.Objects.Where(o => o != start && o != group).Select(o => o.InstanceGuid).OrderBy(g => g), group.ObjectIDs.OrderBy(g => g));
-        var lines = canvas.Doc.Objects.OfType<IGH_Component>().Single(c => c.Name == "prilalor Line Drawing");
+        var reference = canvas.Doc.Objects.OfType<IGH_Component>().Single(c => c.Name == "prilalor Reference");
         var render = canvas.Doc.Objects.OfType<IGH_Component>().Single(c => c.Name == "prilalor Render");
-        Assert.Same(lines.Params.Output.First(p => p.Name == "Image"), Canvas.In(render, "Source").Sources.Single());
+        Assert.Same(reference.Params.Output.Single(), Canvas.In(render, "References").Sources.Single());
         Assert.StartsWith("Inserted Example 2", Canvas.Status(start));
 
         var shown = canvas.View.Document;
         Instances.ActiveCanvas = canvas.View;
         try
         {
-            Assert.StartsWith("Example 1 · Render a view is on a new Grasshopper canvas.", PanelBridge.InsertExample(1));
+            Assert.StartsWith("Example 1 · Massing options sweep is on a new Grasshopper canvas.", PanelBridge.InsertExample(1));
             Assert.NotSame(shown, canvas.View.Document);
-            Assert.Equal("prilalor · Example 1 · Render a view", canvas.View.Document!.Objects.OfType<GH_Group>().Single().NickName);
+            Assert.Equal("prilalor · Example 1 · Massing options sweep", canvas.View.Document!.Objects.OfType<GH_Group>().Single().NickName);
         }
         finally
         {
