@@ -361,10 +361,10 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     private void LoadThumb(ImageTile tile, HistoryItem item)
     {
-        // A cached thumbnail first; without one, the render's own file is used only when the item
-        // has no thumbnail address.
+        // A cached thumbnail first; without one, the render's picture on disk is used only when the
+        // item has no thumbnail address.
         var path = Services.Cache.FindThumb(item.RenderId)
-            ?? (item.ThumbnailUrl is null ? ResultFiles.FileOf(item) : null);
+            ?? (item.ThumbnailUrl is null ? ResultFiles.PictureOf(item) : null);
         _images.Load("thumb", path, ThumbPixels, bitmap =>
         {
             // The tile may have been disposed with its grid before the image arrived.

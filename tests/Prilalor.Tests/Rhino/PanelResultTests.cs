@@ -59,6 +59,9 @@ public class PanelResultTests
             Assert.Contains("Label \"Animate · ", rhino.TypeUntil("Inspect", "\"Play\"", 90));
             rhino.Type("Press Play");
             Assert.Contains(".mp4", rhino.Opened(".mp4"));
+            // Its History tile, the newest, shows the picture it was made from before any refresh.
+            rhino.Type("Close", "Pick #3 History");
+            Assert.Contains("#4 ImageTile:Drawable (Image=", rhino.TypeUntil("Inspect", "#4 ImageTile:Drawable (Image=", 15));
         }
         finally { await StandIn.AdminAsync("/admin/account", "{\"paid_tools_available\": false}"); }
     }
