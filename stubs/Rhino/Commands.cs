@@ -51,7 +51,7 @@ internal sealed class LineCommand : Command
 
     protected override Result RunCommand(RhinoDoc doc, RunMode mode)
     {
-        if (Ask.Point("Start of line") is not { } a || Ask.Point("End of line") is not { } b) return Result.Cancel;
+        if (Ask.Point("Line from") is not { } a || Ask.Point("Line to") is not { } b) return Result.Cancel;
         return Ask.Added(doc, doc.Objects.Add(new LineCurve(a, b), null), "line");
     }
 }

@@ -12,7 +12,7 @@ namespace Grasshopper.Kernel.Types
         public GH_Point(Point3d point) : base(point) { }
         public override bool IsValid => m_value.IsValid;
         public override string TypeName => "Point";
-        public override string TypeDescription => "A 3D point";
+        public override string TypeDescription => "A point in space";
         public override IGH_Goo Duplicate() => new GH_Point(m_value);
         public override string ToString() => $"{{{m_value.X:0.###}, {m_value.Y:0.###}, {m_value.Z:0.###}}}";
         public override bool CastFrom(object source)
@@ -28,7 +28,7 @@ namespace Grasshopper.Kernel.Parameters
 {
     public class Param_Point : GH_PersistentParam<GH_Point>
     {
-        public Param_Point() : base("Point", "Pt", "Contains a collection of points", "Params", "Geometry", GH_ParamAccess.item) { }
+        public Param_Point() : base("Point", "Pt", "Holds points", "Params", "Geometry", GH_ParamAccess.item) { }
         public override Guid ComponentGuid => new("334b0aec-a05d-4c5b-8a0c-47e717387099");
     }
 }
@@ -38,19 +38,19 @@ namespace Grasshopper.Kernel.Components
     /// <summary>A point from its three coordinates.</summary>
     public class Component_ConstructPoint : GH_Component
     {
-        public Component_ConstructPoint() : base("Construct Point", "Pt", "Construct a point from {xyz} coordinates.", "Vector", "Point") { }
+        public Component_ConstructPoint() : base("Construct Point", "Pt", "Makes a point of three numbers.", "Vector", "Point") { }
 
         public override Guid ComponentGuid => new("3581f42a-9592-4549-bd6b-1c0fc39d067b");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddNumberParameter("X coordinate", "X", "The x coordinate", GH_ParamAccess.item, 0);
-            pManager.AddNumberParameter("Y coordinate", "Y", "The y coordinate", GH_ParamAccess.item, 0);
-            pManager.AddNumberParameter("Z coordinate", "Z", "The z coordinate", GH_ParamAccess.item, 0);
+            pManager.AddNumberParameter("X coordinate", "X", "Along X", GH_ParamAccess.item, 0);
+            pManager.AddNumberParameter("Y coordinate", "Y", "Along Y", GH_ParamAccess.item, 0);
+            pManager.AddNumberParameter("Z coordinate", "Z", "Along Z", GH_ParamAccess.item, 0);
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager) =>
-            pManager.AddParameter(new Param_Point(), "Point", "Pt", "The point", GH_ParamAccess.item);
+            pManager.AddParameter(new Param_Point(), "Point", "Pt", "The point made", GH_ParamAccess.item);
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
@@ -65,21 +65,21 @@ namespace Grasshopper.Kernel.Components
     /// <summary>A box between two corners, aligned to a plane.</summary>
     public class Component_Box2Pt : GH_Component
     {
-        public Component_Box2Pt() : base("Box 2Pt", "Box", "Create a box between two corner points.", "Surface", "Primitive") { }
+        public Component_Box2Pt() : base("Box 2Pt", "Box", "Makes the box that two points span.", "Surface", "Primitive") { }
 
         public override Guid ComponentGuid => new("2a43ef96-8f87-4892-8b94-237a47e8d3cf");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager)
         {
-            pManager.AddParameter(new Param_Point(), "Point A", "A", "First corner", GH_ParamAccess.item);
-            pManager.AddParameter(new Param_Point(), "Point B", "B", "Second corner", GH_ParamAccess.item);
-            pManager.AddPlaneParameter("Plane", "P", "Alignment of the box", GH_ParamAccess.item, Plane.WorldXY);
+            pManager.AddParameter(new Param_Point(), "Point A", "A", "One corner", GH_ParamAccess.item);
+            pManager.AddParameter(new Param_Point(), "Point B", "B", "The opposite corner", GH_ParamAccess.item);
+            pManager.AddPlaneParameter("Plane", "P", "The plane the box lies in", GH_ParamAccess.item, Plane.WorldXY);
             ((Param_Point)pManager[0]).SetPersistentData(new Point3d(0, 0, 0));
             ((Param_Point)pManager[1]).SetPersistentData(new Point3d(1, 1, 1));
         }
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager) =>
-            pManager.AddParameter(new Param_Geometry(), "Box", "B", "The box", GH_ParamAccess.item);
+            pManager.AddParameter(new Param_Geometry(), "Box", "B", "The box made", GH_ParamAccess.item);
 
         protected override void SolveInstance(IGH_DataAccess DA)
         {
@@ -104,17 +104,17 @@ namespace Grasshopper.Kernel.Components
     /// <summary>The distinct items of a list, in their first order, and where each item of the list stands in them.</summary>
     public class Component_CreateSet : GH_Component
     {
-        public Component_CreateSet() : base("Create Set", "CSet", "Creates the valid set from a list of items (a valid set only contains distinct elements).", "Sets", "Sets") { }
+        public Component_CreateSet() : base("Create Set", "CSet", "Keeps each value of a list once, in the order first seen.", "Sets", "Sets") { }
 
         public override Guid ComponentGuid => new("98c3c63a-e78a-43ea-a111-514fcf312c95");
 
         protected override void RegisterInputParams(GH_InputParamManager pManager) =>
-            pManager.AddGenericParameter("List", "L", "List of data", GH_ParamAccess.list);
+            pManager.AddGenericParameter("List", "L", "The values to thin out", GH_ParamAccess.list);
 
         protected override void RegisterOutputParams(GH_OutputParamManager pManager)
         {
-            pManager.AddGenericParameter("Set", "S", "A set of all the distinct values in L", GH_ParamAccess.list);
-            pManager.AddIntegerParameter("Map", "M", "An index map from original indices to set indices", GH_ParamAccess.list);
+            pManager.AddGenericParameter("Set", "S", "Each value once", GH_ParamAccess.list);
+            pManager.AddIntegerParameter("Map", "M", "For each value of L, where it stands in S", GH_ParamAccess.list);
         }
 
         protected override void SolveInstance(IGH_DataAccess DA)

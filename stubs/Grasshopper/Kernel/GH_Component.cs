@@ -75,7 +75,7 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
         BeforeSolveInstance();
         var missing = Params.Input.FirstOrDefault(p => !p.Optional && p.VolatileDataCount == 0);
         if (missing != null)
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"Input parameter {missing.NickName} failed to collect data");
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, $"{missing.NickName} holds no data, so nothing was solved");
         else
         {
             var items = Params.Input.Where(p => p.Access == GH_ParamAccess.item).Select(p => p.VolatileDataCount).DefaultIfEmpty(1).Max();
@@ -88,7 +88,7 @@ public abstract class GH_Component : GH_ActiveObject, IGH_Component
                 }
                 catch (Exception e) when (e is not OutOfMemoryException)
                 {
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Solution exception:" + e.Message);
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "The solve threw: " + e.Message);
                 }
                 access.Flush();
             }

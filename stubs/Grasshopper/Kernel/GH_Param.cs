@@ -94,7 +94,7 @@ public abstract class GH_Param<T> : GH_ActiveObject, IGH_Param, IGH_OwnedParam w
         var goo = GH_Convert.ToGooOf(typeof(T), data, out var failed);
         if (failed)
             AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
-                $"Data conversion failed from {GH_Convert.ToGoo(data)!.TypeName} to {TypeName}");
+                $"{GH_Convert.ToGoo(data)!.TypeName} does not turn into {TypeName}");
         m_data.Append((T)goo!, path);
     }
 

@@ -43,7 +43,7 @@ public class GH_ValueListItem
 /// <summary>A list of named values; puts out the selected ones.</summary>
 public class GH_ValueList : GH_Param<IGH_Goo>
 {
-    public GH_ValueList() : base("Value List", "List", "Provides a list of preset values to choose from", "Params", "Input", GH_ParamAccess.list) { }
+    public GH_ValueList() : base("Value List", "List", "Puts out the named values picked from its list", "Params", "Input", GH_ParamAccess.list) { }
 
     public override Guid ComponentGuid => new("0239d456-5bd5-46f1-a855-5723eb613df9");
     public GH_ValueListMode ListMode { get; set; } = GH_ValueListMode.DropDown;
@@ -119,7 +119,7 @@ public class GH_ValueList : GH_Param<IGH_Goo>
 /// <summary>A slider of numbers between a minimum and a maximum.</summary>
 public class GH_NumberSlider : GH_Param<GH_Number>
 {
-    public GH_NumberSlider() : base("Number Slider", "Slider", "Numeric slider for single values", "Params", "Input", GH_ParamAccess.item) { }
+    public GH_NumberSlider() : base("Number Slider", "Slider", "Puts out one number, dragged between two limits", "Params", "Input", GH_ParamAccess.item) { }
 
     public override Guid ComponentGuid => new("bc0151e6-db7a-4f73-8e60-121fc38ae517");
     public GH_SliderBase Slider { get; } = new();
@@ -173,7 +173,7 @@ public class GH_NumberSlider : GH_Param<GH_Number>
 /// <summary>A button: true while it is held down, false otherwise.</summary>
 public class GH_ButtonObject : GH_Param<GH_Boolean>
 {
-    public GH_ButtonObject() : base("Button", "Button", "Button object with two values", "Params", "Input", GH_ParamAccess.item) { }
+    public GH_ButtonObject() : base("Button", "Button", "Puts out true while pressed, else false", "Params", "Input", GH_ParamAccess.item) { }
 
     public override Guid ComponentGuid => new("d7d4ab72-f18f-497f-bdd2-77318043464e");
     public bool ButtonDown { get; set; }
@@ -212,7 +212,7 @@ public class GH_DataRecorder : GH_Param<IGH_Goo>
 {
     private readonly List<IGH_Goo> _recorded = new();
 
-    public GH_DataRecorder() : base("Data Recorder", "Rec", "Records data over time", "Params", "Util", GH_ParamAccess.list) { }
+    public GH_DataRecorder() : base("Data Recorder", "Rec", "Keeps what comes in, solve after solve", "Params", "Util", GH_ParamAccess.list) { }
 
     public override Guid ComponentGuid => new("3acc7b24-99b3-41e5-956b-71681c9174f1");
     public int DataLimit { get; set; } = 100;
@@ -235,7 +235,7 @@ public class GH_PanelProperties
 /// <summary>A panel: shows what comes in and passes it on; with nothing wired, its own text.</summary>
 public class GH_Panel : GH_Param<IGH_Goo>
 {
-    public GH_Panel() : base("Panel", "Panel", "A panel for custom notes and text values", "Params", "Input", GH_ParamAccess.tree) { }
+    public GH_Panel() : base("Panel", "Panel", "Shows what comes in, or its own text", "Params", "Input", GH_ParamAccess.tree) { }
 
     public override Guid ComponentGuid => new("16f7fdbb-5f75-4823-aa52-fb52cb1dd7b9");
     public string UserText { get; set; } = "";
@@ -295,7 +295,7 @@ public class GH_Panel : GH_Param<IGH_Goo>
 /// <summary>A coloured box around objects, found by their ids.</summary>
 public class GH_Group : GH_DocumentObject
 {
-    public GH_Group() : base("Group", "Group", "A group of objects", "Params", "Util") { }
+    public GH_Group() : base("Group", "Group", "A box drawn around objects", "Params", "Util") { }
 
     public override Guid ComponentGuid => new("e563533c-d60e-4d71-9972-540accf4a4aa");
     public Color Colour { get; set; } = Color.FromArgb(150, 170, 135, 255);

@@ -164,7 +164,7 @@ public class GH_Number : GH_Goo<double>
     public GH_Number(double number) : base(number) { }
     public override bool IsValid => !double.IsNaN(m_value);
     public override string TypeName => "Number";
-    public override string TypeDescription => "A double precision number";
+    public override string TypeDescription => "A number";
     public override IGH_Goo Duplicate() => new GH_Number(m_value);
     public override string ToString() => m_value.ToString(CultureInfo.InvariantCulture);
     public override bool CastFrom(object source)
@@ -224,7 +224,7 @@ public class GH_Guid : GH_Goo<Guid>
     public GH_Guid(Guid id) : base(id) { }
     public override bool IsValid => m_value != Guid.Empty;
     public override string TypeName => "Guid";
-    public override string TypeDescription => "A globally unique identifier";
+    public override string TypeDescription => "An id";
     public override IGH_Goo Duplicate() => new GH_Guid(m_value);
     public override string ToString() => m_value.ToString();
     public override bool CastFrom(object source)
@@ -268,7 +268,7 @@ public class GH_Colour : GH_Goo<Color>
     public GH_Colour(Color colour) : base(colour) { }
     public override bool IsValid => true;
     public override string TypeName => "Colour";
-    public override string TypeDescription => "A colour with alpha";
+    public override string TypeDescription => "A colour and how opaque it is";
     public override IGH_Goo Duplicate() => new GH_Colour(m_value);
     public override string ToString() => $"{m_value.A},{m_value.R},{m_value.G},{m_value.B}";
 
