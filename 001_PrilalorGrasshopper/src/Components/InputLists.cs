@@ -158,7 +158,7 @@ internal static class InputLists
             catch (Exception) { return; }
             // Refresh runs again once the catalog is cached; if the fetch left nothing cached,
             // Items stays null and the refresh ends without a second fetch.
-            RhinoApp.InvokeOnUiThread((Action)(() => Refresh(owner, entry)));
+            RhinoApp.InvokeOnUiThread((Action)(() => { if (Items(owner, entry.Choice) != null) Refresh(owner, entry); }));
         });
     }
 
