@@ -135,7 +135,7 @@ internal sealed class ReferenceAttributes : ImageAreaAttributes
     /// handling applies.
     public override GH_ObjectResponse RespondToMouseDoubleClick(GH_Canvas sender, GH_CanvasMouseEvent e)
     {
-        List<RectangleF> cells = Cells();
+        List<RectangleF> cells = _owner.Shown.Count == 0 ? new List<RectangleF>() : Cells();
         IReadOnlyList<ReferenceImage> shown = _owner.Shown;
         // Bounding by both lists guards against the cell and reference counts differing.
         for (int i = 0; i < cells.Count && i < shown.Count; i++)

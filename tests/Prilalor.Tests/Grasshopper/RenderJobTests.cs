@@ -1,6 +1,7 @@
 using System.Drawing;
 using GH_IO.Serialization;
 using Grasshopper;
+using Grasshopper.GUI.Canvas;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Prilalor.Core;
@@ -189,6 +190,10 @@ public class RenderJobTests
         var image = canvas.Place("Image");
         Canvas.Set(image, "File", House());
         var reference = canvas.Place("Reference");
+        // A double-click on a Reference that holds nothing yet opens nothing.
+        canvas.View.Refresh();
+        var box = reference.Attributes.Bounds;
+        Assert.Equal(GH_ObjectResponse.Ignore, canvas.View.MouseDoubleClick(new PointF(box.X + box.Width / 2, box.Y + box.Height / 2)));
         canvas.Wire(image, "Image", reference, "Image");
         Canvas.Set(reference, "Role", "material");
         Assert.Equal(["prilalor material reference"], Canvas.Out(reference, "References"));
