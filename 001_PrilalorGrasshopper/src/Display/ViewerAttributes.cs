@@ -168,7 +168,8 @@ internal sealed partial class ViewerAttributes(Components.ViewerComponent owner)
         {
             // After is drawn across the whole area first, so anything right of the divider is
             // After.
-            CanvasDraw.Image(g, after, area, _owner, ThumbnailCache.Probe(after));
+            string afterPicture = Picture(after);
+            CanvasDraw.Image(g, afterPicture, area, _owner, ThumbnailCache.Probe(afterPicture));
             float x = (float)DisplayLayout.DividerX(CanvasDraw.ToBox(area), _owner.Divider);
             var clipped = g.Save();
             try
