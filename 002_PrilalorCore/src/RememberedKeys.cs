@@ -183,7 +183,9 @@ internal sealed class RememberedKeys
 				if (entry is not null && entry.Pressing == 0 && !entry.Kept) _kept.Remove(identity);
 				return;
 			}
-			// Keys that reach here without a matching entry are stored afresh, without a target.
+			// Keys that reach here without a matching entry are stored afresh, without a target,
+			// unless another live keyset is kept under the same identity.
+			if (entry is null && Live(identity, now) is not null) return;
 			if (entry is null) _kept[identity] = entry = new Entry(keys, now, target: null);
 			var newKeep = !entry.Kept;
 			entry.Kept = true;
