@@ -117,8 +117,7 @@ internal static class RenderJob
                     renderId = await Transient.RetryAsync(() => press.SendAsync(0, () =>
                         api.CreateRenderAsync(request, pressKey, slot), slot), slot).ConfigureAwait(false);
                 }
-                catch (Exception e) when (press.MayHaveStarted(0) &&
-                                          (e is not OperationCanceledException || !slot.IsCancellationRequested))
+                catch (Exception e) when (press.MayHaveStarted(0))
                 {
                     throw RenderPress.StartUncertain(
                         e,
