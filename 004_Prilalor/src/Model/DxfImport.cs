@@ -64,10 +64,10 @@ internal static class DxfImport
                 {
                     // Only the exploded pieces are kept; the instance itself is never added, so a
                     // block appears once and not twice.
-                    instance.Explode(true, out var exploded, out _, out _);
+                    instance.Explode(true, out var exploded, out _, out var transforms);
                     // Geometry is duplicated because it belongs to the scratch document, which is
                     // disposed before the pieces are placed.
-                    pieces.AddRange(exploded.Select(p => p.Geometry?.Duplicate()).OfType<GeometryBase>());
+                    pieces.AddRange(exploded.Select((p, i) => { var g = p.Geometry?.Duplicate(); g?.Transform(transforms[i]); return g; }).OfType<GeometryBase>());
                 }
                 else if (o.Geometry?.Duplicate() is { } geometry)
                     pieces.Add(geometry);
