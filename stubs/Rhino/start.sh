@@ -26,20 +26,20 @@ for stub in EtoPlatform/Eto.StandIn.csproj Grasshopper/Grasshopper.csproj; do
 done
 
 plugins=()
-plugin_project="$root/003_PrilalorRhinoPlugin/Prilalor.RhinoPlugin.csproj"
+plugin_project="$root/Prilalor.RhinoPlugin/Prilalor.RhinoPlugin.csproj"
 if [ -f "$plugin_project" ]; then
   if build "$plugin_project"; then
-    plugins+=("$root/003_PrilalorRhinoPlugin/bin/Debug/Prilalor.RhinoPlugin.rhp")
+    plugins+=("$root/Prilalor.RhinoPlugin/bin/Debug/Prilalor.RhinoPlugin.rhp")
   else
     echo "The prilalor plug-in did not build; starting without it." >&2
   fi
 fi
 
 # The Grasshopper plug-in, for the Grasshopper command's canvas.
-gha_project="$root/001_PrilalorGrasshopper/Prilalor.Grasshopper.csproj"
+gha_project="$root/Prilalor.Grasshopper/Prilalor.Grasshopper.csproj"
 if [ -f "$gha_project" ]; then
   if build "$gha_project"; then
-    export GRASSHOPPER_STANDIN_LIBRARIES="$root/001_PrilalorGrasshopper/bin/Debug/Prilalor.Grasshopper.gha${GRASSHOPPER_STANDIN_LIBRARIES:+:$GRASSHOPPER_STANDIN_LIBRARIES}"
+    export GRASSHOPPER_STANDIN_LIBRARIES="$root/Prilalor.Grasshopper/bin/Debug/Prilalor.Grasshopper.gha${GRASSHOPPER_STANDIN_LIBRARIES:+:$GRASSHOPPER_STANDIN_LIBRARIES}"
   else
     echo "The prilalor Grasshopper plug-in did not build; Grasshopper starts without it." >&2
   fi

@@ -14,7 +14,7 @@ sealed class RhinoSession : IDisposable
     static readonly string Root = FindRoot();
 
     /// <summary>The plug-in as built, with the files beside it.</summary>
-    public static string PlugIn => Path.Combine(Root, "003_PrilalorRhinoPlugin", "bin", "Debug", "Prilalor.RhinoPlugin.rhp");
+    public static string PlugIn => Path.Combine(Root, "Prilalor.RhinoPlugin", "bin", "Debug", "Prilalor.RhinoPlugin.rhp");
     readonly Process _rhino;
     readonly StringBuilder _said = new();
     int _batch, _from;
