@@ -83,11 +83,11 @@ public sealed class BakePictureComponent : GH_Component, ICanvasActions
 
         IGH_Goo? image = null;
         var plane = Plane.WorldXY;
-        double height = 0;
-        bool width = false;
+        double width = 0;
+        bool hasWidth = false;
         da.GetData(0, ref image);
         da.GetData(1, ref plane);
-        width = da.GetData(2, ref height);
+        hasWidth = da.GetData(2, ref width);
         var rhinoDoc = RhinoDoc.ActiveDoc;
         string? path = ImageInput.PathOf(image);
         string? problem = null;
@@ -99,7 +99,7 @@ public sealed class BakePictureComponent : GH_Component, ICanvasActions
         else if (path is null) problem = $"Image takes a file path, an prilalor image or an prilalor result, not {Messages.Describe(image)}.";
         else if (!File.Exists(path)) problem = $"Not found on this computer: {path}";
         else if (!plane.IsValid) problem = "The plane is not valid.";
-        else if (width && !(height > 0)) problem = "Width must be more than 0.";
+        else if (hasWidth && !(width > 0)) problem = "Width must be more than 0.";
 
         if (problem is not null)
         {
@@ -117,7 +117,7 @@ public sealed class BakePictureComponent : GH_Component, ICanvasActions
                 _undo = rhinoDoc!.BeginUndoRecord("prilalor Bake Picture");
             }
             var placed = PictureBake.Add(rhinoDoc!, path!, plane,
-                width ? height : PictureBake.DefaultWidth(rhinoDoc!));
+                hasWidth ? width : PictureBake.DefaultWidth(rhinoDoc!));
             if (placed == Guid.Empty)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning,
                     $"Rhino could not place {Path.GetFileName(path)} as a picture.");

@@ -29,11 +29,11 @@ internal static class DefinitionProjects
     // with the claiming id.
     public static (Guid, DefinitionProject)? Winner(GH_Document doc)
     {
-        var doc0 = Root(doc);
+        var root = Root(doc);
         // Claims on a locked object are passed over, so the next unlocked claim wins; an object
         // not found counts as unlocked.
-        foreach (var (id, project) in ProjectBoard.Shared.Claims(doc0))
-            if (doc0.FindObject(id, false) is not GH_ActiveObject { Locked: true })
+        foreach (var (id, project) in ProjectBoard.Shared.Claims(root))
+            if (root.FindObject(id, false) is not GH_ActiveObject { Locked: true })
                 return (id, project);
         return null;
     }

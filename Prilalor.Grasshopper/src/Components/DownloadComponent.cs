@@ -156,7 +156,7 @@ public sealed class DownloadComponent : GH_Component, ICanvasActions
             var importDxf = cleanFormat == "dxf" && (!importSent | import);
             Start(ids, cleanFormat,
                 string.IsNullOrWhiteSpace(folder) ? Prilalor.Core.Downloads.DownloadRun.Folder(OnPingDocument()?.FilePath) : folder.Trim(),
-                importDxf, width > 0 ? width : (double?)null);
+                importDxf, width > 0 ? width : null);
         }
         if (_problem is not null) Messages.Problem(this, _problem);
         else if (!_work.Busy && _files.Count > 0 && _status is not null)

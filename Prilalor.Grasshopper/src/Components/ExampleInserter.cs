@@ -53,14 +53,14 @@ internal static class ExampleInserter
         // Then the prilalor ones: one that isn't loaded needs a restart, and nothing is inserted.
         foreach (ExampleNode n in nodes.Where(n => n.Kind == ExampleNodeKind.Component && ExamplePorts.All[n.Component].ClassName is not null))
         {
-            ExampleComponent builtIn = ExamplePorts.All[n.Component];
-            if (Instances.ComponentServer.EmitObjectProxy(builtIn.Id) is null || Instances.ComponentServer.EmitObject(builtIn.Id) is not IGH_Component plugin)
+            ExampleComponent component = ExamplePorts.All[n.Component];
+            if (Instances.ComponentServer.EmitObjectProxy(component.Id) is null || Instances.ComponentServer.EmitObject(component.Id) is not IGH_Component plugin)
             {
                 // Components already emitted are discarded before returning. The prilalor ones get
                 // RemovedFromDocument so they release whatever they set up, and Grasshopper's own
                 // are simply dropped.
                 Discard(doc, placed.Values);
-                return new Outcome(false, $"Example {example.Number} needs {builtIn.Name}, which is not loaded. Restart Rhino after installing prilalor. Nothing was inserted.");
+                return new Outcome(false, $"Example {example.Number} needs {component.Name}, which is not loaded. Restart Rhino after installing prilalor. Nothing was inserted.");
             }
             placed[n.Id] = new Placed(n, plugin);
         }
@@ -185,16 +185,16 @@ internal static class ExampleInserter
         switch (n.Kind)
         {
             case ExampleNodeKind.Slider:
-                var accuracy = n.Metres ? scale : 1;                                    // metres on the slider are shown in the document's units
+                var unitScale = n.Metres ? scale : 1;                                    // metres on the slider are shown in the document's units
                 // A whole-number scale keeps the author's decimals. A fractional one, such as
                 // metres to feet, needs at least one decimal or the converted values would round
                 // away.
-                int decimals = Math.Abs(accuracy - Math.Round(accuracy)) < 1e-9 ? n.Decimals : Math.Max(1, n.Decimals);
+                int decimals = Math.Abs(unitScale - Math.Round(unitScale)) < 1e-9 ? n.Decimals : Math.Max(1, n.Decimals);
                 // The bounds are set before the value so that SetSliderValue works within the
                 // converted range. Minimum, maximum and value are all rounded to the same
                 // decimals.
-                var number = new GH_NumberSlider { Slider = { Type = decimals == 0 ? global::Grasshopper.GUI.Base.GH_SliderAccuracy.Integer : global::Grasshopper.GUI.Base.GH_SliderAccuracy.Float, DecimalPlaces = decimals, Maximum = (decimal)Math.Round(n.Maximum * accuracy, decimals), Minimum = (decimal)Math.Round(n.Minimum * accuracy, decimals) } };
-                number.SetSliderValue((decimal)Math.Round(n.Value * accuracy, decimals));
+                var number = new GH_NumberSlider { Slider = { Type = decimals == 0 ? global::Grasshopper.GUI.Base.GH_SliderAccuracy.Integer : global::Grasshopper.GUI.Base.GH_SliderAccuracy.Float, DecimalPlaces = decimals, Maximum = (decimal)Math.Round(n.Maximum * unitScale, decimals), Minimum = (decimal)Math.Round(n.Minimum * unitScale, decimals) } };
+                number.SetSliderValue((decimal)Math.Round(n.Value * unitScale, decimals));
                 return number;
             case ExampleNodeKind.Button:
                 return new GH_ButtonObject();

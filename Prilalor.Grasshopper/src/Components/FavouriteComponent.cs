@@ -67,7 +67,7 @@ public sealed class FavouriteComponent : GH_Component, ICanvasActions
             GH_ParamAccess.item);
         p.AddTextParameter("Reasons", "Reasons", "Optional, with down: what was wrong — " + string.Join(", ", RatingChange.DownReasons)
                                                  + ".", GH_ParamAccess.list);
-        p.AddTextParameter("Note", "Note", "Optional, with down: a sentence on what was wrong (up to " + 500 + " characters).",
+        p.AddTextParameter("Note", "Note", "Optional, with down: a sentence on what was wrong (up to " + RatingChange.NoteMax + " characters).",
             GH_ParamAccess.item);
         p.AddBooleanParameter("Publish", "Publish", "Optional: true shares them on prilalor's community feed, false takes them down.",
             GH_ParamAccess.item);
@@ -94,7 +94,7 @@ public sealed class FavouriteComponent : GH_Component, ICanvasActions
         var reasons = new List<string>();
         // GetData's return tells whether Favorite was given, so an unconnected input leaves
         // favourites alone rather than reading as false.
-        var shouldVote = da.GetData(1, ref favourite);
+        var shouldFavourite = da.GetData(1, ref favourite);
         da.GetData(2, ref rating);
         da.GetDataList(3, reasons);
         da.GetData(4, ref note);
@@ -120,7 +120,7 @@ public sealed class FavouriteComponent : GH_Component, ICanvasActions
         }
 
         var ids = Ids(data, out var problem);
-        var update = Update(shouldVote ? favourite : null, rating, reasons, note, shouldPublish ? publish : null, out var updateProblem);
+        var update = Update(shouldFavourite ? favourite : null, rating, reasons, note, shouldPublish ? publish : null, out var updateProblem);
         // With no ids, the hint depends on whether Results has no wire at all or its sources have
         // not delivered yet.
         var waiting = ids.Count > 0 ? null

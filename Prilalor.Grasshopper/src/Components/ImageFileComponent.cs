@@ -173,7 +173,7 @@ public sealed class ImageFileComponent : GH_Component, IImagePreview
                 // A callback from a download that was cancelled or replaced finds no entry, or a
                 // newer source, under its address and does nothing, so it cannot remove or
                 // overwrite the current download.
-                if (!_running.TryGetValue(url, out var again) || again != cts) return;
+                if (!_running.TryGetValue(url, out var current) || current != cts) return;
                 _running.Remove(url);
 
                 if (done.Status == TaskStatus.RanToCompletion)
@@ -227,8 +227,8 @@ public sealed class ImageFileComponent : GH_Component, IImagePreview
     {
         // Only images for addresses in use now are saved; the rest of the session-wide cache stays
         // out of the file.
-        var all = _wanted.Where(Downloaded.ContainsKey).ToDictionary(u => u, u => Downloaded[u], StringComparer.Ordinal);
-        CaptureResults.Write(writer, DownloadsKey, all);
+        var inUse = _wanted.Where(Downloaded.ContainsKey).ToDictionary(u => u, u => Downloaded[u], StringComparer.Ordinal);
+        CaptureResults.Write(writer, DownloadsKey, inUse);
         return base.Write(writer);
     }
 

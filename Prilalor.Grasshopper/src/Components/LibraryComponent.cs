@@ -109,10 +109,10 @@ public sealed class LibraryComponent : GH_Component, ICanvasActions
     _ = da.GetData(8, ref refresh);
 
     var now = DateTime.UtcNow;
-    var fire = _refresh.Update(refresh, now, out var arriving);
+    var fire = _refresh.Update(refresh, now, out var recheck);
     // Schedules a solution after a Refresh input arrives, so the trigger is read again once its
     // value has settled.
-    if (arriving) Schedule(RunTrigger.Settle);
+    if (recheck) Schedule(RunTrigger.Settle);
 
     TakeFinishedWork();
     var query = Read(scope, sort, mode, media, favourites, words, project, count, out var problem);

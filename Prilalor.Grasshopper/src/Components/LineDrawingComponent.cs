@@ -101,7 +101,7 @@ namespace Prilalor.Grasshopper.Components
         {
             p.AddGeometryParameter("Geometry", "Geometry", "What to draw: Breps, surfaces, meshes, SubDs, curves. Empty: every visible object in the Rhino model.", GH_ParamAccess.list);
             p.AddTextParameter("View", "View", "A view (\"Perspective\") or a named view. Empty: the active view.", GH_ParamAccess.item);
-            p.AddIntegerParameter("Width", "Width", "Width in pixels (512–4096). The height follows the view, so it lines up with prilalor Capture.", GH_ParamAccess.item, 1600);
+            p.AddIntegerParameter("Width", "Width", "Width in pixels (512–4096). The height follows the view, so it lines up with prilalor Capture.", GH_ParamAccess.item, CaptureSize.DefaultWidth);
             p.AddNumberParameter("Line weight", "Line weight", "Line width in pixels. Hidden lines are drawn thinner.", GH_ParamAccess.item, 2d);
             p.AddColourParameter("Background", "Background", "The background. White by default; fully transparent leaves it transparent. Lines are black on light backgrounds, white on dark ones.", GH_ParamAccess.item, Color.White);
             p.AddBooleanParameter("Hidden", "Hidden", "Also draw hidden lines, dashed.", GH_ParamAccess.item, false);
@@ -139,7 +139,7 @@ namespace Prilalor.Grasshopper.Components
 
             var wire = new List<IGH_GeometricGoo>();
             string view = null;
-            var width = 1600;
+            var width = CaptureSize.DefaultWidth;
             var weight = 2d;
             var background = Color.White;
             var hidden = false;
@@ -196,13 +196,13 @@ namespace Prilalor.Grasshopper.Components
 
         void TakeFinished()
         {
-            if (!_work.TryTake(out var drawn, out var stale)) return;
+            if (!_work.TryTake(out var drawn, out var error)) return;
             // A finished result replaces the image and clears the problem; a failure keeps the
             // last good image and only records why.
-            if (stale == null && drawn != null) { _image = drawn.Image; _imageKey = drawn.Key; _problem = null; }
-            else if (stale != null)
-                _problem = stale is InvalidOperationException or IOException or UnauthorizedAccessException
-                    ? stale.Message : "The line drawing failed: " + stale.Message;
+            if (error == null && drawn != null) { _image = drawn.Image; _imageKey = drawn.Key; _problem = null; }
+            else if (error != null)
+                _problem = error is InvalidOperationException or IOException or UnauthorizedAccessException
+                    ? error.Message : "The line drawing failed: " + error.Message;
         }
 
         void Start(RhinoDoc doc, string key, string view, IReadOnlyList<GeometryBase> geometry, int width, LineLook look)

@@ -94,17 +94,17 @@ namespace Prilalor.Grasshopper.Components
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null) { Fail("Open a Rhino document first."); return; }
 
-            Prilalor.Capture.MaskOutlines view3;
+            Prilalor.Capture.MaskOutlines projected;
             // Null items from the curve list are dropped before projection.
-            try { view3 = Prilalor.Capture.MaskProjection.Project(doc, view, curves.Where(c => c != null).ToList()); }
+            try { projected = Prilalor.Capture.MaskProjection.Project(doc, view, curves.Where(c => c != null).ToList()); }
             catch (InvalidOperationException e) { Fail(e.Message); return; }
             // The projected view size is kept even when the curves make no area, so the preview
             // still frames the view.
-            _view = (view3.Width, view3.Height);
-            CheckShape(view3);
-            foreach (var note in view3.Notes) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, note);
+            _view = (projected.Width, projected.Height);
+            CheckShape(projected);
+            foreach (var note in projected.Notes) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, note);
 
-            var built = RegionBuilder.Build(view3.Outlines);
+            var built = RegionBuilder.Build(projected.Outlines);
             foreach (var note in built.Notes) AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, note);
             var region = built.Region;
             // With no curves connected this is only a remark, since an empty mask is the starting
@@ -113,7 +113,7 @@ namespace Prilalor.Grasshopper.Components
                                         curves.Count == 0 ? GH_RuntimeMessageLevel.Remark : GH_RuntimeMessageLevel.Warning); return; }
 
             _outline = region.Outline;
-            Message = view3.View + " · " + Percent(region.Area);
+            Message = projected.View + " · " + Percent(region.Area);
             da.SetData(0, new PrilalorRegionGoo(region));
             da.SetData(1, region.Area);
         }

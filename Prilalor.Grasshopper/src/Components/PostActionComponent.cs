@@ -53,7 +53,7 @@ public abstract class PostActionComponent : RenderPressComponent
     // holding Run true runs only once.
     bool pressed = (run && !_lastRun) || CanvasClickPending;
     _lastRun = run;
-    bool onscreen = false;
+    bool locked = false;
     // The plan message for a paid-only action the account cannot run.
     if (problem is null && action is PaidPostAction paid && paid.PaidOnly)
     {
@@ -61,14 +61,14 @@ public abstract class PostActionComponent : RenderPressComponent
       if (lack is not null)
       {
         problem = PostActions.PlanText(action.Verb, lack);
-        onscreen = true;
+        locked = true;
       }
     }
     // A problem or a missing action means no work is attached, so a locked or bad action never
     // spends.
     return new PressInputs(data, null, 0,
         action is null || problem is not null ? null : new ActionWork(action), problem, run,
-        onscreen);
+        locked);
   }
 
   /// The plans link when the account lacks the paid tools; null when

@@ -1,6 +1,7 @@
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Prilalor.Core;
+using Prilalor.Core.Capture;
 using Prilalor.Grasshopper.Types;
 
 namespace Prilalor.Grasshopper.Components;
@@ -24,16 +25,16 @@ internal static class PressInputParams
   }
 
   /// The view name and the width, 1600 unless wired.
-  public static (string? Look, int BackdropWidth) ReadViewAndWidth(
-      IGH_DataAccess da, int view, int width)
+  public static (string? View, int Width) ReadViewAndWidth(
+      IGH_DataAccess da, int viewIndex, int widthIndex)
   {
-    string? look = null;
+    string? view = null;
     // The 1600 default stays only while Width is unwired, because GetData leaves the value
     // untouched when it gets nothing.
-    int backdrop = 1600;
-    da.GetData(view, ref look);
-    da.GetData(width, ref backdrop);
-    return (look, backdrop);
+    int width = CaptureSize.DefaultWidth;
+    da.GetData(viewIndex, ref view);
+    da.GetData(widthIndex, ref width);
+    return (view, width);
   }
 
   /// The settings set: Empty until a Settings component plugs in.

@@ -38,9 +38,9 @@ public sealed class PrilalorRenderComponent : RenderPressComponent
         p.AddTextParameter("Mode", "Mode", $"{string.Join(", ", RenderJob.Modes)}; or staging (furnish an empty room) or style transfer (restyle after the first Reference).", GH_ParamAccess.item, "exterior");
         p.AddTextParameter("Engine", "Engine", "An prilalor engine, e.g. \"v4.6\". Empty: prilalor's default.", GH_ParamAccess.item);
         p.AddParameter(new Types.PrilalorSettingsParam(), "Settings", "Settings", "Optional: render settings from prilalor Settings (time of day, weather, camera …).", GH_ParamAccess.item);
-        p.AddParameter(new Types.PrilalorReferenceParam(), "References", "References", $"Optional: up to {15} reference images from prilalor Reference.", GH_ParamAccess.list);
+        p.AddParameter(new Types.PrilalorReferenceParam(), "References", "References", $"Optional: up to {RenderPress.MaxReferences} reference images from prilalor Reference.", GH_ParamAccess.list);
         p.AddIntegerParameter("Seed", "Seed", "Optional: the same seed keeps a look across a sweep, so options differ by design, not by luck.", GH_ParamAccess.item);
-        p.AddIntegerParameter("Variations", "Variations", $"Renders of one source, 1–{4}; each takes the next seed.", GH_ParamAccess.item, 1);
+        p.AddIntegerParameter("Variations", "Variations", $"Renders of one source, 1–{RenderPress.MaxVariations}; each takes the next seed.", GH_ParamAccess.item, 1);
         RunInput(p);
         // Every input but the last, the run input, may stay empty; each Description says what an
         // empty input means.

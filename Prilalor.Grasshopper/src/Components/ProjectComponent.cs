@@ -56,8 +56,8 @@ public sealed class ProjectComponent : GH_Component, ICanvasActions
 
   protected override void RegisterInputParams(GH_InputParamManager p)
     {
-    p.AddTextParameter("Name", "Name", $"The project to render into, as Studio names it (any case). If you have none of that name yet, click Create project to make it (up to {120} characters).", GH_ParamAccess.item);
-    p.AddBooleanParameter("Create", "Create", $"The Create project button on the component does this; wire a Button here to press it from the definition. A press makes the project named in Name when there is none yet (free, {20} a day); with one, it refreshes it.", GH_ParamAccess.item, false);
+    p.AddTextParameter("Name", "Name", $"The project to render into, as Studio names it (any case). If you have none of that name yet, click Create project to make it (up to {PrilalorApi.MaxProjectName} characters).", GH_ParamAccess.item);
+    p.AddBooleanParameter("Create", "Create", $"The Create project button on the component does this; wire a Button here to press it from the definition. A press makes the project named in Name when there is none yet (free, {PrilalorApi.MaxProjectsCreatedPerDay} a day); with one, it refreshes it.", GH_ParamAccess.item, false);
     p.AddTextParameter("Project id", "Project id", "Optional: pin one exact project — its id, or its Studio link. Name is then not used.", GH_ParamAccess.item);
     for (var i = 0; i < 3; i++) p[i].Optional = true;
     }
@@ -67,7 +67,7 @@ public sealed class ProjectComponent : GH_Component, ICanvasActions
     p.AddTextParameter("Project id", "Project id", "The project's id on prilalor.", GH_ParamAccess.item);
     p.AddTextParameter("Name", "Name", "The project's name in Studio.", GH_ParamAccess.item);
     p.AddTextParameter("Link", "Link", "The project in prilalor Studio, with every render in it.", GH_ParamAccess.item);
-    p.AddParameter(new PrilalorResultParam(), "Renders", "Renders", $"The project's newest finished renders (up to {20}), newest first, each saved on this computer. Free.", GH_ParamAccess.list);
+    p.AddParameter(new PrilalorResultParam(), "Renders", "Renders", $"The project's newest finished renders (up to {PrilalorApi.MaxProjectRenders}), newest first, each saved on this computer. Free.", GH_ParamAccess.list);
     p.AddIntegerParameter("Count", "Count", "How many renders the project holds.", GH_ParamAccess.item);
     p.AddTextParameter("Status", "Status", "Where this definition's renders go, or why not.", GH_ParamAccess.item);
     }
@@ -79,10 +79,10 @@ public sealed class ProjectComponent : GH_Component, ICanvasActions
     da.GetData(0, ref name);
     da.GetData(1, ref press);
     da.GetData(2, ref pinned);
-    press = _create.Update(press, DateTime.UtcNow, out var settled);
-    // The trigger reports when a press has settled; a solution is scheduled just past the settle
+    press = _create.Update(press, DateTime.UtcNow, out var recheck);
+    // The trigger reports when a press has not settled yet; a solution is scheduled just past the settle
     // window (plus 50 ms) so the released state is solved, not left on the pressed one.
-    if (settled) OnPingDocument()?.ScheduleSolution((int)RunTrigger.Settle.TotalMilliseconds + 50, _ => ExpireSolution(false));
+    if (recheck) OnPingDocument()?.ScheduleSolution((int)RunTrigger.Settle.TotalMilliseconds + 50, _ => ExpireSolution(false));
 
     // Taken before deciding whether to fetch, so a reply that just finished sets _key and the
     // checks below compare against it instead of starting the same look-up again.
@@ -117,8 +117,8 @@ public sealed class ProjectComponent : GH_Component, ICanvasActions
     // Name is also too long.
     if (!string.IsNullOrWhiteSpace(pinned) && ProjectLookup.PinnedId(pinned) == null)
       return "Project id is not a Studio project's id. Copy it from a Project id output, or paste the project's Studio link.";
-    if (string.IsNullOrWhiteSpace(pinned) && name is string n && n.Trim().Length > 120)
-      return $"A project name is at most {120} characters.";
+    if (string.IsNullOrWhiteSpace(pinned) && name is string n && n.Trim().Length > PrilalorApi.MaxProjectName)
+      return $"A project name is at most {PrilalorApi.MaxProjectName} characters.";
     return null;
     }
 
@@ -216,7 +216,7 @@ public sealed class ProjectComponent : GH_Component, ICanvasActions
     else if (mine != null && won) status = _note + $"Renders in this definition go to {mine.Name}.";
     else if (mine != null) status = $"Another prilalor Project in this definition sets the project: renders go to {winner?.Item2.Name ?? "it"}.";
     else if (!signedIn) status = NextStep.SignIn;
-    else if (_missing && key == _key) status = $"No project called \"{name?.Trim()}\" on your prilalor account yet. Click Create project to make it (free, {20} a day).";
+    else if (_missing && key == _key) status = $"No project called \"{name?.Trim()}\" on your prilalor account yet. Click Create project to make it (free, {PrilalorApi.MaxProjectsCreatedPerDay} a day).";
     else status = "Opening the project on prilalor…";
 
     // Why nothing goes there is a problem, shown on the component; the ordinary in-between reads

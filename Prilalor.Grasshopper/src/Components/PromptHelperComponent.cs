@@ -40,7 +40,7 @@ public sealed class PromptHelperComponent : GH_Component, ICanvasActions
     protected override void RegisterInputParams(GH_Component.GH_InputParamManager p)
     {
         p.AddGenericParameter("Image", "Image", "Optional: an image to describe as a prompt — a captured view, a sketch, a photo, a render (a file path, an prilalor image, or an https link).", GH_ParamAccess.item);
-        p.AddTextParameter("Keywords", "Keywords", $"Optional: what a concept should draw on — site, program, materials, ideas (up to {600} characters).", GH_ParamAccess.item);
+        p.AddTextParameter("Keywords", "Keywords", $"Optional: what a concept should draw on — site, program, materials, ideas (up to {PrilalorApi.KeywordsMax} characters).", GH_ParamAccess.item);
         p.AddTextParameter("Mode", "Mode", $"The kind of render, which steers the wording: {string.Join(", ", RenderCatalog.Modes)}. Interior writes as an interior designer, landscape as a landscape architect.", GH_ParamAccess.item, "exterior");
         p.AddIntegerParameter("Length", "Length", "About how many words the concept is: 100, 150 or 250.", GH_ParamAccess.item, 100);
         p.AddBooleanParameter("Run", "Run", "The Write prompt button on the component does this; wire a Button here to press it from the definition. Each press asks prilalor once; nothing is spent.", GH_ParamAccess.item, false);
@@ -93,8 +93,8 @@ public sealed class PromptHelperComponent : GH_Component, ICanvasActions
         // changed, so say what is used.
         if (length != PrilalorApi.ConceptLength(length))
             AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"prilalor writes 100, 150 or 250 words; {PrilalorApi.ConceptLength(length)} it is.");
-        if (keywords is { Length: > 600 })
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Only the first {600} characters of Keywords are used.");
+        if (keywords is { Length: > PrilalorApi.KeywordsMax })
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, $"Only the first {PrilalorApi.KeywordsMax} characters of Keywords are used.");
 
         // Only a fresh press starts work, never while a run is busy or the mode is unknown, so a
         // bad mode spends no query.

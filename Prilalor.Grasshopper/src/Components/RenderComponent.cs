@@ -4,6 +4,7 @@ using System.IO;
 using Grasshopper.Kernel;
 using Prilalor.Core;
 using Prilalor.Core.Jobs;
+using Prilalor.Core.Capture;
 
 namespace Prilalor.Grasshopper.Components;
 
@@ -57,7 +58,7 @@ public sealed class RenderComponent : GH_Component
         p.AddTextParameter("View", "View", "A view (\"Perspective\") or a named view. Empty: the active view.", GH_ParamAccess.item);
         p.AddTextParameter("Mode", "Mode", "exterior, interior, masterplan, landscape, plan or product.", GH_ParamAccess.item, "exterior");
         p.AddTextParameter("Engine", "Engine", "An prilalor engine, e.g. \"v4.6\". Empty: prilalor's default.", GH_ParamAccess.item);
-        p.AddIntegerParameter("Width", "Width", $"Captured width in pixels ({Capture.ViewGrab.MinWidth}–{Capture.ViewGrab.MaxWidth}). The height follows the view.", GH_ParamAccess.item, 1600);
+        p.AddIntegerParameter("Width", "Width", $"Captured width in pixels ({Capture.ViewGrab.MinWidth}–{Capture.ViewGrab.MaxWidth}). The height follows the view.", GH_ParamAccess.item, CaptureSize.DefaultWidth);
         p.AddIntegerParameter("Seed", "Seed", "Optional: the same seed repeats a look across design options.", GH_ParamAccess.item);
         p.AddBooleanParameter("Run", "Run", "Connect a Button. Each press renders once and spends the price shown.", GH_ParamAccess.item, false);
         // Inputs 1 to 5 (View, Mode, Engine, Width, Seed) are optional; Prompt and Run must be
@@ -76,7 +77,7 @@ public sealed class RenderComponent : GH_Component
     protected override void SolveInstance(IGH_DataAccess da)
     {
         string? prompt = null, view = null, mode = null, engine = null;
-        int width = 1600;
+        int width = CaptureSize.DefaultWidth;
         int seedValue = 0;
         bool runPressed = false;
         da.GetData(0, ref prompt);
@@ -130,12 +131,12 @@ public sealed class RenderComponent : GH_Component
     /// <summary>Takes the finished work off the request threads.</summary>
     private void TakeFinishedWork()
     {
-        if (_price.TryTake(out var p, out var pe))
+        if (_price.TryTake(out var price, out var priceError))
         {
-            _knownPrice = p;
+            _knownPrice = price;
             // A finished price request replaces both the price and its problem, so a good answer
             // clears an earlier price error.
-            _priceProblem = pe is null ? null : RenderJob.Explain(pe);
+            _priceProblem = priceError is null ? null : RenderJob.Explain(priceError);
         }
 
         if (_render.TryTake(out var r, out var e))

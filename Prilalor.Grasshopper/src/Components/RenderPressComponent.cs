@@ -9,6 +9,7 @@ using Prilalor.Core;
 using Prilalor.Core.Display;
 using Prilalor.Core.Jobs;
 using Prilalor.Core.Mcp;
+using Prilalor.Core.Capture;
 
 namespace Prilalor.Grasshopper.Components;
 
@@ -73,7 +74,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
             GH_ParamAccess.item);
         p.AddIntegerParameter("Width", "Width",
             "When Source is empty: the captured width in pixels (512–4096). The height follows the view.",
-            GH_ParamAccess.item, 1600);
+            GH_ParamAccess.item, CaptureSize.DefaultWidth);
     }
 
     /// <summary>
@@ -105,12 +106,12 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
     {
         var inputs = Gather(da);
 
-        // The trigger turns a Run value or a canvas click into at most one press; pendingClick
-        // means a click is held until the settle window passes.
-        bool fired = _run.Update(inputs.Run, DateTime.UtcNow, out var pendingClick);
-        if (pendingClick)
+        // The trigger turns a Run value or a canvas click into at most one press; recheck
+        // means a rise of Run is held until the settle window passes.
+        bool fired = _run.Update(inputs.Run, DateTime.UtcNow, out var recheck);
+        if (recheck)
         {
-            // a click waiting in the document: solve once more when the window passes
+            // a rise of Run still settling: solve once more when the window passes
             OnPingDocument()?.ScheduleSolution((int)RunTrigger.Settle.TotalMilliseconds + 50,
                 _ => ExpireSolution(false));
         }
@@ -471,7 +472,7 @@ public abstract class RenderPressComponent : GH_Component, ICanvasActions
             // the canvas still shows the last renders.
             if (result.Outcomes.Count > 0)
             {
-                _results = result.Items.Select(i => (RenderOutcome?)i.Outcome).ToList();
+                _results = result.Items.Select(i => i.Outcome).ToList();
                 _lastInputs = _runningInputs;
             }
             _problem = result.Problem;

@@ -54,8 +54,8 @@ public sealed class RenderUpgrader : IGH_UpgradeObject
 
         // The pending render is taken apart here and handed over with the last result, so a render
         // already asked for is not asked for again.
-        var (expert, settings, panels) = old.PendingRender;
-        neu.CarryOver(old.LastRender, expert, settings, panels);
+        var (pendingId, viewName, folder) = old.PendingRender;
+        neu.CarryOver(old.LastRender, pendingId, viewName, folder);
 
         // The new object is added before the old one is removed; the old one's wires have already
         // been moved by then.

@@ -161,9 +161,9 @@ public sealed class SignInComponent : GH_Component, ICanvasActions
         var now = DateTime.UtcNow;
         // Both triggers are updated on every solution so each keeps pace with its input. When both
         // fire together, sign-out wins.
-        var signOutFired = _signOut.Update(signOut, now, out var toRender);
-        var signInFired = _signIn.Update(signIn, now, out var toIdle);
-        if (toRender || toIdle)
+        var signOutFired = _signOut.Update(signOut, now, out var signOutRecheck);
+        var signInFired = _signIn.Update(signIn, now, out var signInRecheck);
+        if (signOutRecheck || signInRecheck)
         {
             // A button shows pressed for RunTrigger.Settle after the click: repaint once it has.
             OnPingDocument()?.ScheduleSolution((int)RunTrigger.Settle.TotalMilliseconds + 50, _ => ExpireSolution(false));

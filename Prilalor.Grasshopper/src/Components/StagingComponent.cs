@@ -49,7 +49,7 @@ public sealed class StagingComponent : RenderPressComponent
     {
         // These indices follow registration order: sources 0, view 1, width 2, prompt 3, settings
         // 4, seed 5, run 6. Reordering the inputs means renumbering here.
-        var doc = PressInputParams.ReadSources(da, 0);
+        var sources = PressInputParams.ReadSources(da, 0);
         var (view, width) = PressInputParams.ReadViewAndWidth(da, 1, 2);
         string? prompt = null;
         da.GetData(3, ref prompt);
@@ -72,6 +72,6 @@ public sealed class StagingComponent : RenderPressComponent
             settings,
             Array.Empty<ReferenceImage>(),
             1);
-        return new PressInputs(doc, view, width, new BriefWork(brief), null, run, false);
+        return new PressInputs(sources, view, width, new BriefWork(brief), null, run, false);
     }
 }

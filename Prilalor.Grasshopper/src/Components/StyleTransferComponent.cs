@@ -50,7 +50,7 @@ public sealed class StyleTransferComponent : RenderPressComponent
     {
         // These indices follow registration order: sources 0, view 1, width 2, prompt 3, style 4,
         // engine 5, seed 6, run 7. Reordering the inputs means renumbering here.
-        var doc = PressInputParams.ReadSources(da, 0);
+        var sources = PressInputParams.ReadSources(da, 0);
         var (view, width) = PressInputParams.ReadViewAndWidth(da, 1, 2);
         string? prompt = null, engine = null;
         da.GetData(3, ref prompt);
@@ -74,6 +74,6 @@ public sealed class StyleTransferComponent : RenderPressComponent
             RenderSettingsSet.Empty,
             references,
             1);
-        return new PressInputs(doc, view, width, new BriefWork(brief), null, run, false);
+        return new PressInputs(sources, view, width, new BriefWork(brief), null, run, false);
     }
 }

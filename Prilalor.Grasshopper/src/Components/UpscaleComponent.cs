@@ -41,7 +41,7 @@ public sealed class EnhanceComponent : PostActionComponent
     ActionSourceInput(p, "enhance");
     // The default of 40 here has to match the fallback in ReadAction, which is used when the input
     // is unwired.
-    p.AddIntegerParameter("Creativity", "Creativity", "0 keeps the image faithfully … 100 invents freely.", GH_ParamAccess.item, 40);
+    p.AddIntegerParameter("Creativity", "Creativity", "0 keeps the image faithfully … 100 invents freely.", GH_ParamAccess.item, PostActions.DefaultCreativity);
     p.AddTextParameter("Prompt", "Prompt", "Optional direction, e.g. \"crisper brick, more foliage\".", GH_ParamAccess.item);
     RunActionInput(p);
     // Every input but the last (Run) is optional.
@@ -51,7 +51,7 @@ public sealed class EnhanceComponent : PostActionComponent
   internal override PressAction? ReadAction(IGH_DataAccess da, out string? problem)
   {
     problem = null;
-    int creativity = 40;
+    int creativity = PostActions.DefaultCreativity;
     string? instructions = null;
     // The indices 1 and 2 follow the order of registration; Source is 0 and Run is last.
     da.GetData(1, ref creativity);

@@ -148,11 +148,11 @@ internal static class ValueLists
     /// </summary>
     public static float PlaceLeftOf(GH_ValueList list, IGH_Component owner, IGH_Param input, float top)
     {
-        var point = input.Attributes.Bounds;
+        var bounds = input.Attributes.Bounds;
         var size = Measure(list);
         // Centred on the input unless that overlaps the list above. With an input centre at 100, a
         // height of 20 and top 95, y is 95, not 90.
-        var y = Math.Max(point.Top + (point.Height / 2) - (size.Height / 2), top);
+        var y = Math.Max(bounds.Top + (bounds.Height / 2) - (size.Height / 2), top);
         MoveTo(list, new PointF(owner.Attributes.Bounds.Left - Gap - size.Width, y));
         return list.Attributes.Bounds.Bottom + Stack;
     }

@@ -74,7 +74,7 @@ namespace Prilalor.Grasshopper.Components
                 VideoOptions.Models[0].Label);
             p.AddIntegerParameter("Duration", "Duration",
                 $"Seconds: {string.Join(" or ", VideoOptions.Durations)} on v2.0 (priced per second). v1.1 has its own fixed length.",
-                GH_ParamAccess.item, 10);
+                GH_ParamAccess.item, VideoOptions.DefaultDuration);
             p.AddTextParameter("Camera", "Camera",
                 $"A preset ({string.Join(", ", VideoOptions.CameraPresets.Select(c => c.Item1))}) or up to two moves, e.g. \"dolly-in,tilt-up\". Auto: the Prompt decides.",
                 GH_ParamAccess.item, "static");
@@ -98,7 +98,7 @@ namespace Prilalor.Grasshopper.Components
             string model = null, camera = null, motion = null, prompt = null;
             // The default of 10 stays when Duration brings nothing, matching the parameter's own
             // default.
-            var duration = 10;
+            var duration = VideoOptions.DefaultDuration;
             da.GetData(ModelIn, ref model);
             da.GetData(DurationIn, ref duration);
             da.GetData(CameraIn, ref camera);
@@ -115,9 +115,9 @@ namespace Prilalor.Grasshopper.Components
             {
                 // The end frame is read like a one-item source list: only the first source counts,
                 // and a message from the reader wins over "brought no image".
-                var endSources = PressSources.Read([endGoo], out var brought);
+                var endSources = PressSources.Read([endGoo], out var endProblem);
                 end = endSources.FirstOrDefault();
-                if (brought is not null) problem = $"End frame: {brought}";
+                if (endProblem is not null) problem = $"End frame: {endProblem}";
                 else if (end is null) problem = "End frame brought no image: connect a render or an image, or disconnect it.";
             }
 
@@ -157,13 +157,11 @@ namespace Prilalor.Grasshopper.Components
                 if (outcome is null || !_postersAsked.Add(id)) continue;
                 // Only a clip without a poster asks.
                 if (VideoPosters.Find(Services.Cache, id) is not null) continue;
-                // The loop variable is copied so each background task keeps its own clip id.
-                var clipId = id;
                 _ = Task.Run(async () =>
                 {
                     // A failed or empty fetch returns quietly without redrawing; the poster is not
                     // asked for again.
-                    if (await VideoPosters.TryEnsureAsync(Services.Api, Services.Cache, clipId, CancellationToken.None).ConfigureAwait(false) is null) return;
+                    if (await VideoPosters.TryEnsureAsync(Services.Api, Services.Cache, id, CancellationToken.None).ConfigureAwait(false) is null) return;
                     // Redraw the component with the poster.
                     RhinoApp.InvokeOnUiThread(() => OnDisplayExpired(true));
                 });

@@ -209,9 +209,9 @@ namespace Prilalor.Grasshopper.Components
                 try
                 {
                     if (doc is null) throw new InvalidOperationException("Open a Rhino document first.");
-                    var png = capture(doc);
-                    var path = CaptureStore.Shared.Save(Kind, png.Png, ".png");
-                    updated[key] = new(path, png.Width, png.Height, Kind);
+                    var captured = capture(doc);
+                    var path = CaptureStore.Shared.Save(Kind, captured.Png, ".png");
+                    updated[key] = new(path, captured.Width, captured.Height, Kind);
                     _errors.Remove(key); // it worked now
                 }
                 catch (Exception ex) when (ex is not OutOfMemoryException)

@@ -25,7 +25,7 @@ namespace Prilalor.Grasshopper.Components
         /// <summary>What the attributes draw. Empty when the inputs are not files here.</summary>
         internal IReadOnlyList<string> Images { get; private set; } = Array.Empty<string>();
 
-        internal int DisplaySize { get; private set; } = 320;
+        internal int DisplaySize { get; private set; } = DisplayLayout.ViewerDefaultSize;
 
         /// <summary>The divider between two images, as a fraction of the picture's width. Dragged on the canvas.</summary>
         internal double Divider { get; set; } = 0.5;
@@ -56,7 +56,7 @@ namespace Prilalor.Grasshopper.Components
                 "Optional: an image to compare with the first one, e.g. the captured view. Drag the divider between them.",
                 GH_ParamAccess.item);
             p.AddIntegerParameter("Size", "Size", "Display width on the canvas, in pixels (120–1600).",
-                GH_ParamAccess.item, 320);
+                GH_ParamAccess.item, DisplayLayout.ViewerDefaultSize);
             for (var i = 0; i < 3; i++) p[i].Optional = true;
         }
 
@@ -67,7 +67,7 @@ namespace Prilalor.Grasshopper.Components
         {
             da.GetDataTree<IGH_Goo>(0, out var tree);
             IGH_Goo beforeGoo = null;
-            var size = 320;
+            var size = DisplayLayout.ViewerDefaultSize;
             da.GetData(1, ref beforeGoo);
             da.GetData(2, ref size);
 

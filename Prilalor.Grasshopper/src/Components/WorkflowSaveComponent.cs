@@ -44,10 +44,10 @@ public sealed class WorkflowSaveComponent : GH_Component, ICanvasActions
         p.AddTextParameter("Project id", "Project id",
             "The prilalor project the renders are in (prilalor Project's Project id).", GH_ParamAccess.item);
         p.AddGenericParameter("Results", "Results",
-            $"The renders to save, up to {50}: prilalor results or render ids. Renders " +
+            $"The renders to save, up to {PrilalorApi.MaxWorkflowRenders}: prilalor results or render ids. Renders " +
             "outside the project are left out.", GH_ParamAccess.list);
         p.AddTextParameter("Name", "Name",
-            $"The workflow's name (up to {120} characters).", GH_ParamAccess.item);
+            $"The workflow's name (up to {PrilalorApi.MaxWorkflowName} characters).", GH_ParamAccess.item);
         p.AddBooleanParameter("Public", "Public",
             "List it in prilalor's public gallery, where anyone can see it. Default: private.",
             GH_ParamAccess.item, false);
@@ -93,8 +93,8 @@ public sealed class WorkflowSaveComponent : GH_Component, ICanvasActions
             _problem = error == null ? null : RenderJob.Explain(error, "Click Save workflow again");
         }
 
-        var ids = DownloadRenderIds.Read(resultsInputs, out var images, out var imageNote);
-        if (imageNote != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, imageNote);
+        var ids = DownloadRenderIds.Read(resultsInputs, out var images, out var ignored);
+        if (ignored != null) AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, ignored);
         if (images > 0) AddRuntimeMessage(GH_RuntimeMessageLevel.Blank, images +
             $" library {(images == 1 ? "image is" : "images are")} left out: a workflow is made of renders.");
 
@@ -148,8 +148,8 @@ public sealed class WorkflowSaveComponent : GH_Component, ICanvasActions
                    "Workflows' Project id.";
         // Allows up to 50 render ids, the same limit stated in the Results input's description. At
         // 51 ids the save is blocked and the message reports the count.
-        return ids.Count <= 50 ? null
-            : $"A workflow takes up to {50} renders; {ids.Count} are connected.";
+        return ids.Count <= PrilalorApi.MaxWorkflowRenders ? null
+            : $"A workflow takes up to {PrilalorApi.MaxWorkflowRenders} renders; {ids.Count} are connected.";
     }
 
     private void Start(string project, IReadOnlyList<string> ids, string name, bool isPublic)

@@ -155,13 +155,13 @@ public sealed class WorkflowsComponent : GH_Component, ICanvasActions
         else
         {
             // Clamps into 1–24: 0 becomes 1, 30 becomes 24.
-            int count1 = Math.Max(1, Math.Min(24, count));
-            if (count1 != count)
+            int clamped = Math.Max(1, Math.Min(PrilalorApi.MaxWorkflows, count));
+            if (clamped != count)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Remark,
-                    $"prilalor lists 1–24 at a time; {count1} it is.");
+                    $"prilalor lists 1–24 at a time; {clamped} it is.");
             // The tag is trimmed for the key, so "wood" and " wood " count as the same listing;
             // the untrimmed tag is what is sent.
-            string key = $"{scope}|{(tagIn ?? "").Trim()}|{count1}";
+            string key = $"{scope}|{(tagIn ?? "").Trim()}|{clamped}";
             // A failed key is fetched again only after ListRetry (30 seconds), so frequent
             // recomputes do not hammer the server.
             bool retryDue = _listProblem is not null && DateTime.UtcNow - _listFailedAt > ListRetry;
@@ -170,7 +170,7 @@ public sealed class WorkflowsComponent : GH_Component, ICanvasActions
             if ((key != _listedKey || retryDue) && !_listing.Busy)
             {
                 _listedKey = key;
-                List(scope, tagIn, count1);
+                List(scope, tagIn, clamped);
             }
         }
 
@@ -248,7 +248,7 @@ public sealed class WorkflowsComponent : GH_Component, ICanvasActions
 
         // A whole number such as 2.0 is read as the index 2; 2.5 falls through to its text and is
         // then rejected.
-        string? note = use switch
+        string? text = use switch
         {
             GH_Integer i => i.Value.ToString(System.Globalization.CultureInfo.InvariantCulture),
             GH_Number n when n.Value == Math.Floor(n.Value) =>
@@ -257,23 +257,23 @@ public sealed class WorkflowsComponent : GH_Component, ICanvasActions
             _ => use?.ToString()?.Trim(),
         };
 
-        if (string.IsNullOrEmpty(note))
+        if (string.IsNullOrEmpty(text))
         {
             problem = NextStep.Say("Connect Use: the index of a workflow in Workflows, or its id.");
             return null;
         }
 
         // An id first: a guid can never read as the index of a row.
-        if (Guid.TryParse(note, out Guid id))
+        if (Guid.TryParse(text, out Guid id))
         {
             // An id that is not in the listing is still applied, under the name "Workflow".
             var match = _workflows.FirstOrDefault(
-                w => string.Equals(w.Id, note, StringComparison.OrdinalIgnoreCase));
+                w => string.Equals(w.Id, text, StringComparison.OrdinalIgnoreCase));
             // The id is sent in the Guid's own lower-case form, whatever casing was wired in.
             return (id.ToString(), match?.Name ?? "Workflow");
         }
 
-        if (int.TryParse(note, System.Globalization.NumberStyles.Integer,
+        if (int.TryParse(text, System.Globalization.NumberStyles.Integer,
                 System.Globalization.CultureInfo.InvariantCulture, out int index))
         {
             // An index counts into the current listing, so the same number can pick another
@@ -287,7 +287,7 @@ public sealed class WorkflowsComponent : GH_Component, ICanvasActions
             return null;
         }
 
-        problem = $"Use takes an index in Workflows or a workflow id, not \"{note}\".";
+        problem = $"Use takes an index in Workflows or a workflow id, not \"{text}\".";
         return null;
     }
 

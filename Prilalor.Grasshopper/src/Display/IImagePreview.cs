@@ -23,7 +23,7 @@ internal interface IImagePreview
 internal interface IMaskPreview
 {
     string? MaskImage { get; }
-    (int X, int Y) MaskView { get; }
+    (int Width, int Height) MaskView { get; }
     /// <summary>
     /// The outline's points, drawn over MaskImage.
     /// </summary>

@@ -30,7 +30,7 @@ internal sealed class LibraryAttributes : ImageAreaAttributes
     /// Sixteen is the cell cap the class comment names; past it a caption row is added below the
     /// grid.
     /// </summary>
-    private bool HasMore => Paths.Count > 16;
+    private bool HasMore => Paths.Count > DisplayLayout.GridMaxImages;
 
     protected override SizeF AreaSize()
     {
@@ -67,7 +67,7 @@ internal sealed class LibraryAttributes : ImageAreaAttributes
     {
         // Below half zoom only backdrops and outlines draw; images, placeholders and the caption
         // are skipped.
-        bool lod = canvas.Viewport.Zoom >= 0.5;
+        bool lod = canvas.Viewport.Zoom >= DisplayLayout.MinImageZoom;
         IReadOnlyList<string> paths = Paths;
 
         if (paths.Count == 0)
@@ -98,8 +98,7 @@ internal sealed class LibraryAttributes : ImageAreaAttributes
         {
             var caption = new RectangleF(Area.X, Area.Bottom - CaptionHeight, Area.Width, CaptionHeight);
             // For example twenty paths give "+4 more not shown".
-            string text = $"+{paths.Count - 16} more not shown";
-            CanvasDraw.Caption(graphics, caption, text);
+            CanvasDraw.Caption(graphics, caption, $"+{paths.Count - DisplayLayout.GridMaxImages} more not shown");
         }
     }
 

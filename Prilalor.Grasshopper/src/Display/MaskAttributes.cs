@@ -57,7 +57,7 @@ internal sealed class MaskAttributes : ImageAreaAttributes
         CanvasDraw.Backdrop(graphics, frame);
 
         // At low zoom only the backdrop and outline draw; the outline is not computed.
-        if (canvas.Viewport.Zoom < 0.5)
+        if (canvas.Viewport.Zoom < DisplayLayout.MinImageZoom)
         {
             CanvasDraw.Outline(graphics, frame);
             return;

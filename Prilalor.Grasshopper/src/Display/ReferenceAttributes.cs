@@ -25,7 +25,7 @@ internal sealed class ReferenceAttributes : ImageAreaAttributes
     public ReferenceAttributes(ReferenceComponent owner) : base(owner) => _owner = owner;
 
     /// More references than the grid shows: the listing names the overflow.
-    private bool HasMore => _owner.Shown.Count > 16;
+    private bool HasMore => _owner.Shown.Count > DisplayLayout.GridMaxImages;
 
     protected override SizeF AreaSize()
     {
@@ -56,7 +56,7 @@ internal sealed class ReferenceAttributes : ImageAreaAttributes
         // first image's shape.
         ImageInfo info = ThumbnailCache.Probe(_owner.Shown[0].Image.Path);
         // For example a 1600 by 900 image gives 0.5625, the same as the 9:16 fallback.
-        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : 9.0 / 16.0;
+        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : DisplayLayout.PlaceholderAspect;
     }
 
     /// Every drawn tile's rectangle, in paint order - the same placement the
@@ -83,7 +83,7 @@ internal sealed class ReferenceAttributes : ImageAreaAttributes
 
     protected override void RenderArea(GH_Canvas canvas, Graphics graphics)
     {
-        bool lod = canvas.Viewport.Zoom >= 0.5;
+        bool lod = canvas.Viewport.Zoom >= DisplayLayout.MinImageZoom;
         IReadOnlyList<ReferenceImage> shown = _owner.Shown;
 
         if (shown.Count == 0)
@@ -127,7 +127,7 @@ internal sealed class ReferenceAttributes : ImageAreaAttributes
         if (HasMore && lod)
         {
             var caption = new RectangleF(Area.X, Area.Bottom - CaptionHeight, Area.Width, CaptionHeight);
-            CanvasDraw.Caption(graphics, caption, $"+{shown.Count - 16} more not shown");
+            CanvasDraw.Caption(graphics, caption, $"+{shown.Count - DisplayLayout.GridMaxImages} more not shown");
         }
     }
 

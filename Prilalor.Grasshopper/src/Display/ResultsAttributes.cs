@@ -34,7 +34,7 @@ internal sealed class ResultsAttributes : ImageAreaAttributes
     private bool IsGrid => Paths.Count > 1;
 
     /// More renders than the grid shows.
-    private bool HasMore => Paths.Count > 16;
+    private bool HasMore => Paths.Count > DisplayLayout.GridMaxImages;
 
     protected override SizeF AreaSize()
     {
@@ -60,7 +60,7 @@ internal sealed class ResultsAttributes : ImageAreaAttributes
         // Skips null entries so a failed first render does not force the 9:16 fallback on the
         // whole grid.
         ImageInfo info = ThumbnailCache.Probe(Paths.FirstOrDefault(p => p is not null));
-        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : 9.0 / 16.0;
+        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : DisplayLayout.PlaceholderAspect;
     }
 
     /// Every drawn tile's rectangle, in paint/hit-test order.
@@ -88,10 +88,10 @@ internal sealed class ResultsAttributes : ImageAreaAttributes
         }
 
         // The listing names what it is not showing.
-        if (HasMore && canvas.Viewport.Zoom >= 0.5)
+        if (HasMore && canvas.Viewport.Zoom >= DisplayLayout.MinImageZoom)
         {
             var caption = new RectangleF(Area.X, Area.Bottom - CaptionHeight, Area.Width, CaptionHeight);
-            CanvasDraw.Caption(graphics, caption, $"+{Paths.Count - 16} more not shown");
+            CanvasDraw.Caption(graphics, caption, $"+{Paths.Count - DisplayLayout.GridMaxImages} more not shown");
         }
     }
 

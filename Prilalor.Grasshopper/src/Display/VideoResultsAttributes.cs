@@ -29,7 +29,7 @@ internal sealed class VideoResultsAttributes(RenderPressComponent owner) : Image
     // Posters by index — NOT Zip. Every render writes the same poster.png beside
     // its video, so once the videos are deleted each surviving render's poster
     // sits at poster.png, and Zip would hand the video at slot 1 a poster that
-    // still exists (#185). The ordering pairs files to outcomes for that path.
+    // still exists. The ordering pairs files to outcomes for that path.
     private List<string?> Posters()
     {
         IReadOnlyList<RenderOutcome> results = _owner.Results;
@@ -44,7 +44,7 @@ internal sealed class VideoResultsAttributes(RenderPressComponent owner) : Image
     private string? PosterOf(string renderId)
     {
         // Every redraw reaches here and each grid cell stats twice — rows in the
-        // render-dir listing cache, poster.png by path (#175). Re-check once a
+        // render-dir listing cache, poster.png by path. Re-check once a
         // second; an outcome's RenderId is valid for the session.
         DateTime now = DateTime.UtcNow;
         // A found poster is cached for the session; only a miss is retried, at most once per
@@ -61,7 +61,7 @@ internal sealed class VideoResultsAttributes(RenderPressComponent owner) : Image
     /// The grid draws at most 16 cells; the caption accounts for the rest, e.g. 20 videos shows "+4
     /// more not shown".
     /// </summary>
-    private bool HasMore => Videos.Count > 16;
+    private bool HasMore => Videos.Count > DisplayLayout.GridMaxImages;
 
     protected override SizeF AreaSize()
     {
@@ -82,7 +82,7 @@ internal sealed class VideoResultsAttributes(RenderPressComponent owner) : Image
     {
         ImageInfo info = ThumbnailCache.Probe(posters.FirstOrDefault(p => p != null));
         // Without a readable poster, cells fall back to 16:9 (0.5625 = 9/16).
-        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : 0.5625;
+        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : DisplayLayout.PlaceholderAspect;
     }
 
     /// <summary>
@@ -107,9 +107,9 @@ internal sealed class VideoResultsAttributes(RenderPressComponent owner) : Image
         // Only the first cell carries the badge, so the status tag appears once per grid.
         for (int i = 0; i < cells.Count; i++) RenderCell(canvas, graphics, Videos[i], posters[i], cells[i], badged: i == 0);
         // Text is noise when cells are already indistinguishable specks.
-        if (HasMore && canvas.Viewport.Zoom >= 0.5)
+        if (HasMore && canvas.Viewport.Zoom >= DisplayLayout.MinImageZoom)
             CanvasDraw.Caption(graphics, new RectangleF(Area.X, Area.Bottom - CaptionHeight, Area.Width, CaptionHeight),
-                $"+{Videos.Count - 16} more not shown");
+                $"+{Videos.Count - DisplayLayout.GridMaxImages} more not shown");
     }
 
     private void RenderCell(GH_Canvas canvas, Graphics g, string? video, string? poster, RectangleF cell, bool badged)
@@ -134,7 +134,7 @@ internal sealed class VideoResultsAttributes(RenderPressComponent owner) : Image
         {
             // A recorded poster that will not decode is a poster fault, not a
             // video fault — owning the cell with a placeholder here misstated
-            // a playable video (#261). Recede, keep the play mark, and point
+            // a playable video. Recede, keep the play mark, and point
             // at the way in rather than asserting an empty folder.
             if (!look.Dim) Play(g, cell);
             string? label = look.Badge != null && badged ? look.Badge + " · double-click to play" : "Double-click to play";

@@ -40,10 +40,10 @@ internal sealed partial class ViewerAttributes(Components.ViewerComponent owner)
     private bool Split => _owner.Before is not null && _owner.Images.Count > 0;
 
     /// <summary>How many pictures the node can hold.</summary>
-    private int ShownCount => Math.Min(_owner.Images.Count, 16);
+    private int ShownCount => Math.Min(_owner.Images.Count, DisplayLayout.GridMaxImages);
 
     /// <summary>Whether any are hidden, which is when the node says how many.</summary>
-    private bool HasMore => _owner.Images.Count > 16;
+    private bool HasMore => _owner.Images.Count > DisplayLayout.GridMaxImages;
 
     // Keep both sizes measured from the same cell row used for drawing.
     protected override SizeF AreaSize()
@@ -69,14 +69,14 @@ internal sealed partial class ViewerAttributes(Components.ViewerComponent owner)
     {
         var info = ThumbnailCache.Probe(Picture(_owner.Images[0]));
         // Falls back to 9 over 16 when the probe gives no size, so a 1600 wide cell is 900 high.
-        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : 0.5625;
+        return info.Width > 0 && info.Height > 0 ? (double)info.Height / info.Width : DisplayLayout.PlaceholderAspect;
     }
 
     protected override void RenderArea(GH_Canvas canvas, Graphics graphics)
     {
         // Below half zoom only frames and backdrops are drawn, which keeps painting cheap when
         // zoomed out.
-        bool showImage = canvas.Viewport.Zoom >= 0.5;
+        bool showImage = canvas.Viewport.Zoom >= DisplayLayout.MinImageZoom;
         var images = _owner.Images;
         if (images.Count == 0)
         {
@@ -248,7 +248,7 @@ internal sealed partial class ViewerAttributes(Components.ViewerComponent owner)
         // The grab reaches seven screen pixels whatever the zoom.
         float grab = GrabPixels / Math.Max(0.1f, sender.Viewport.Zoom);
         // Dragging is only offered where the divider is drawn, at half zoom or more.
-        if (Split && IsLeft(e) && sender.Viewport.Zoom >= 0.5 &&
+        if (Split && IsLeft(e) && sender.Viewport.Zoom >= DisplayLayout.MinImageZoom &&
             DisplayLayout.OnDivider(e.CanvasX, e.CanvasY, CanvasDraw.ToBox(Area), _owner.Divider, grab))
         {
             // The undo event is recorded once when the drag starts, so the whole drag undoes as
