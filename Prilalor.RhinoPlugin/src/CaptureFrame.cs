@@ -190,7 +190,7 @@ internal static class CaptureFrame
         }
 
         // DpiScale is floored at 1, so the line and text never shrink below their size in pixels.
-        var pixels = (float)Math.Max(1, display.DpiScale);
+        var pixels = Math.Max(1, display.DpiScale);
         const float outline = 1.5f;
         // Half the stroke is moved inside, so the outline lies within the box; at scale 2 the
         // 3-pixel line is inset 1.5.

@@ -365,8 +365,7 @@ internal sealed class LargeViewer : Form
                     {
                         // Priced with no aspect and no video spec; the price shown is the action's
                         // base price.
-                        var create = PanelActions.Create(action, null, null);
-                        found[action] = (await create.PriceAsync(Services.Api, CancellationToken.None)
+                        found[action] = (await PanelActions.Create(action, null, null).PriceAsync(Services.Api, CancellationToken.None)
                             .ConfigureAwait(false)).Credits;
                     }
                     catch (PrilalorException)
@@ -419,8 +418,8 @@ internal sealed class LargeViewer : Form
             return;
         }
 
-        var operation = PanelActions.Source(item, file);
-        if (operation == null)
+        var source = PanelActions.Source(item, file);
+        if (source == null)
         {
             Say(PanelActions.WhyNot(ResultAction.Place, item, file)
                 ?? "This render cannot be sent to prilalor from here.");
@@ -453,7 +452,7 @@ internal sealed class LargeViewer : Form
         // Cleared before the press so an old message does not stand beside it.
         Say("");  // a message left by the last round must not outlive this press
         ShowActions();
-        host.PressFromViewer(PanelActions.Work(action), new[] { operation },
+        host.PressFromViewer(PanelActions.Work(action), new[] { source },
             PanelActionText.Name(what),
             said =>
             {
@@ -616,8 +615,8 @@ internal sealed class LargeViewer : Form
         // The facts this render was made with, then the settings remembered
         // for it in the host's document.
         var fact = item == null ? null : RenderSettingsMemory.Facts.Find(item.RenderId);
-        RhinoDoc? document = Host is { } window
-            ? RhinoDoc.FromRuntimeSerialNumber(window.DocumentSerialNumber)
+        RhinoDoc? document = Host is { } host
+            ? RhinoDoc.FromRuntimeSerialNumber(host.DocumentSerialNumber)
             : null;
         var settings = item == null ? null : RenderSettingsMemory.Find(item.RenderId, document);
         var prompt = PromptText.ForDisplay(item?.Prompt) ?? "";
@@ -652,8 +651,8 @@ internal sealed class LargeViewer : Form
 
     private void UseSettings()
     {
-        if (_item is not { } item || Host is not { } window) return;
-        if (window.UseSettingsOf(item.RenderId))
+        if (_item is not { } item || Host is not { } host) return;
+        if (host.UseSettingsOf(item.RenderId))
         {
             PrilalorCommand.OpenPanel();
             Say("The panel's Render tab has this render's settings. Click Render there to make it again.");
@@ -725,8 +724,8 @@ internal sealed class LargeViewer : Form
 
     private void Place()
     {
-        var model = Host is { } window
-            ? RhinoDoc.FromRuntimeSerialNumber(window.DocumentSerialNumber)
+        var model = Host is { } host
+            ? RhinoDoc.FromRuntimeSerialNumber(host.DocumentSerialNumber)
             : null;
         model ??= RhinoDoc.ActiveDoc;
         Say(ResultFiles.Place(model, _item));
@@ -1210,7 +1209,7 @@ internal sealed class LargeViewer : Form
         var file = FileOf(_item);
         var anyMarks = _canvas.Region != null;
         var editWhy = ViewerText.EditWhyNot(_item, file, anyMarks, _editPrompt.Text ?? "", erase: false);
-        var erase = ViewerText.EditWhyNot(_item, file, anyMarks, "", erase: true);
+        var eraseWhy = ViewerText.EditWhyNot(_item, file, anyMarks, "", erase: true);
         _edit.Text = _editRunning
             ? "Edit · starting…"
             : ViewerText.PricedLabel("Edit", _editPrice);
@@ -1219,7 +1218,7 @@ internal sealed class LargeViewer : Form
         _edit.ToolTip = editWhy
             ?? "Changes the marked area as you say, and keeps the rest.";
         _erase.Text = ViewerText.PricedLabel("Remove area", _editPrice);
-        _erase.Enabled = erase == null && !_editRunning;
+        _erase.Enabled = eraseWhy == null && !_editRunning;
         _undoMark.Enabled = _marks is { IsEmpty: false };
         _clearMarks.Enabled = _marks is { IsEmpty: false };
     }
@@ -1228,8 +1227,7 @@ internal sealed class LargeViewer : Form
     {
         using (var font = PanelStyle.OwnFont(0f, false))
         {
-            var size = font.MeasureString(text);
-            return (int)Math.Ceiling(size.Width);
+            return (int)Math.Ceiling(font.MeasureString(text).Width);
         }
     }
 
@@ -1281,14 +1279,14 @@ internal sealed class LargeViewer : Form
             return;
         }
 
-        var operation = PanelActions.Source(item, file);
-        if (operation == null)
+        var source = PanelActions.Source(item, file);
+        if (source == null)
         {
             Say("This render cannot be sent to prilalor from here.");
             return;
         }
 
-        if (Host is not { } window)
+        if (Host is not { } host)
         {
             Say("Open the prilalor panel (the prilalor command) to edit from here.");
             return;
@@ -1301,7 +1299,7 @@ internal sealed class LargeViewer : Form
         _awaitJob = null;
         Say("");
         ShowEditButtons();
-        window.PressFromViewer(new ActionWork(action), new[] { operation }, verb,
+        host.PressFromViewer(new ActionWork(action), new[] { source }, verb,
             Say,
             () =>
             {
@@ -1487,7 +1485,7 @@ internal sealed class LargeViewer : Form
         _animateLength.Width = -1;
         // The length starts at 10 seconds where offered, else the first duration.
         _animateLength.SelectedIndex = Math.Max(0,
-            VideoOptions.Durations.ToList().IndexOf(10));
+            VideoOptions.Durations.ToList().IndexOf(VideoOptions.DefaultDuration));
         _animateLength.SelectedIndexChanged += (_, _) => ShowSheet();
 
         _animateCamera.Fill(PanelVideoChoices.Cameras.Select(c =>

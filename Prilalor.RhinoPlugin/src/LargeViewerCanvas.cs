@@ -112,10 +112,9 @@ internal sealed class LargeViewerCanvas : Drawable
     {
         get
         {
-            float device = ParentWindow?.Screen?.LogicalPixelSize ?? 1f;
             // Never below 1, so a zoom to actual size never draws an image pixel smaller than a
             // device unit.
-            return Math.Max(1, device);
+            return Math.Max(1, ParentWindow?.Screen?.LogicalPixelSize ?? 1f);
         }
     }
 
@@ -343,11 +342,11 @@ internal sealed class LargeViewerCanvas : Drawable
         using (var line = new Pen(Colors.White, 2))
             g.DrawLine(line, (float)x, top, (float)x, bottom);
 
-        var half = new RectangleF((float)x - 10, (top + bottom) / 2 - 10, 20, 20);
-        g.FillEllipse(Colors.White, half);
+        var handle = new RectangleF((float)x - 10, (top + bottom) / 2 - 10, 20, 20);
+        g.FillEllipse(Colors.White, handle);
 
         using (var ring = new Pen(Color.FromArgb(0, 0, 0, 90), 1))
-            g.DrawEllipse(ring, half);
+            g.DrawEllipse(ring, handle);
 
         // The labels are placed within the visible image, not the whole window, so they stay on
         // the picture.

@@ -97,9 +97,9 @@ sealed class LargeViewerStrip : Drawable
             else
             {
                 // Numbers are one-based and invariant, so they read the same under every culture.
-                string a = (i + 1).ToString(CultureInfo.InvariantCulture);
-                var sz = g.MeasureString(_font, a);
-                g.DrawText(_font, PanelStyle.Quiet, new PointF(r.X + (r.Width - sz.Width) / 2f, r.Y + (r.Height - sz.Height) / 2f), a);
+                string number = (i + 1).ToString(CultureInfo.InvariantCulture);
+                var sz = g.MeasureString(_font, number);
+                g.DrawText(_font, PanelStyle.Quiet, new PointF(r.X + (r.Width - sz.Width) / 2f, r.Y + (r.Height - sz.Height) / 2f), number);
             }
             bool on = item.RenderId == _selected;
             using var pen = new Pen(on ? PanelStyle.Ink : PanelStyle.Faint(0.2f), on ? 2 : 1);

@@ -204,15 +204,15 @@ internal sealed class PanelButton : Drawable
         const float inset = 12f;
         // With no detail, nothing is measured and the label gets the full width between the
         // insets.
-        var detailW = detail.Length == 0 ? SizeF.Empty : g.MeasureString(_font, detail);
+        var detailSize = detail.Length == 0 ? SizeF.Empty : g.MeasureString(_font, detail);
         // Both insets and an 8 px gap before the detail come off; e.g. 200 - 24 - (40 + 8) = 128
         // px for the label.
-        float textRight = Width - inset * 2 - (detail.Length == 0 ? 0 : detailW.Width + 8);
+        float textRight = Width - inset * 2 - (detail.Length == 0 ? 0 : detailSize.Width + 8);
         string fit = PanelStyle.Fit(g, _font, label, (int)textRight);
         var size = g.MeasureString(_font, fit);
         g.DrawText(_font, ink, new PointF(inset, (Height - size.Height) / 2), fit);
 
         if (detail.Length == 0) return;
-        g.DrawText(_font, quiet, new PointF(Width - inset - detailW.Width, (Height - detailW.Height) / 2), detail);
+        g.DrawText(_font, quiet, new PointF(Width - inset - detailSize.Width, (Height - detailSize.Height) / 2), detail);
     }
 }

@@ -112,9 +112,9 @@ internal sealed class PreviewView : Drawable {
       using var brush = new SolidBrush(PanelStyle.Quiet);
       var area = new RectangleF(8, 8, Width - 16, Height - 16);
       // Text that fits on one line is centred vertically; longer text wraps from the top.
-      var two = g.MeasureString(_font, _text);
-      if (two.Width <= area.Width) {
-        area = new RectangleF(area.X, (Height - two.Height) / 2f, area.Width, two.Height + 2);
+      var lineSize = g.MeasureString(_font, _text);
+      if (lineSize.Width <= area.Width) {
+        area = new RectangleF(area.X, (Height - lineSize.Height) / 2f, area.Width, lineSize.Height + 2);
       }
 
       g.DrawText(_font, brush, area, _text, FormattedTextWrapMode.Word, FormattedTextAlignment.Center, FormattedTextTrimming.WordEllipsis);

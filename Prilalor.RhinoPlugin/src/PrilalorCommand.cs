@@ -94,10 +94,9 @@ public sealed class PrilalorCommand : Rhino.Commands.Command
 
             // Floating is recognised from the window type's name containing "Floating".
             bool floating = panel.GetType().Name.IndexOf("Floating", StringComparison.Ordinal) >= 0;
-            bool notPartOf = rhino is null;
             // Without Rhino's window nothing can be measured, so a non-floating panel is left as
             // it is.
-            if (!floating && notPartOf) return true;
+            if (!floating && rhino is null) return true;
 
             bool covering = rhino is not null
                 && (panel.Width >= rhino.Width * 0.6 || panel.Height >= rhino.Height * 0.8);

@@ -230,7 +230,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
                 {
                     // Empty cells pad the last row so its tiles keep the same width as the rows
                     // above.
-                    row.Cells.Add(new TableCell((Control)null, scaleWidth: true));
+                    row.Cells.Add(new TableCell(null, scaleWidth: true));
                     continue;
                 }
 

@@ -27,7 +27,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         _historyStatus.Text = "Loading your renders…";
         try
         {
-            var recent = await Api.ListRendersAsync(20, ct).ConfigureAwait(false);
+            var recent = await Api.ListRendersAsync(PrilalorApi.MaxListed, ct).ConfigureAwait(false);
             // History is replaced off the UI thread, before the posted update reads it.
             History.Replace(recent);
             Post(() =>

@@ -120,9 +120,7 @@ namespace Prilalor.RhinoPlugin
             if (starting) AddFlightCard(-1, new FlightCard(true, null));
             foreach (var card in cards)
             {
-                // Copied to a local so each Remove closure holds its own card.
-                var held = card;
-                AddFlightCard(card.Key, new FlightCard(hero, () => Remove(held)));
+                AddFlightCard(card.Key, new FlightCard(hero, () => Remove(card)));
             }
         }
 
@@ -204,7 +202,7 @@ namespace Prilalor.RhinoPlugin
         {
             _lastFailure = null;
             _problemRetry = null;
-            _problem.Say((string)null, false);
+            _problem.Say(null, false);
         }
 
         private void DisposeProgress()
@@ -226,7 +224,7 @@ namespace Prilalor.RhinoPlugin
             References: _references.ToList())
         {
             Width = int.TryParse(_widthPick.Value, System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture, out var w) ? w : 1600,
+                System.Globalization.CultureInfo.InvariantCulture, out var w) ? w : PanelRenderRequest.DefaultWidth,
             Style = _style,
             Aspect = CaptureFrame.Aspect,
         };
@@ -259,7 +257,7 @@ namespace Prilalor.RhinoPlugin
         private void BuildRender()
         {
             _modePick.Fill(RenderExperts.All.Select(e => new Chip(e.Name, e.Value, e.Glyph, e.Hint)), "exterior");
-            _widthPick.Fill(PanelRender.Widths, 1600.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            _widthPick.Fill(PanelRender.Widths, PanelRenderRequest.DefaultWidth.ToString(System.Globalization.CultureInfo.InvariantCulture));
             _enginePick.Fill(PanelRender.Engines(Array.Empty<CatalogEngine>()), "");
             _prompt.ValueChanged += (_, _) => FormChanged();
             _prompt.WheelTarget = () => _renderPage?.Scroll;

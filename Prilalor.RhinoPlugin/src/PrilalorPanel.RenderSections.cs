@@ -270,7 +270,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         {
             // Captured at a 1024-pixel long edge for describing, larger than the 512 used by the
             // preview.
-            grab = RhinoRender.Capture(doc, request, 1024);
+            grab = RhinoRender.Capture(doc, request, PanelRender.DescribeWidth);
         }
         catch (Exception error)
         {
@@ -350,17 +350,17 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     void AddReferencePaths(IEnumerable<string> paths)
     {
         List<string> unreadable = [];
-        List<string> rejected = [];
+        List<string> candidates = [];
         foreach (string path in paths.Where(p => !string.IsNullOrEmpty(p)))
         {
             if (!PanelRender.IsReferenceFile(path))
             {
-                rejected.Add(path);
+                candidates.Add(path);
                 continue;
             }
-            // Every readable path goes to AddReferences, despite the list's name, and it decides
+            // Every readable path goes to AddReferences, and it decides
             // what is kept.
-            try { rejected.Add(ImageFiles.FromFile(path).Path); }
+            try { candidates.Add(ImageFiles.FromFile(path).Path); }
             catch (InvalidOperationException error) { unreadable.Add(Path.GetFileName(path) + ": " + error.Message); }
         }
 
@@ -368,7 +368,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // role and the engine's cap. An unreadable file is never added, but is
         // reported alongside any the set could not take.
         IReadOnlyList<PanelReference> kept = PanelRender.AddReferences(
-            _references, rejected, PanelRender.MaxReferences(_catalog), unreadable);
+            _references, candidates, PanelRender.MaxReferences(_catalog), unreadable);
         // Replaced in place because rows and handlers hold this same list.
         _references.Clear();
         _references.AddRange(kept);
@@ -582,10 +582,10 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
         // Two tiles per row, so five tiles make three rows, the last with one tile and one empty
         // cell.
-        for (int i = 0; i < tiles.Count; i += 2)
+        for (int i = 0; i < tiles.Count; i += TileColumns)
         {
             TableRow row = new();
-            for (int column = 0; column < 2; column++)
+            for (int column = 0; column < TileColumns; column++)
                 row.Cells.Add(i + column < tiles.Count
                     // An empty cell still takes half the width, so an
                     // odd tile stays the size of its tile-pair partner.
@@ -745,7 +745,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
             // saw.
             stamp ??= Stamp(doc);
             // 512 pixels keeps each refresh cheap compared with a real capture.
-            ShowPreview(RhinoRender.Capture(doc, RenderRequest, 512));
+            ShowPreview(RhinoRender.Capture(doc, RenderRequest, PanelRender.PreviewWidth));
             _watch.Captured(stamp);
         }
         catch (Exception error)

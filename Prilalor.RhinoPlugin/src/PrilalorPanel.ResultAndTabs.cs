@@ -26,10 +26,10 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // Only results that succeeded or already have a local file make it into the list; the
         // first of them is the newest.
         var results = Session.Items(History).Where(i => i.Succeeded || i.LocalPath is not null).ToList();
-        var now = results.FirstOrDefault();
+        var newest = results.FirstOrDefault();
         // The top block is refreshed when the newest id changes, and also when the same id arrives
         // as a new record, for example once its local path has been filled in.
-        if (now?.RenderId != _shown?.RenderId || (now is not null && !ReferenceEquals(now, _shown))) ShowLatest(now);
+        if (newest?.RenderId != _shown?.RenderId || (newest is not null && !ReferenceEquals(newest, _shown))) ShowLatest(newest);
 
         // The grid below the latest image is results only: the no-longer-in-progress run stays in History, not here.
         var tiles = results.Skip(1).ToList();
@@ -48,10 +48,10 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         var old = _sessionGrid.Content;
         _sessionTiles.Clear();
         // Tiles are laid out two to a row, so five tiles make three rows.
-        for (var i = 0; i < tiles.Count; i += 2)
+        for (var i = 0; i < tiles.Count; i += SessionColumns)
         {
             var row = new TableRow();
-            for (var c = 0; c < 2; c++)
+            for (var c = 0; c < SessionColumns; c++)
             {
                 // An odd tile count leaves the last row with one tile. An empty, stretching cell
                 // fills the second slot so the single tile keeps the same width as the others.
@@ -109,7 +109,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         _latest.ToolTip = video && local is not null ? "Play the animation in your video player" : "View full size (double-click)";
         // An animation without a picture asks for its poster.
         if (video && picture is null) Poster(item);
-        // Only a new result shows its what-this-is here; a THUMB arriving late keeps the words (#101).
+        // Only a new result shows its what-this-is here; a THUMB arriving late keeps the words.
         if (!sameImage) _latest.Show(null, PanelText.ResultPlaceholder(item, local is not null, video));
         _images.Load("result", picture, ResultSide(), b =>
         {
@@ -127,7 +127,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     /// <summary>
     /// The latest block's picture, opened by the computer: an animation asks the operating system to play it;
-    /// everything else opens fullscreen. There is a command for both (DIRECTION.md, section 4).
+    /// everything else opens fullscreen. There is a command for both.
     /// </summary>
     private void OpenLatest()
     {
@@ -138,11 +138,11 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     }
 
     /// <summary>Downloads a result's animation's middle frame in the background, so the latest block can show
-    /// one owned image before the video downloads and the small stays a single request (DEVIATIONS.md, #112).</summary>
+    /// one owned image before the video downloads and the small stays a single request.</summary>
     private void Poster(HistoryItem item)
     {
         var id = item.RenderId;
-        // Only finished renders have one, i.e. ids worth a request; and only once (DEVIATIONS.md, #115).
+        // Only finished renders have one, i.e. ids worth a request; and only once.
         if (!DownloadRun.IsRenderId(id) || !_postersAsked.Add(id)) return;
         Background(ct => PosterThenShowAsync(id, item, ct), _ => { });
     }
@@ -158,7 +158,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     /// The square the one big picture is decoded at: a square of it, so nothing below the fit is ever loaded and the
     /// editor renders this panel with its height = width setting anyway. Twice the physical width of the space the
     /// panel is actually in, so a scaled display is still sharp; never below the minimum tile width, never above what a
-    /// PNG is asked to be (#126, DEVIATIONS.md).
+    /// PNG is asked to be.
     /// </summary>
     private int ResultSide()
     {
@@ -171,7 +171,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // The width is rounded up to a whole number of ThumbPixels and capped at 2048. For
         // example, if ThumbPixels were 256, a width of 400 at scale 1.5 gives 600, which rounds up
         // to 768.
-        return Math.Min(2048, (int)Math.Ceiling(width * scale / ThumbPixels) * ThumbPixels);
+        return Math.Min(Prilalor.Core.Display.DisplayLayout.MaxDecodeWidth, (int)Math.Ceiling(width * scale / ThumbPixels) * ThumbPixels);
     }
 
     /// <summary>True when prilalor has a view of the item to open: a stored link, or a finished render.</summary>
@@ -225,8 +225,8 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     private void DisposeResult()
     {
-        // The page is gone and Eto disposes its children too (#127): holding a reference to each picture here and disposing it again is
-        // the crash (#163). Dropping the references is all that is left to do.
+        // The page is gone and Eto disposes its children too: holding a reference to each picture here and disposing it again is
+        // the crash. Dropping the references is all that is left to do.
         _sessionTiles.Clear();
     }
 
@@ -245,7 +245,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         _historyPage.Scroll.SizeChanged += (_, _) => ResizeHistory();
     }
 
-    /// <summary>Switches to the named tab, for a soft button elsewhere that names one (#225).</summary>
+    /// <summary>Switches to the named tab, for a soft button elsewhere that names one.</summary>
     internal void ShowTab(string tab)
     {
         // A name that does not parse is ignored, and the tab stays as it is.
@@ -258,7 +258,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // Posted callbacks and timers can still arrive after disposal; this return keeps them from
         // touching disposed controls.
         if (_disposed) return;
-        // The tab badge clears when, and only when, its own tab has been looked at (DIRECTION.md, section 4).
+        // The tab badge clears when, and only when, its own tab has been looked at.
         _tabState.Select(tab);
         SaveTab(tab);
         _tabBar.Selected = tab;
@@ -268,7 +268,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         if (tab == PanelTab.Render) RequestPreview();
     }
 
-    /// <summary>The page that should be on screen. Signing in owns this tab until someone is signed in (#89).</summary>
+    /// <summary>The page that should be on screen. Signing in owns this tab until someone is signed in.</summary>
     private Page CurrentPage => !SignedIn ? _welcomePage : _tabState.Current switch
     {
         PanelTab.Result => _resultPage,
@@ -282,7 +282,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     /// nothing to remember, and overwriting the kept position with today's reset position is exactly what costs
     /// the user their place. Asked to show the page already there, this does NOTHING at all: re-assigning the same
     /// Content makes Eto remove it and add it again, and a Result tab with a generated picture in it was seen to
-    /// crash that way on Rhino for Mac (DEVIATIONS.md, #220/#230).
+    /// crash that way on Rhino for Mac.
     /// </summary>
     private void ShowPage()
     {
@@ -310,7 +310,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     {
         // Only the queue's live count, clear of the pleasant lie (a queue that says 7 is not ahead of anyone).
         var live = Events.Active.Count + (_starting ? 1 : 0);
-        // A state rather than a number, and only the ones the eye sorts by hue: the tab it is already on says nothing (#229).
+        // A state rather than a number, and only the ones the eye sorts by hue: the tab it is already on says nothing.
         // Only this page's tab has its badge cleared, by PanelTabState.Select, and by the row changing state;
         // the other tab's row is untouched.
         _tabBar.SetBadge(PanelTab.Render, TabBadge.None, "");
@@ -326,7 +326,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     /// <summary>
     /// The panel's whole job done: take the sighting off that Result already had, then put the page on screen and
-    /// its place back (#455, section 4.2). The badge work that puts a count on the Result tab while it is behind
+    /// its place back. The badge work that puts a count on the Result tab while it is behind
     /// is spent in <see cref="ShowBadges"/>, and after the flight: it has to see what is there by then.
     /// </summary>
     private void OpenResultForPress()
@@ -337,7 +337,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         // at the top and not where it was last left.
         _resultPage.Kept = default;
         // Eto refuses to move while the window hands the page back; the wait is 0 ms but it is the handoff
-        // itself that has to be out of the way (#219).
+        // itself that has to be out of the way.
         SafeEvent.Post("PrilalorPanel.Tabs", () => { if (!_disposed) _resultPage.ScrollTop(); });
     }
 
@@ -352,7 +352,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     /// <summary>
     /// Remembers the tab just chosen. Any tab change means the user has seen what was on the others, so their badges
-    /// are cleared and their sightings with them (DIRECTION.md, sections 4 and 6). Saved only when the choice is new:
+    /// are cleared and their sightings with them. Saved only when the choice is new:
     /// clicking the tab already current costs nothing.
     /// </summary>
     private void SaveTab(PanelTab tab)
@@ -363,9 +363,9 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         _savedTab = tab;
         try
         {
-            var document = PrilalorPlugIn.Instance;
-            if (document is null) return;
-            document.Settings.SetString("panelTab", PanelTabs.Id(tab));
+            var plugin = PrilalorPlugIn.Instance;
+            if (plugin is null) return;
+            plugin.Settings.SetString("panelTab", PanelTabs.Id(tab));
         }
         catch (Exception ex) { RhinoApp.WriteLine("prilalor could not remember the panel's tab: " + ex.Message); }
     }
@@ -401,7 +401,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         return true;
     }
 
-    /// <summary>The panel's current model as a brief; null (with the reason) when it is missing something to go on. Shared with the watcher (#226/#251).</summary>
+    /// <summary>The panel's current model as a brief; null (with the reason) when it is missing something to go on. Shared with the watcher.</summary>
     internal static RenderBrief BriefFor(PanelRenderRequest request, out string problem)
     {
         var q = PanelRender.CatalogQuery(request);
@@ -411,7 +411,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         return PanelRender.Brief(request, catalog, out problem);
     }
 
-    /// <summary>The first page: one honest description of what prilalor does and what it costs, one action, and nothing else until the user is in (#89).</summary>
+    /// <summary>The first page: one honest description of what prilalor does and what it costs, one action, and nothing else until the user is in.</summary>
     private Column WelcomeSection()
     {
         _welcomeSignIn.Click += (_, _) => SignIn();
@@ -427,10 +427,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         var examples = new ButtonMenuItem { Text = "Open Grasshopper examples" };
         foreach (var (number, title, note) in PanelWelcome.Examples())
         {
-            // The number is copied into a fresh local inside the loop, so each menu item inserts
-            // its own example.
-            var n = number;
-            var item = Item(title, () => InsertExample(n));
+            var item = Item(title, () => InsertExample(number));
             item.ToolTip = note;
             examples.Items.Add(item);
         }
@@ -441,7 +438,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
 
     /// <summary>
     /// The welcome page's sign-in control and the note under it. While the browser step is out, the same control is
-    /// the way out: pressing it again cancels, which closes the prompt and stops the waiting (#252).
+    /// the way out: pressing it again cancels, which closes the prompt and stops the waiting.
     /// </summary>
     private void ShowSignIn(string problem)
     {
@@ -455,26 +452,26 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
             : "Opens prilalor.ai in your browser. New to prilalor? You can create a free account there."), problem is not null);
     }
 
-    /// <summary>Shows the right page, tab strip and footer for the state (#89); whatever is on the page stays where it is, at its own size.</summary>
+    /// <summary>Shows the right page, tab strip and footer for the state; whatever is on the page stays where it is, at its own size.</summary>
     private void ShowSections()
     {
         // This is called from events that can fire while the controls are still being built; until
         // then there is nothing to show or hide.
         if (!_built) return;
         var signedIn = SignedIn;
-        var s = PanelLayout.For(signedIn, _tabState.Current, Events.Active.Count > 0, _starting,
+        var sections = PanelLayout.For(signedIn, _tabState.Current, Events.Active.Count > 0, _starting,
             _hint is not null, _lastFailure is not null, Session.Count > 0, History.Items.Count, _historyKnown);
-        _headerLine.Visible = !s.Tabs;
-        _tabBar.Visible = s.Tabs;
+        _headerLine.Visible = !sections.Tabs;
+        _tabBar.Visible = sections.Tabs;
         ShowPage();
-        _progressSection.Showing = s.Progress;
-        _resultEmpty.Showing = s.ResultEmpty;
-        _resultBody.Showing = s.Result;
-        _historyEmpty.Showing = s.HistoryEmpty;
-        _historyBody.Showing = s.History;
-        _nowBox.Visible = s.Now;
-        _footer.Visible = s.Footer;
-        _footerLine.Visible = s.Now || s.Footer;
+        _progressSection.Showing = sections.Progress;
+        _resultEmpty.Showing = sections.ResultEmpty;
+        _resultBody.Showing = sections.Result;
+        _historyEmpty.Showing = sections.HistoryEmpty;
+        _historyBody.Showing = sections.History;
+        _nowBox.Visible = sections.Now;
+        _footer.Visible = sections.Footer;
+        _footerLine.Visible = sections.Now || sections.Footer;
         if (!signedIn) _credits.Visible = false;
         ShowProgress();
         ShowSession();
@@ -560,7 +557,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     }
 
     /// <summary>
-    /// One page of the panel (DeveloperDocs/workplans/RHINO_PLUGIN.md, section 8.2): its column of sections and a window around it. The padding
+    /// One page of the panel: its column of sections and a window around it. The padding
     /// that every page has is the page's own, so each tab starts and ends where the others do.
     /// </summary>
     private sealed class Page
@@ -585,8 +582,8 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         {
             var width = Scroll.ClientSize.Width;
             // The scroll bar ExpandContentWidth leaves room for belongs to WPF ALONE: on the Mac and GTK scroll bars
-            // are overlays taking none (the same fact as section 7.4's 8 px slop), and taking 18 there left three
-            // result columns 14 px short of their 800-px page (DEVIATIONS.md, #220).
+            // are overlays taking none, and taking 18 there left three
+            // result columns 14 px short of their 800-px page.
             if (Eto.Platform.Instance.IsWpf) width -= 18;
             // Widths of 80 or less, which occur before layout has run, are ignored so the column
             // is never squeezed to nothing.
@@ -644,7 +641,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
         /// <summary>
         /// Shows what is known: the words onto them, the pictures into their slots at whatever sizes the numbers ask
         /// for. Strings only change when they change, because a layout that even re-assigns the same string makes NSTextField
-        /// recompute its size and order a layout pass (#230).
+        /// recompute its size and order a layout pass.
         /// </summary>
         public void Show(string line, string prompt, Image before, int slots, int landed, bool removable)
         {

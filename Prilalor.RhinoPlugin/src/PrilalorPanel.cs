@@ -661,8 +661,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     /// <summary>Puts the account's current state on screen: the credits pill and its tooltip.</summary>
     private void ShowAccount()
     {
-        var signedIn = SignedIn;
-        _credits.Visible = signedIn;
+        _credits.Visible = SignedIn;
         // Neither a balance nor a problem yet means a load is still in flight: the pill shows "…"
         // rather than a number or an error.
         if (_accountInfo == null && _accountProblem == null)

@@ -249,11 +249,11 @@ internal sealed class TabBar : Drawable
                 using (var ring = new Pen(PanelStyle.Accent, 1.5f)) g.DrawEllipse(ring, new RectangleF(x, top + 1, 7, 7));
                 break;
             case TabBadge.Count:
-                var under = g.MeasureString(_small, _counts[i]);
-                var plate = new RectangleF(x, top - 1, Math.Max(IconSide, under.Width + 8), IconSide);
+                var countSize = g.MeasureString(_small, _counts[i]);
+                var plate = new RectangleF(x, top - 1, Math.Max(IconSide, countSize.Width + 8), IconSide);
                 using (var round = GraphicsPath.GetRoundRect(plate, 7f)) g.FillPath(PanelStyle.Accent, round);
                 g.DrawText(_small, PanelStyle.OnAccent, new PointF(
-                    plate.X + (plate.Width - under.Width) / 2, plate.Y + (plate.Height - under.Height) / 2), _counts[i]);
+                    plate.X + (plate.Width - countSize.Width) / 2, plate.Y + (plate.Height - countSize.Height) / 2), _counts[i]);
                 break;
         }
     }

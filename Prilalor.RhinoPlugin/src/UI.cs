@@ -191,9 +191,9 @@ namespace Prilalor.RhinoPlugin
             // The band's left edge runs from one band width off the left end to the right end, so
             // each crossing starts and finishes fully hidden. With Width 200 the band is 70 wide:
             // phase 0 puts its edge at -70, phase 0.5 at 65, phase 1 at 200.
-            float center = (float)(-bandWidth + phase * (Width + bandWidth));
-            float left = Math.Max(0, center);
-            float right = Math.Min(Width, center + bandWidth);
+            float bandLeft = (float)(-bandWidth + phase * (Width + bandWidth));
+            float left = Math.Max(0, bandLeft);
+            float right = Math.Min(Width, bandLeft + bandWidth);
             // Near either end the clamped band can shrink below a pixel; it is skipped rather than
             // drawn as a sliver.
             if (right - left < 1) return;
