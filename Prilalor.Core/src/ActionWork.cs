@@ -46,7 +46,7 @@ internal sealed class ActionWork : IPressWork
             return NextStep.Say($"Connect a Source: the render or image to {Action.SourcePhrase}.");
         // More than 30 Sources is refused before pricing, so a long list never starts part of its
         // calls.
-        if (sources.Count > 30)
+        if (sources.Count > RenderPress.MaxUploadsPerHour)
             return "prilalor takes 30 images an hour. Use a shorter list.";
         return Action.Check(sources);
     }

@@ -10,7 +10,7 @@ internal sealed class Debounce(TimeSpan wait)
     DateTimeOffset? _due;
 
     /// <summary>Starts the window at the first poke; later pokes keep the time already set.</summary>
-    public void Poke(DateTimeOffset now) { var due = _due ?? now + Wait; _due = due; }
+    public void Poke(DateTimeOffset now) { _due ??= now + Wait; }
 
     /// <summary>True exactly once the window has elapsed, and clears it.</summary>
     public bool Due(DateTimeOffset now)

@@ -65,10 +65,10 @@ internal static class PanelActions
     public static PressAction Create(ResultAction action, string? aspect = null, VideoSpec? video = null) => action switch
     {
         ResultAction.Upscale => new UpscaleAction(),
-        ResultAction.Enhance => new EnhanceAction(40, null),
+        ResultAction.Enhance => new EnhanceAction(PostActions.DefaultCreativity, null),
         ResultAction.RemoveBackground => new RemoveBackgroundAction(),
         ResultAction.Extend => new ExtendAction(aspect ?? "16:9", null),
-        ResultAction.Video => new VideoAction(video ?? PanelVideoChoices.Spec(0, 10, "static", null, null)),
+        ResultAction.Video => new VideoAction(video ?? PanelVideoChoices.Spec(0, VideoOptions.DefaultDuration, "static", null, null)),
         // Neither of these is an prilalor call: Place in model is a local placement, Linework the DXF pipeline.
         _ => throw new ArgumentOutOfRangeException(nameof(action), action,
             "Place in model and Linework are not prilalor calls."),

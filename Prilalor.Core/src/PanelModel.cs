@@ -47,7 +47,7 @@ internal static class PanelVideoChoices
         // Fixed-length models and lengths not on offer both fall back to 10 seconds, so a stale
         // length left over from another model never reaches Parse.
         var length = chosen.PerSecond && VideoOptions.Durations.Contains(seconds)
-            ? seconds : 10;
+            ? seconds : VideoOptions.DefaultDuration;
         var text = string.IsNullOrWhiteSpace(prompt) ? null : prompt.Trim();
         // A null or unknown motion becomes "subtle", matching no explicit choice from the user.
         var move = motion != null && VideoOptions.Motions.Contains(motion)
@@ -64,8 +64,8 @@ internal static class PanelVideoChoices
     /// 4000 characters.
     /// </summary>
     public static string PromptProblem(string prompt)
-        => (prompt?.Trim().Length ?? 0) > 4000
-            ? $"The prompt is longer than prilalor takes ({4000:N0} characters)."
+        => (prompt?.Trim().Length ?? 0) > VideoSpec.PromptMax
+            ? $"The prompt is longer than prilalor takes ({VideoSpec.PromptMax:N0} characters)."
             : null;
 
     /// <summary>The camera the picker must show once <paramref name="prompt"/> is the text the

@@ -112,7 +112,7 @@ internal static class PanelRender
         new Choice("Geometry · composition", "geometry"),
         new Choice("Auto · prilalor decides", "auto"),
     ];
-    public static readonly IReadOnlyList<Choice> Variations = Enumerable.Range(1, 4).Select(
+    public static readonly IReadOnlyList<Choice> Variations = Enumerable.Range(1, RenderPress.MaxVariations).Select(
         n => new Choice(n.ToString(System.Globalization.CultureInfo.InvariantCulture), n.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToList();
     public static readonly IReadOnlyList<int> VariationStops = [1, 2, 4];
     public static readonly IReadOnlyList<Choice> Widths =
@@ -260,7 +260,7 @@ internal static class PanelRender
     private static PanelRenderState Grey(string note, bool fault = false) => new(PanelRenderAction.None, "Render", note, fault, null, null);
 
     /// <summary>How many references the ask may carry: the catalog's count, 15 without one.</summary>
-    public static int MaxReferences(RenderCatalog? catalog) => catalog?.MaxReferences ?? 15;
+    public static int MaxReferences(RenderCatalog? catalog) => catalog?.MaxReferences ?? RenderPress.MaxReferences;
 
     /// <summary>"2 of 14." / "Up to 15." / "Seedream 5.0 Lite takes no reference images.", for the strip's head.</summary>
     public static string ReferenceCount(int count, RenderCatalog? catalog)

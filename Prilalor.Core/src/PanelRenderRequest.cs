@@ -75,14 +75,14 @@ internal sealed record PanelRenderRequest(string View, string DisplayMode, strin
         var references = (References ?? Array.Empty<PanelReference>())
             .Where(r => r != null && !string.IsNullOrWhiteSpace(r.Path))
             .Select(r => new PanelReference(r.Path.Trim(), ReferenceImage.NormalizeRole(r.Role) ?? "style"))
-            .Take(15)
+            .Take(RenderPress.MaxReferences)
             .ToList();
         // Variations are clamped into 1..4: 0 or a negative count becomes 1, and 9 becomes 4.
         // Blank view, display mode and engine become null rather than "".
-        return new PanelRenderRequest(Clean(View), Clean(DisplayMode), (Prompt ?? "").Trim(), mode, Clean(Engine), Math.Max(1, Math.Min(4, Variations)), settings, references)
+        return new PanelRenderRequest(Clean(View), Clean(DisplayMode), (Prompt ?? "").Trim(), mode, Clean(Engine), Math.Max(1, Math.Min(RenderPress.MaxVariations, Variations)), settings, references)
         {
             // Width is clamped into 512..4096: 300 becomes 512, and 5000 becomes 4096.
-            Width = Math.Max(512, Math.Min(4096, Width)),
+            Width = Math.Max(Capture.CaptureSize.MinWidth, Math.Min(Capture.CaptureSize.MaxWidth, Width)),
             Style = StyleTiles.Normalize(Style),
             Aspect = Capture.FrameAspect.Normalize(Aspect),
         };

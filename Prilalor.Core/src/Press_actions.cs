@@ -70,9 +70,9 @@ internal sealed class VideoAction(VideoSpec spec) : PressAction
         // frame make 30, which passes, and one more is refused.
         var uploads = sources.Where(s => s.RenderId == null).Select(s => s.Path ?? s.Name).Distinct().Count()
                     + (Spec.EndFrame is { RenderId: null } ? 1 : 0);
-        return uploads <= 30
+        return uploads <= RenderPress.MaxUploadsPerHour
             ? null
-            : $"This press would upload {uploads} images, and prilalor takes {30} an hour. Animate a shorter list.";
+            : $"This press would upload {uploads} images, and prilalor takes {RenderPress.MaxUploadsPerHour} an hour. Animate a shorter list.";
     }
 
     public override async Task<ActionStart> StartAsync(PrilalorApi api, CallSource source, int confirmCredits, Guid idempotencyKey, CancellationToken ct)

@@ -58,10 +58,10 @@ internal sealed class ProjectBoard
             if (project is null)
             {
                 claims.Remove(owner);
-                var now0 = Winner(claims);
+                var afterClear = Winner(claims);
                 // A change counts when either the winning owner or its project differs; clearing
                 // the last claim turns a winner into none, which counts.
-                return was?.Owner != now0?.Owner || was?.ProjectId != now0?.ProjectId;
+                return was?.Owner != afterClear?.Owner || was?.ProjectId != afterClear?.ProjectId;
             }
             // Restating the same project refreshes its details but keeps the
             // claim's place in the order.
@@ -71,8 +71,8 @@ internal sealed class ProjectBoard
                 // The sequence is kept, so a refresh never moves this owner ahead of a newer
                 // claim.
                 claims[owner] = held with { Project = project };
-                var now1 = Winner(claims);
-                return was?.Owner != now1?.Owner || was?.ProjectId != now1?.ProjectId;
+                var afterRefresh = Winner(claims);
+                return was?.Owner != afterRefresh?.Owner || was?.ProjectId != afterRefresh?.ProjectId;
             }
             // A new or different project takes the next sequence and so becomes the newest claim,
             // which wins.

@@ -55,7 +55,7 @@ internal static class ProjectLookup
         {
             // The open view returns up to 20 renders; the list entry is fetched too for the link
             // and full render count.
-            var view = await api.GetProjectAsync(pinned, 20, ct).ConfigureAwait(false);
+            var view = await api.GetProjectAsync(pinned, PrilalorApi.MaxProjectRenders, ct).ConfigureAwait(false);
             var listed = await api.ScanProjectsAsync(p => p.ProjectId == pinned, ct)
                 .ConfigureAwait(false);
             var project = Merge(view.Project, listed);
@@ -74,7 +74,7 @@ internal static class ProjectLookup
             return new ProjectAnswer(await api.CreateProjectAsync(name, ct).ConfigureAwait(false),
                 Array.Empty<RenderSummary>(), 0, true);
         }
-        var opened = await api.GetProjectAsync(found.ProjectId, 20, ct).ConfigureAwait(false);
+        var opened = await api.GetProjectAsync(found.ProjectId, PrilalorApi.MaxProjectRenders, ct).ConfigureAwait(false);
         return new ProjectAnswer(Merge(opened.Project, found), opened.Renders,
             found.Renders ?? opened.Renders.Count, false);
     }

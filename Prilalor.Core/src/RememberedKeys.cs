@@ -142,7 +142,7 @@ internal sealed class RememberedKeys
 
 	/// <summary>Settles how a press that used <paramref name="keys"/> went, without an error.</summary>
 	public void Settle(string identity, PressKeys keys, PressResult? result, DateTimeOffset now) =>
-		Settle(identity, keys, result, (Exception?)null, now);
+		Settle(identity, keys, result, null, now);
 
 	/// <summary>
 	/// Settles how a press that used <paramref name="keys"/> went: a settled

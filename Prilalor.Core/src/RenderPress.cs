@@ -60,8 +60,7 @@ internal static partial class RenderPress
     {
         keys ??= new PressKeys();
         var earlier = keys.TakenSoFar();
-        var work = new ActionWork(action);
-        var stop = work.Check(sources);
+        var stop = new ActionWork(action).Check(sources);
         if (stop != null) throw new InvalidOperationException(stop);
 
         var run = new Run(api, cache, events ?? Services.Events, folder, progress, sources.Count);
@@ -748,12 +747,12 @@ internal static partial class RenderPress
         {
             for (var i = 0; i < sizes.Count; i++)
             {
-                var started = keys.MayHaveStarted(firstCall + i);
+                var mayHaveStarted = keys.MayHaveStarted(firstCall + i);
                 // An earlier press only counts when this send did not possibly start; a possible
                 // start is told first.
-                var before = !started && earlier.Contains(firstCall + i);
-                FailRange(offset, sizes[i], started ? RenderPress.MayHaveStartedText(keys, firstCall + i)
-                    : before ? EarlierMayRunItem : said, mayHaveStarted: started || before);
+                var before = !mayHaveStarted && earlier.Contains(firstCall + i);
+                FailRange(offset, sizes[i], mayHaveStarted ? RenderPress.MayHaveStartedText(keys, firstCall + i)
+                    : before ? EarlierMayRunItem : said, mayHaveStarted: mayHaveStarted || before);
                 offset += sizes[i];
             }
         }
@@ -816,8 +815,7 @@ internal static partial class RenderPress
             for (var j = 0; j < ids.Count && j < asked; j++)
             {
                 Accepted(new PendingWork("render", ids[j], 1), offset + j);
-                var sourcePath = Started(offset + j, ids[j]);
-                followed.Add(FinishAsync(offset + j, ids[j], sourcePath, null, ct));
+                followed.Add(FinishAsync(offset + j, ids[j], Started(offset + j, ids[j]), null, ct));
             }
             await Task.WhenAll(followed).ConfigureAwait(false);
             // A short answer: the rest were never started or charged, so they are shown as told.
@@ -860,10 +858,10 @@ internal static partial class RenderPress
                     if (index < 0 || index >= count || settled[index]) continue;
                     // The render id is kept the first time it appears; later cards do not replace
                     // it.
-                    if (item.RenderId is { } started && ids[index] is null)
+                    if (item.RenderId is { } renderId && ids[index] is null)
                     {
-                        ids[index] = started;
-                        sources[index] = Started(offset + index, started);
+                        ids[index] = renderId;
+                        sources[index] = Started(offset + index, renderId);
                     }
                     // Success without a known render id waits for a card that names it.
                     if (item.Succeeded && ids[index] is { } id)

@@ -24,10 +24,10 @@ internal static class RenderSlots
     {
         // Trimmed and lowercased first, so " Studio " gives 6.
         var name = (plan ?? "").Trim().ToLowerInvariant();
-        if (name.Length == 0) return 1;
+        if (name.Length == 0) return FreeSlots;
         foreach (var (trim, slots) in Tiers)
             if (name.StartsWith(trim, System.StringComparison.Ordinal)) return slots;
-        return 1;
+        return FreeSlots;
     }
 
     // A panel runs at most two renders at once, and at least one.

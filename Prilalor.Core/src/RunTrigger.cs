@@ -40,10 +40,9 @@ internal sealed class RunTrigger
             return false;
         }
         if (!_armedAt.HasValue) return false;
-        var armed = _armedAt.Value;
         // Run held true inside the 350 ms window waits; dropping Run to false before then fires at
         // once.
-        if (run && now - armed < Settle)
+        if (run && now - _armedAt.Value < Settle)
         {
             recheck = true;
             return false;

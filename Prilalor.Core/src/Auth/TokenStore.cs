@@ -91,8 +91,7 @@ internal sealed class TokenStore
                 Directory.CreateDirectory(System.IO.Path.GetDirectoryName(_path)!);
                 // FileShare.None makes a second opener fail with IOException, which is what
                 // triggers the retry below.
-                var stream = new FileStream(_path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                return stream;
+                return new FileStream(_path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             }
             catch (UnauthorizedAccessException) { return NoLock.Instance; }
             catch (IOException) when (DateTime.UtcNow < giveUp)

@@ -15,7 +15,7 @@ internal static class CapturePreview
     public static ThumbnailLook Look(bool hasImage, string? busy, double zoom, string? empty)
     {
         // Zoom below 0.5 hides everything, even the busy text.
-        if (zoom < 0.5) return new ThumbnailLook(false, false, null, null);
+        if (zoom < DisplayLayout.MinImageZoom) return new ThumbnailLook(false, false, null, null);
         if (busy != null)
             return hasImage
                 ? new ThumbnailLook(true, true, busy, null)

@@ -86,7 +86,7 @@ namespace Prilalor.Core.Capture
                 double t = span <= 0 ? 0 : (v - lo) / span;
                 // Example: t 0 gives 255 and t 1 gives 24. t 0.5 gives 139.5, which Math.Round's
                 // default to-even rounding makes 140.
-                bytes[i] = (byte)Math.Round(255 - t * (255 - Far));
+                bytes[i] = (byte)Math.Round(Near - t * (Near - Far));
             }
             return bytes;
         }

@@ -132,10 +132,9 @@ internal sealed record RenderCatalog(string EngineId, string EngineName, string 
         {
             // A blank value means "use the default"; it is skipped rather than reported.
             if (!given.TryGetValue(setting.Name, out var value) || string.IsNullOrWhiteSpace(value)) continue;
-            var label = setting.Resolve(value);
-            // Despite its name, label holds the listed value, not the label, so the set carries
-            // what is sent.
-            if (label != null) values[setting.Name] = label;
+            var listed = setting.Resolve(value);
+            // The listed value, not its label, goes into the set, so the set carries what is sent.
+            if (listed != null) values[setting.Name] = listed;
             else problems.Add($"{setting.Label}: \"{value.Trim()}\" is not one of {string.Join(", ", setting.Values.Select(x => x.Label))}.");
         }
         // Problems are only appended; a set is returned even when some values were refused.

@@ -103,7 +103,7 @@ internal static class InputChoices
                     VideoOptions.Durations
                         .Select(d => new Choice($"{d} seconds", Int(d)))
                         .ToList(),
-                    Default: Int(10),
+                    Default: Int(VideoOptions.DefaultDuration),
                     Numeric: true,
                     Many: false,
                     OnAdd: false),

@@ -62,7 +62,7 @@ internal static class DownloadRun
         var files = new List<string>();
         // Splits the ids by position into groups of at most 50 (120 ids give 50, 50 and 20), and
         // each group gets its own link and its own timeout.
-        var chunks = ids.Select((id, i) => (id, i)).GroupBy(x => x.i / 50, x => x.id).Select(g => g.ToList()).ToList();
+        var chunks = ids.Select((id, i) => (id, i)).GroupBy(x => x.i / PrilalorApi.MaxDownloadRenders, x => x.id).Select(g => g.ToList()).ToList();
         for (var n = 0; n < chunks.Count; n++)
         {
             var chunk = chunks[n];

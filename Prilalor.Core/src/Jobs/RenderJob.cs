@@ -47,12 +47,12 @@ internal sealed class RenderFacts
     {
         lock (_gate)
         {
-            if (!_facts.TryGetValue(renderId, out var recipe))
+            if (!_facts.TryGetValue(renderId, out var givenFact))
             {
                 return [renderId];
             }
 
-            return _order.Where(id => _facts.TryGetValue(id, out var fact) && fact.Press == recipe.Press).ToList();
+            return _order.Where(id => _facts.TryGetValue(id, out var fact) && fact.Press == givenFact.Press).ToList();
         }
     }
 

@@ -677,8 +677,7 @@ internal sealed class PrilalorApi
     /// <summary>One Library page: the user's own renders, or the community's.</summary>
     public async Task<IReadOnlyList<LibraryItem>> LibraryAsync(LibraryQuery q, CancellationToken ct)
     {
-        var result = await _mcp.CallToolAsync("list_renders", LibraryArgs(q), ct);
-        return ParseLibrary(result, q.Community);
+        return ParseLibrary(await _mcp.CallToolAsync("list_renders", LibraryArgs(q), ct), q.Community);
     }
 
     internal static Dictionary<string, object?> LibraryArgs(LibraryQuery q)
@@ -704,7 +703,7 @@ internal sealed class PrilalorApi
         {
             var words = q.Words.Trim();
             // 200 is a character count on the trimmed text.
-            args["query"] = words.Length > 200 ? words[..200] : words;
+            args["query"] = words.Length > LibraryQuery.WordsMax ? words[..LibraryQuery.WordsMax] : words;
         }
 
         // An explicit project here also stops WithProject from adding the current one, but
@@ -825,7 +824,7 @@ internal sealed class PrilalorApi
     {
         var n = note.Trim();
         // Trimmed before clipping, so the 500 counts the note's own characters.
-        return n.Length > 500 ? n[..500] : n;
+        return n.Length > RatingChange.NoteMax ? n[..RatingChange.NoteMax] : n;
     }
 
     /// <summary>The header that marks where an upload came from.</summary>
@@ -1171,8 +1170,8 @@ internal sealed class PrilalorApi
         for (var page = 0; page < MaxProjectPages; page++)
         {
             var found = await ListProjectsAsync(MaxProjectsListed, cursor, ct);
-            var match_ = found.Projects.FirstOrDefault(match);
-            if (match_ is not null) return match_;
+            var project = found.Projects.FirstOrDefault(match);
+            if (project is not null) return project;
             // No next cursor ends the scan early; otherwise at most 10 pages of 30, so 300
             // projects, are looked through.
             if (found.NextCursor is not { } next) return null;
@@ -1356,9 +1355,7 @@ internal sealed class PrilalorApi
     /// </summary>
     public async Task<string> CreateVideoAsync(VideoCall call, Guid idempotencyKey, CancellationToken ct)
     {
-        var result = await _mcp.CallToolAsync("create_video", VideoArgs(call, idempotencyKey), ct);
-
-        return Raw(result, "render_id")
+        return Raw(await _mcp.CallToolAsync("create_video", VideoArgs(call, idempotencyKey), ct), "render_id")
                ?? throw new PrilalorException("prilalor did not start the animation. Try again.", "BAD_RESPONSE");
     }
 
@@ -1388,7 +1385,7 @@ internal sealed class PrilalorApi
             // The end frame uses render_id/upload_id inside its own object, not the source_
             // prefixed names; a render id wins over the upload id.
             args["end_frame"] = end.RenderId is { } r
-                ? (object)new Dictionary<string, object?> { ["render_id"] = r }
+                ? new Dictionary<string, object?> { ["render_id"] = r }
                 : new Dictionary<string, object?> { ["upload_id"] = end.Id };
         }
 
@@ -1452,8 +1449,7 @@ internal sealed class PrilalorApi
     public async Task<string?> PosterUrlAsync(string renderId, CancellationToken ct)
     {
         var args = new Dictionary<string, object?> { ["render_id"] = renderId, ["wait_seconds"] = 0 };
-        var r = await _mcp.CallToolAsync("get_render", args, ct);
-        return Str(r, "thumbnail_url");
+        return Str(await _mcp.CallToolAsync("get_render", args, ct), "thumbnail_url");
     }
 
     /// <summary>

@@ -35,8 +35,8 @@ internal sealed record VideoPriceTable(IReadOnlyList<VideoPrice> Rows)
     {
         // This pairing is priced at 200 credits here before the table is consulted, so any row for
         // it is never read.
-        if (model.Id == "v1.1" && model.Cinematic)
-            return 200;
+        if (model.Id == VideoOptions.V11 && model.Cinematic)
+            return VideoOptions.V11CinematicCredits;
         // The first matching row wins; for a per-second model a row with null Seconds never
         // matches.
         return Rows.FirstOrDefault(r =>

@@ -95,15 +95,15 @@ internal static class Geometry
         // Three or fewer points are already minimal and come back as a copy.
         if (loop.Count <= 3) return loop.ToList();
         // The first point and the point farthest from it are always kept.
-        var first = 0;
+        var farthest = 0;
         for (var i = 1; i < loop.Count; i++)
-            if (Distance(loop[0], loop[i]) > Distance(loop[0], loop[first])) first = i;
+            if (Distance(loop[0], loop[i]) > Distance(loop[0], loop[farthest])) farthest = i;
         var keep = new bool[loop.Count];
-        keep[0] = keep[first] = true;
-        Mark(loop, 0, first, tolerance, keep);
+        keep[0] = keep[farthest] = true;
+        Mark(loop, 0, farthest, tolerance, keep);
         // The index runs up to Count, which Mark reads modulo Count as point 0. This closes the
         // loop.
-        Mark(loop, first, loop.Count, tolerance, keep);
+        Mark(loop, farthest, loop.Count, tolerance, keep);
 
         // This happens when every point lies within tolerance of the chord between the two kept
         // points.
@@ -116,7 +116,7 @@ internal static class Geometry
             for (var i = 0; i < loop.Count; i++)
             {
                 if (keep[i]) continue;
-                var d = SegmentDistance(loop[i], loop[0], loop[first]);
+                var d = SegmentDistance(loop[i], loop[0], loop[farthest]);
                 if (d > extraDistance) { extra = i; extraDistance = d; }
             }
             if (extra >= 0) keep[extra] = true;
@@ -163,10 +163,10 @@ internal static class Geometry
     {
         var vx = b.X - a.X;
         var vy = b.Y - a.Y;
-        var length = vx * vx + vy * vy;
+        var lengthSquared = vx * vx + vy * vy;
         // Degenerate segment: the distance to a point is used instead.
-        if (length <= 0) return Distance(p, a);
-        var t = ((p.X - a.X) * vx + (p.Y - a.Y) * vy) / length;
+        if (lengthSquared <= 0) return Distance(p, a);
+        var t = ((p.X - a.X) * vx + (p.Y - a.Y) * vy) / lengthSquared;
         // Clamping t measures distance to the segment, not to the infinite line.
         t = Math.Max(0, Math.Min(1, t));
         return Distance(p, new RegionPoint(a.X + t * vx, a.Y + t * vy));

@@ -131,13 +131,13 @@ internal static class RegionBuilder
     {
         // The tolerance is measured as a fraction of the image, as Percent shows. 1e-9 removes
         // only points that are practically redundant.
-        List<List<RegionPoint>> SimplifyAll(double metres) => [.. loops.Select(l => Geometry.Simplify(l, metres))];
+        List<List<RegionPoint>> SimplifyAll(double fraction) => [.. loops.Select(l => Geometry.Simplify(l, fraction))];
 
         tolerance = 0;
 
         // Whatever costs no more than the budget is sent as it is. Only a request that needs reducing is fitted.
         List<List<RegionPoint>> exact = SimplifyAll(1e-9);
-        if (Cost(exact) <= 64)
+        if (Cost(exact) <= Region.MaxPoints)
         {
             return exact;
         }
@@ -153,7 +153,7 @@ internal static class RegionBuilder
         {
             double mid = (low + high) / 2;
             List<List<RegionPoint>> attempt = SimplifyAll(mid);
-            if (Cost(attempt) <= 64)
+            if (Cost(attempt) <= Region.MaxPoints)
             {
                 best = attempt;
                 high = mid;

@@ -24,24 +24,24 @@ internal static class ImageBuckets
         }
 
         // The ratio uses width only; height scales by the same factor.
-        var percent = shownW / imageW;
-        if (percent >= FullAbove)
+        var fraction = shownW / imageW;
+        if (fraction >= FullAbove)
         {
             return (imageW, imageH);
         }
 
         var native = Math.Max(imageW, imageH);
-        var target = percent * native;
+        var target = fraction * native;
         // Rounded up to whole 256 steps, with a floor of one step. For example, a 4000-pixel long
         // side shown at 10% needs 400 and gets 512.
-        var long_ = (int)Math.Ceiling(Math.Max(1, target) / Step) * Step;
+        var longSide = (int)Math.Ceiling(Math.Max(1, target) / Step) * Step;
         // A bucket that comes within 80% of native after rounding shows full size instead.
-        if (long_ >= native * FullAbove)
+        if (longSide >= native * FullAbove)
         {
             return (imageW, imageH);
         }
 
-        var factor = (double)long_ / native;
+        var factor = (double)longSide / native;
         // Both sides scale by the same factor and are at least 1 pixel.
         return (Math.Max(1, (int)Math.Round(imageW * factor)), Math.Max(1, (int)Math.Round(imageH * factor)));
     }

@@ -54,13 +54,13 @@ internal static class DepthCapture
         var step = (long)screen.Width * screen.Height > MaxReads ? 2 : 1;
         // Rounded up so the last column and row are still sampled. An odd width of 2561 gives 1281
         // samples, and the clamp keeps the last at 2560.
-        var read = (screen.Width + step - 1) / step;
+        var readWide = (screen.Width + step - 1) / step;
         var readTall = (screen.Height + step - 1) / step;
 
-        var z = new float[read * readTall];
+        var z = new float[readWide * readTall];
         for (var y = 0; y < readTall; y++)
-            for (var x = 0; x < read; x++)
-                z[y * read + x] = capture.ZValueAt(Math.Min(screen.Width - 1, x * step), Math.Min(screen.Height - 1, y * step));
+            for (var x = 0; x < readWide; x++)
+                z[y * readWide + x] = capture.ZValueAt(Math.Min(screen.Width - 1, x * step), Math.Min(screen.Height - 1, y * step));
 
         // The share of the screen that is background, from the count of pixels the model covers.
         var coverage = Math.Max(0.0, 1.0 - hits / ((double)screen.Width * screen.Height));
@@ -74,7 +74,7 @@ internal static class DepthCapture
         // The output size follows the full screen shape, not the sampled grid, so a stride of two
         // does not halve the picture.
         var size = CaptureSize.For(width, screen.Width, screen.Height);
-        var pixels = GrayImage.Resize(data, read, readTall, size.Width, size.Height);
+        var pixels = GrayImage.Resize(data, readWide, readTall, size.Width, size.Height);
         return new CapturedImage(PngWriter.Gray8(pixels, size.Width, size.Height), target.Name, size.Width, size.Height);
     }
 }

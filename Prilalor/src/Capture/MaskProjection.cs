@@ -61,10 +61,10 @@ internal static class MaskProjection
 
         // World space to the view image, and world space to camera space, where a point behind
         // a perspective camera is the one with a z that is not negative.
-        var world = camera.GetXform(CoordinateSystem.World, CoordinateSystem.Screen);
+        var worldToScreen = camera.GetXform(CoordinateSystem.World, CoordinateSystem.Screen);
         // Rhino's camera space looks down negative z, so in front of the camera means z is below
         // zero.
-        var clipping = camera.GetXform(CoordinateSystem.World, CoordinateSystem.Camera);
+        var worldToCamera = camera.GetXform(CoordinateSystem.World, CoordinateSystem.Camera);
         var perspective = camera.IsPerspectiveProjection;
 
         var outlines = new List<IReadOnlyList<RegionPoint>>();
@@ -95,7 +95,7 @@ internal static class MaskProjection
                 var p = point;
 
                 // Behind the camera has to be caught in camera space, before the projection.
-                p.Transform(clipping);
+                p.Transform(worldToCamera);
                 // An orthographic camera has no "behind", so only a perspective camera rejects
                 // such points.
                 if (perspective && p.Z >= 0)
@@ -105,7 +105,7 @@ internal static class MaskProjection
                 }
 
                 var q = point;
-                q.Transform(world);
+                q.Transform(worldToScreen);
                 // Divided by the view size, so (0,0) is the top-left and (1,1) the bottom-right; a
                 // 960 px x in a 1920 px view gives 0.5.
                 points.Add(new RegionPoint(q.X / width, q.Y / height));

@@ -15,10 +15,10 @@ namespace Prilalor.Capture;
 internal static class ViewGrab
 {
     /// <summary>The smallest image that is worth returning.</summary>
-    public const int MinWidth = 512;
+    public const int MinWidth = CaptureSize.MinWidth;
 
     /// <summary>The widest image that is returned.</summary>
-    public const int MaxWidth = 4096;
+    public const int MaxWidth = CaptureSize.MaxWidth;
 
     /// <summary>
     /// Captures one of Rhino's own views as a display mode draws it.

@@ -78,15 +78,13 @@ internal sealed class ViewTarget : IDisposable
             throw new InvalidOperationException($"Rhino could not read the named view \"{trimmed}\".");
         }
 
-        var info = saved;
-
         // The active viewport's camera and its own name are kept, to be put back when the target
         // is disposed.
         var viewport = active.ActiveViewport;
         var camera = new Rhino.DocObjects.ViewportInfo(viewport);
         var cameraName = viewport.Name;
         // On failure the camera may be partly changed, so it is put back before throwing.
-        if (!viewport.SetViewProjection(info, false))
+        if (!viewport.SetViewProjection(saved, false))
         {
             Restore(viewport, camera, cameraName);
             throw new InvalidOperationException($"Rhino could not apply the named view \"{trimmed}\".");
