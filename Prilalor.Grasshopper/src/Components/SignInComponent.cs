@@ -15,17 +15,17 @@ public sealed class SignInComponent : GH_Component, ICanvasActions
 {
     // The account, once known; the problem, when sign-in failed.
     private Core.Mcp.Account? _account;
+    private string? _problem;
     /// <summary>
     /// Set once the account has been asked for under the current stored sign-in. Clearing it (a
     /// canvas sign-in or a render's sign-in ending) makes the next solution fetch the account
     /// again.
     /// </summary>
-    private string? _problem;
+    private bool _loaded;
     /// <summary>
     /// Only a sign-in started here sets this, so only its outcome tells other components the
     /// session changed.
     /// </summary>
-    private bool _loaded;
     private bool _signingIn;
 
     // One trigger per action: the face button clicks it, a wired button feeds it its value.
