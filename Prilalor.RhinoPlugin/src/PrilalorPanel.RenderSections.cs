@@ -358,8 +358,7 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
                 candidates.Add(path);
                 continue;
             }
-            // Every readable path goes to AddReferences, and it decides
-            // what is kept.
+            // Every readable path goes to AddReferences, which decides what is kept.
             try { candidates.Add(ImageFiles.FromFile(path).Path); }
             catch (InvalidOperationException error) { unreadable.Add(Path.GetFileName(path) + ": " + error.Message); }
         }
