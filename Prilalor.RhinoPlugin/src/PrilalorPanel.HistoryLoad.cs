@@ -24,11 +24,13 @@ public sealed partial class PrilalorPanel : Panel, IPanel, ILargeViewerHost
     {
         // Each load takes a new generation number (given by LoadHistory); posted UI work checks it
         // so only the latest load touches the panel.
-        _historyStatus.Text = "Loading your renders…";
+        Post(() => _historyStatus.Text = "Loading your renders…");
         try
         {
             var recent = await Api.ListRendersAsync(PrilalorApi.MaxListed, ct).ConfigureAwait(false);
-            // History is replaced off the UI thread, before the posted update reads it.
+            // History is replaced off the UI thread, before the posted update reads it, and only by
+            // the latest load: an older list that comes back last is dropped.
+            if (load != _historyLoad) return;
             History.Replace(recent);
             Post(() =>
             {
